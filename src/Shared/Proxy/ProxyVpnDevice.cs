@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using Shared.Debug;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
-using Shared.SiteSelection;
 using Shared.Utility.Json;
 using Shared.Vpn;
 using Shared.Extensions;

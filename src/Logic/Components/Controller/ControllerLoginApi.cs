@@ -117,7 +117,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         ControllerUrl controllerUrl,
         string caFingerprint,
         string identityProviderName,
-        string nextCaFingerprint)
+        string nextCaFingerprint = null)
     {
         return await RunControllerPhaseAsync(SigninControllerPhase.Initialize, async () =>
         {
@@ -228,7 +228,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
             // A status below 500 means the host answered but rejected the request as a controller
             // would not, so it is reported as not a controller. A status of 500 or above is
             // reported as an internal error.
-            if (exception.StatusCode < HttpStatusCode.InternalServerError)
+            if (exception.StatusCode < (int)HttpStatusCode.InternalServerError)
             {
                 Log.Error($"Request to controller '{_controllerUrl}' during provider CA retrieval has been rejected with {exception.StatusCode}.");
 
@@ -266,7 +266,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         }
         catch (HttpException exception)
         {
-            if (exception.StatusCode < HttpStatusCode.InternalServerError)
+            if (exception.StatusCode < (int)HttpStatusCode.InternalServerError)
             {
                 Log.Error($"Request to controller '{_controllerUrl}' during provider name retrieval has been rejected with {exception.StatusCode}.");
 

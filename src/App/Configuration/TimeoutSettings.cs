@@ -1,0 +1,6 @@
+namespace Shared.Client.App.Configuration;
+
+public class TimeoutSettings
+{
+    public int ConnectingStatusTimeout { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class LoginCertificatePinContractLogic : IncomingContractLogic<LoginCertificateContract>
+{
+    public LoginCertificatePinContractLogic(LoginCertificateContract contract) : base(contract)
+    {
+    }
+}

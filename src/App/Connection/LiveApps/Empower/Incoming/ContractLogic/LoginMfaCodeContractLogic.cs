@@ -1,0 +1,10 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class LoginMfaCodeContractLogic : IncomingContractLogic<LoginMfaCodeContract>
+{
+    public LoginMfaCodeContractLogic(LoginMfaCodeContract contract) : base(contract)
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class RespondMfaContractLogic : IncomingContractLogic<RespondMfaContract>
+{
+    public RespondMfaContractLogic(RespondMfaContract contract) : base(contract)
+    {
+    }
+}

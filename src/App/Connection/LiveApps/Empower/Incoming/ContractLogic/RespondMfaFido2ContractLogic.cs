@@ -1,0 +1,10 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class RespondMfaFido2ContractLogic : IncomingContractLogic<RespondGenericContract>
+{
+    public RespondMfaFido2ContractLogic(RespondGenericContract contract) : base(contract)
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class RespondUserActionBackContractLogic : IncomingContractLogic<RespondGenericContract>
+{
+    public RespondUserActionBackContractLogic(RespondGenericContract contract) : base(contract)
+    {
+    }
+}

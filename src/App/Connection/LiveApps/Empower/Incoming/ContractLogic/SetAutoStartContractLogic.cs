@@ -1,0 +1,10 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class SetAutoStartContractLogic : IncomingContractLogic<SetAutoStartContract>
+{
+    public SetAutoStartContractLogic(SetAutoStartContract contract) : base(contract)
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace Shared.Client.App.Connection;
+
+public enum UiNavigationType
+{
+}

@@ -1,0 +1,9 @@
+namespace Shared.Client.DeviceClaims;
+
+public enum ClientType
+{
+    Web,
+    Connector,
+    Sso,
+    Headless,
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic;
+
+public abstract class BusinessLogicState : InternalState<BusinessLogic>
+{
+    public BusinessLogicState(BusinessLogic businessLogic) : base(businessLogic)
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.AutoUpdate.Types;
+
+public enum UpdateClientState
+{
+    Downloading,
+    Error,
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+public class GatewayConfigRelayContract
+{
+    public List<RelayGatewayContract> Gateways { get; set; }
+}

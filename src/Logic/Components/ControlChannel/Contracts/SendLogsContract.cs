@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+public class SendLogsContract
+{
+    public string? Id { get; set; }
+
+    public string? Hostname { get; set; }
+}

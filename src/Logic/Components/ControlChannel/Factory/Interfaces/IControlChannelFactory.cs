@@ -1,0 +1,11 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
+
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
+
+public interface IControlChannelFactory
+{
+    IControlChannelClient CreateControlChannelClient(IGatewayLogic gatewayLogic);
+
+    void CleanUp();
+}

@@ -1,0 +1,12 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Types;
+
+using Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+public class GatewayConfigRelay
+{
+    public GatewayConfigRelay(List<RelayGatewayContract> gateways)
+    {
+    }
+
+    public List<RelayGatewayContract> Gateways { get; set; }
+}

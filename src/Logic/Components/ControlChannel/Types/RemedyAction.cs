@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Types;
+
+public abstract class RemedyAction
+{
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+public class BrokeredEntitlementContract
+{
+    public List<string> PolicyNames { get; set; }
+}

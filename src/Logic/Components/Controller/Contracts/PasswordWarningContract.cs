@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+public class PasswordWarningContract
+{
+    public string Message { get; set; }
+
+    public DateTime? Expires { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+public enum Toggle
+{
+    Invalid,
+    Enabled,
+    Disabled,
+}

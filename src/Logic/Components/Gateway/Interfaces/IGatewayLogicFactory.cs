@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Components.Gateway.Interfaces;
+
+public interface IGatewayLogicFactory
+{
+}

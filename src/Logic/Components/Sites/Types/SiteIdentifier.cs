@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Sites.Types;
+
+public class SiteIdentifier
+{
+    public string Name { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Ui.Types;
+
+public enum ConnectionStatus
+{
+    Idle,
+    Connecting,
+}

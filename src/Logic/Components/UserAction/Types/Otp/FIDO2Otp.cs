@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
+
+public class FIDO2Otp : IOtpSeed
+{
+    public FIDO2Otp(string challenge, bool isRegistrationFlow)
+    {
+    }
+}

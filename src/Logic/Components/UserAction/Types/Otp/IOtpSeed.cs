@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
+
+public interface IOtpSeed
+{
+}

@@ -1,0 +1,10 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
+
+public class PushOtp : OtpSeedWithTimeout
+{
+    public PushOtp(bool? sendPassword, int? timeout)
+    {
+    }
+
+    public bool? SendPassword { get; set; }
+}

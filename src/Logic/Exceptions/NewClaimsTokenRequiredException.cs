@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Exceptions;
+
+public class NewClaimsTokenRequiredException : Exception
+{
+    public string? TokenId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.IdentityProviders;
+
+public class CredentialProvider : IdentityProvider
+{
+    public Credentials? Credentials { get; set; }
+}

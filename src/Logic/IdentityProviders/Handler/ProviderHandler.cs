@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.IdentityProviders.Handler;
+
+public class ProviderHandler
+{
+}

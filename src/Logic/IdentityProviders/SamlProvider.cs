@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.IdentityProviders;
+
+public class SamlProvider : IdentityProvider
+{
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.IdentityProviders;
+
+public class SecureCertificate
+{
+    public void RemoveCertificatePin() => throw new NotImplementedException();
+}

@@ -1,0 +1,5 @@
+namespace Shared.Base.Types;
+
+public interface IInternalState
+{
+}

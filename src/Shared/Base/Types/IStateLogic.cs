@@ -1,0 +1,8 @@
+namespace Shared.Base.Types;
+
+public interface IStateLogic
+{
+    Task DiscardStateAsync(IInternalState internalState);
+
+    Task PrepareStateAsync(IInternalState internalState);
+}

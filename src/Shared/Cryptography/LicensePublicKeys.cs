@@ -1,0 +1,6 @@
+namespace Shared.Cryptography;
+
+public static class LicensePublicKeys
+{
+    public static IEnumerable<string> LicenseTestPublicKeys { get; }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Proxy;
+
+public interface IProxyAutoConfig
+{
+    OsProxyConfig GetOsProxyConfig();
+
+    void SetOsProxyConfig(OsProxyConfig osProxyConfig);
+}

@@ -1,0 +1,8 @@
+namespace Shared.Telemetry;
+
+public class SessionTelemetryScope : IAsyncDisposable
+{
+    public SigninTelemetryScope Signin { get; set; }
+
+    public ValueTask DisposeAsync() => throw new NotImplementedException();
+}

@@ -1,0 +1,9 @@
+namespace Shared.Telemetry;
+
+public enum SigninControllerPhase
+{
+    Initialize,
+    Authentication,
+    Authorize,
+    VpnCertificate,
+}

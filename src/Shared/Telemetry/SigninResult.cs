@@ -1,0 +1,6 @@
+namespace Shared.Telemetry;
+
+public enum SigninResult
+{
+    Success,
+}

@@ -1,0 +1,13 @@
+namespace Shared.Vpn;
+
+public enum VpnErrorCode
+{
+    None,
+    GenericError,
+    BadClientCertificate,
+    BadServerCertificate,
+    BadCACertificate,
+    ServerNameError,
+    CrlMissing,
+    CrlCertRevoked,
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Tokens;
+
+public class ClaimsToken
+{
+    public string Token { get; set; }
+
+    public ClaimsTokenInfo Info { get; set; }
+}

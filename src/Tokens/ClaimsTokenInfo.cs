@@ -1,0 +1,10 @@
+namespace Shared.Client.Tokens;
+
+public class ClaimsTokenInfo
+{
+    public string? TokenId { get; set; }
+
+    public string? DistinguishedName { get; set; }
+
+    public string? Username { get; set; }
+}

@@ -1,0 +1,3 @@
+namespace Shared.Client.Ui;
+
+public delegate void CaCertificateInfoUpdated();

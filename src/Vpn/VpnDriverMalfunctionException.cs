@@ -1,0 +1,5 @@
+namespace Shared.Client.Vpn;
+
+public class VpnDriverMalfunctionException : Exception
+{
+}
