@@ -7,4 +7,6 @@ public class AbortProfileSelectionContractLogic : IncomingContractLogic<EmptyCon
     public AbortProfileSelectionContractLogic(EmptyContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

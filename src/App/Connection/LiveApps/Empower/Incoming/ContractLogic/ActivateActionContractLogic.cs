@@ -7,4 +7,6 @@ public class ActivateActionContractLogic : IncomingContractLogic<UserActionContr
     public ActivateActionContractLogic(UserActionContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

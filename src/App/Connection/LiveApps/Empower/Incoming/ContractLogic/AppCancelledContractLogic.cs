@@ -7,4 +7,6 @@ public class AppCancelledContractLogic : IncomingContractLogic<AppCancelledContr
     public AppCancelledContractLogic(AppCancelledContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

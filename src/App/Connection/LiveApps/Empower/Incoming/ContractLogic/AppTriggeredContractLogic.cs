@@ -7,4 +7,6 @@ public class AppTriggeredContractLogic : IncomingContractLogic<AppTriggeredContr
     public AppTriggeredContractLogic(AppTriggeredContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class CancelAutoLoginContractLogic : IncomingContractLogic<EmptyContract>
     public CancelAutoLoginContractLogic(EmptyContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class CancelLoginContractLogic : IncomingContractLogic<EmptyContract>
     public CancelLoginContractLogic(EmptyContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class DeactivateActionContractLogic : IncomingContractLogic<UserActionCon
     public DeactivateActionContractLogic(UserActionContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class GetEntitlementsContractLogic : IncomingContractLogic<EmptyContract>
     public GetEntitlementsContractLogic(EmptyContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

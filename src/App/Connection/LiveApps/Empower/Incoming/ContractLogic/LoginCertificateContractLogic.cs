@@ -7,4 +7,6 @@ public class LoginCertificateContractLogic : IncomingContractLogic<LoginCertific
     public LoginCertificateContractLogic(LoginCertificateContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class LoginCertificatePinContractLogic : IncomingContractLogic<LoginCerti
     public LoginCertificatePinContractLogic(LoginCertificateContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

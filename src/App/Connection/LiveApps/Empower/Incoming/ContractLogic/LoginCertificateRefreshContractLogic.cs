@@ -7,4 +7,6 @@ public class LoginCertificateRefreshContractLogic : IncomingContractLogic<LoginC
     public LoginCertificateRefreshContractLogic(LoginCertificateContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class LoginCredentialsContractLogic : IncomingContractLogic<LoginCredenti
     public LoginCredentialsContractLogic(LoginCredentialsContract contract, string cryptoKey) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class LoginMfaCodeContractLogic : IncomingContractLogic<LoginMfaCodeContr
     public LoginMfaCodeContractLogic(LoginMfaCodeContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

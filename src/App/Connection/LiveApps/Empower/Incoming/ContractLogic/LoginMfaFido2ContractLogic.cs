@@ -7,4 +7,6 @@ public class LoginMfaFido2ContractLogic : IncomingContractLogic<EmptyContract>
     public LoginMfaFido2ContractLogic(EmptyContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class LoginMfaFido2PinContractLogic : IncomingContractLogic<LoginMfaCodeC
     public LoginMfaFido2PinContractLogic(LoginMfaCodeContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

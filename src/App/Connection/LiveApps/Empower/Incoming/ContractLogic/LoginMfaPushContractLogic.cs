@@ -7,4 +7,6 @@ public class LoginMfaPushContractLogic : IncomingContractLogic<EmptyContract>
     public LoginMfaPushContractLogic(EmptyContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

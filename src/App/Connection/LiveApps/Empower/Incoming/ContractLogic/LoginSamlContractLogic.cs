@@ -7,4 +7,6 @@ public class LoginSamlContractLogic : IncomingContractLogic<LoginSamlContract>
     public LoginSamlContractLogic(LoginSamlContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RemoveLoginErrorContractLogic : IncomingContractLogic<RespondGeneri
     public RemoveLoginErrorContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

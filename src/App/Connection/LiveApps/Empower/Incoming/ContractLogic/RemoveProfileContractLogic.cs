@@ -7,4 +7,6 @@ public class RemoveProfileContractLogic : IncomingContractLogic<SetProfileContra
     public RemoveProfileContractLogic(SetProfileContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

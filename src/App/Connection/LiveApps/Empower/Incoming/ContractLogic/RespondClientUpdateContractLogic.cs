@@ -7,4 +7,6 @@ public class RespondClientUpdateContractLogic : IncomingContractLogic<EmptyContr
     public RespondClientUpdateContractLogic(EmptyContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

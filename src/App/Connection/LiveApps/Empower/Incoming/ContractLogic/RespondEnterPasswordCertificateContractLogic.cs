@@ -7,4 +7,6 @@ public class RespondEnterPasswordCertificateContractLogic : IncomingContractLogi
     public RespondEnterPasswordCertificateContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

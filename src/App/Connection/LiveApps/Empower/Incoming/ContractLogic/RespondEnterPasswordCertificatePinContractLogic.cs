@@ -7,4 +7,6 @@ public class RespondEnterPasswordCertificatePinContractLogic : IncomingContractL
     public RespondEnterPasswordCertificatePinContractLogic(RespondCertificatePinContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondEnterPasswordContractLogic : IncomingContractLogic<RespondCr
     public RespondEnterPasswordContractLogic(RespondCredentialsContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

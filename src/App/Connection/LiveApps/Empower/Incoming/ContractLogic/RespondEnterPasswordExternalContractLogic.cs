@@ -7,4 +7,6 @@ public class RespondEnterPasswordExternalContractLogic : IncomingContractLogic<R
     public RespondEnterPasswordExternalContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondMessageContractLogic : IncomingContractLogic<RespondGenericC
     public RespondMessageContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondMfaContractLogic : IncomingContractLogic<RespondMfaContract>
     public RespondMfaContractLogic(RespondMfaContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

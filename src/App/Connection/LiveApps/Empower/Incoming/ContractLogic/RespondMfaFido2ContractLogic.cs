@@ -7,4 +7,6 @@ public class RespondMfaFido2ContractLogic : IncomingContractLogic<RespondGeneric
     public RespondMfaFido2ContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondMfaFido2PinContractLogic : IncomingContractLogic<RespondMfaC
     public RespondMfaFido2PinContractLogic(RespondMfaContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondMfaPushContractLogic : IncomingContractLogic<UserActionContr
     public RespondMfaPushContractLogic(UserActionContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondMotdContractLogic : IncomingContractLogic<MessageOfTheDayCon
     public RespondMotdContractLogic(MessageOfTheDayContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

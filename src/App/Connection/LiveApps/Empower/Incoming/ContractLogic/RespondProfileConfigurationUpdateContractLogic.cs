@@ -7,4 +7,6 @@ public class RespondProfileConfigurationUpdateContractLogic : IncomingContractLo
     public RespondProfileConfigurationUpdateContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondReasonContractLogic : IncomingContractLogic<RespondReasonCon
     public RespondReasonContractLogic(RespondReasonContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

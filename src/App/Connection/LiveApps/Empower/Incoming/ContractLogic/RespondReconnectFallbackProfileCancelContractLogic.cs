@@ -7,4 +7,6 @@ public class RespondReconnectFallbackProfileCancelContractLogic : IncomingContra
     public RespondReconnectFallbackProfileCancelContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondReconnectFallbackProfileContractLogic : IncomingContractLogi
     public RespondReconnectFallbackProfileContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondRenewCertificateContractLogic : IncomingContractLogic<Respon
     public RespondRenewCertificateContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

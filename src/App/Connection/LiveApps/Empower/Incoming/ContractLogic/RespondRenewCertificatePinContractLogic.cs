@@ -7,4 +7,6 @@ public class RespondRenewCertificatePinContractLogic : IncomingContractLogic<Res
     public RespondRenewCertificatePinContractLogic(RespondCertificatePinContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class RespondRenewCredentialsContractLogic : IncomingContractLogic<Respon
     public RespondRenewCredentialsContractLogic(RespondCredentialsContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

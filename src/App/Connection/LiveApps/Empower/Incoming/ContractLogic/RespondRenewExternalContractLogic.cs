@@ -7,4 +7,6 @@ public class RespondRenewExternalContractLogic : IncomingContractLogic<RespondGe
     public RespondRenewExternalContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

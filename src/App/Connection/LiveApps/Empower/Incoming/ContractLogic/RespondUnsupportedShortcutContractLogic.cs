@@ -7,4 +7,6 @@ public class RespondUnsupportedShortcutContractLogic : IncomingContractLogic<Res
     public RespondUnsupportedShortcutContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

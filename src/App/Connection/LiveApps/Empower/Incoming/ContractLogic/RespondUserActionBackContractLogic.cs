@@ -7,4 +7,6 @@ public class RespondUserActionBackContractLogic : IncomingContractLogic<RespondG
     public RespondUserActionBackContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

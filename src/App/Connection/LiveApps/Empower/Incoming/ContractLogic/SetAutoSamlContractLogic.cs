@@ -7,4 +7,6 @@ public class SetAutoSamlContractLogic : IncomingContractLogic<SetAutoSamlContrac
     public SetAutoSamlContractLogic(SetAutoSamlContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

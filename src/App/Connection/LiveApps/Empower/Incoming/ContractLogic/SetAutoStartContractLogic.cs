@@ -7,4 +7,6 @@ public class SetAutoStartContractLogic : IncomingContractLogic<SetAutoStartContr
     public SetAutoStartContractLogic(SetAutoStartContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class SetLocaleContractLogic : IncomingContractLogic<SetLocaleContract>
     public SetLocaleContractLogic(SetLocaleContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class SetMimeUrlContractLogic : IncomingContractLogic<UrlContract>
     public SetMimeUrlContractLogic(UrlContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class SetPinCachingContractLogic : IncomingContractLogic<SetPinCachingCon
     public SetPinCachingContractLogic(SetPinCachingContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

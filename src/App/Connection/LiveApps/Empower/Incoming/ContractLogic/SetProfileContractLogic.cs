@@ -7,4 +7,6 @@ public class SetProfileContractLogic : IncomingContractLogic<SetProfileContract>
     public SetProfileContractLogic(SetProfileContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

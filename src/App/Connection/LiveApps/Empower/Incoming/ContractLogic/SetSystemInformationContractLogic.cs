@@ -7,4 +7,6 @@ public class SetSystemInformationContractLogic : IncomingContractLogic<SetSystem
     public SetSystemInformationContractLogic(SetSystemInformationContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

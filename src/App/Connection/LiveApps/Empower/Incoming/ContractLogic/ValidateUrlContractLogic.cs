@@ -7,4 +7,6 @@ public class ValidateUrlContractLogic : IncomingContractLogic<UrlContract>
     public ValidateUrlContractLogic(UrlContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }

@@ -7,4 +7,6 @@ public class VerifyUserApprovalContractLogic : IncomingContractLogic<VerifyUserA
     public VerifyUserApprovalContractLogic(VerifyUserApprovalContract contract) : base(contract)
     {
     }
+
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
 }
