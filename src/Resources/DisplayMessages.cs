@@ -1,38 +1,41 @@
 namespace Shared.Client.Resources;
 
+/// <summary>
+/// User-facing texts, from the string table.
+/// </summary>
 public static class DisplayMessages
 {
-    public static string ApiIncompatibleError { get; }
+    public static string ApiIncompatibleError => I18NHelper.Localize(nameof(ApiIncompatibleError));
 
-    public static string CertificateFailed { get; }
+    public static string CertificateFailed => I18NHelper.Localize(nameof(CertificateFailed));
 
-    public static string ControllerConnectionError { get; }
+    public static string ControllerConnectionError => I18NHelper.Localize(nameof(ControllerConnectionError));
 
-    public static string InternalError { get; }
+    public static string InternalError => I18NHelper.Localize(nameof(InternalError));
 
-    public static string InvalidCertificateError { get; }
+    public static string InvalidCertificateError => I18NHelper.Localize(nameof(InvalidCertificateError));
 
-    public static string InvalidClaimsToken { get; }
+    public static string InvalidClaimsToken => I18NHelper.Localize(nameof(InvalidClaimsToken));
 
-    public static string InvalidControllerUrl { get; }
+    public static string InvalidControllerUrl => I18NHelper.Localize(nameof(InvalidControllerUrl));
 
-    public static string InvalidIdentityProvider { get; }
+    public static string InvalidIdentityProvider => I18NHelper.Localize(nameof(InvalidIdentityProvider));
 
-    public static string InvalidPassword { get; }
+    public static string InvalidPassword => I18NHelper.Localize(nameof(InvalidPassword));
 
-    public static string LicenseError { get; }
+    public static string LicenseError => I18NHelper.Localize(nameof(LicenseError));
 
-    public static string LoginFailed { get; }
+    public static string LoginFailed => I18NHelper.Localize(nameof(LoginFailed));
 
-    public static string NoEntitlementToken { get; }
+    public static string NoEntitlementToken => I18NHelper.Localize(nameof(NoEntitlementToken));
 
-    public static string NotAController { get; }
+    public static string NotAController => I18NHelper.Localize(nameof(NotAController));
 
-    public static string OnBoardingFailedError { get; }
+    public static string OnBoardingFailedError => I18NHelper.Localize(nameof(OnBoardingFailedError));
 
-    public static string PleaseContactYourAdministrator { get; }
+    public static string PleaseContactYourAdministrator => I18NHelper.Localize(nameof(PleaseContactYourAdministrator));
 
-    public static string ProfilesControlledByAdmin { get; }
+    public static string ProfilesControlledByAdmin => I18NHelper.Localize(nameof(ProfilesControlledByAdmin));
 
-    public static string SamlFailed { get; }
+    public static string SamlFailed => I18NHelper.Localize(nameof(SamlFailed));
 }

@@ -2,5 +2,10 @@ namespace Shared.Client.Url;
 
 public class UrlException : Exception
 {
-    public string UserFriendlyError { get; set; }
+    public UrlException(string message, string userFriendlyError) : base(message)
+    {
+        UserFriendlyError = userFriendlyError;
+    }
+
+    public string UserFriendlyError { get; }
 }

@@ -2,5 +2,10 @@ namespace Shared.Client.Logic.Exceptions;
 
 public class NewClaimsTokenRequiredException : Exception
 {
-    public string? TokenId { get; set; }
+    public NewClaimsTokenRequiredException(string message, string? tokenId) : base(message)
+    {
+        TokenId = tokenId;
+    }
+
+    public string? TokenId { get; }
 }

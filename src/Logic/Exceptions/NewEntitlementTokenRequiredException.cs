@@ -2,5 +2,10 @@ namespace Shared.Client.Logic.Exceptions;
 
 public class NewEntitlementTokenRequiredException : Exception
 {
-    public string? TokenId { get; set; }
+    public NewEntitlementTokenRequiredException(string message, string? tokenId) : base(message)
+    {
+        TokenId = tokenId;
+    }
+
+    public string? TokenId { get; }
 }

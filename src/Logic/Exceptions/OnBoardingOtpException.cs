@@ -2,7 +2,7 @@ namespace Shared.Client.Logic.Exceptions;
 
 public class OnBoardingOtpException : Exception
 {
-    public string? OtpMessage { get; set; }
+    public string? OtpMessage { get; init; }
 
-    public string? Username { get; set; }
+    public string? Username { get; init; }
 }

@@ -2,5 +2,5 @@ namespace Shared.Extensions;
 
 public static class ObjectExtensions
 {
-    public static string PrintClassName(this object obj) => throw new NotImplementedException();
+    public static string PrintClassName(this object obj) => obj.GetType().Name;
 }

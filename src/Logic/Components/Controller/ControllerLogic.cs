@@ -138,7 +138,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 // HttpNotAcceptableException and HttpInternalServerException are caught before
                 // HttpException so they keep their own handling.
-                throw new Exceptions.ApiVersionIncompatibleException(e.Message, e);
+                throw new Logic.Exceptions.ApiVersionIncompatibleException(e.Message, e);
             }
             catch (IOErrorMessageException e)
             {

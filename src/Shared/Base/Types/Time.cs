@@ -1,6 +1,36 @@
+using System.Diagnostics;
+
 namespace Shared.Base.Types;
 
-public readonly struct Time
+/// <summary>
+/// A point in time, in seconds since the process started (monotonic).
+/// </summary>
+public readonly struct Time : IComparable<Time>
 {
-    public static Time GetTimeInSecondsSinceStart() => throw new NotImplementedException();
+    private static readonly Stopwatch _sinceStart = Stopwatch.StartNew();
+
+    public Time(double seconds)
+    {
+        Seconds = seconds;
+    }
+
+    public double Seconds { get; }
+
+    public static Time GetTimeInSecondsSinceStart() => new(_sinceStart.Elapsed.TotalSeconds);
+
+    public int CompareTo(Time other) => Seconds.CompareTo(other.Seconds);
+
+    public static Time operator +(Time time, TimePassed passed) => new(time.Seconds + passed.Seconds);
+
+    public static TimePassed operator -(Time a, Time b) => a.Seconds - b.Seconds;
+
+    public static bool operator <(Time a, Time b) => a.Seconds < b.Seconds;
+
+    public static bool operator >(Time a, Time b) => a.Seconds > b.Seconds;
+
+    public static bool operator <=(Time a, Time b) => a.Seconds <= b.Seconds;
+
+    public static bool operator >=(Time a, Time b) => a.Seconds >= b.Seconds;
+
+    public override string ToString() => $"{Seconds:0.###}s";
 }

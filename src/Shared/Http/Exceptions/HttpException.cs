@@ -1,8 +1,17 @@
 namespace Shared.Http.Exceptions;
 
+/// <summary>
+/// An HTTP response with an error status; Body is the response text.
+/// </summary>
 public class HttpException : Exception
 {
-    public int StatusCode { get; set; }
+    public HttpException(string message, int statusCode, string body) : base(message)
+    {
+        StatusCode = statusCode;
+        Body = body;
+    }
 
-    public string Body { get; set; }
+    public int StatusCode { get; }
+
+    public string Body { get; }
 }

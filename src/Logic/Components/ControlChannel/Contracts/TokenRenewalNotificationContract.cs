@@ -1,8 +1,12 @@
 namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
 
+using System.Text.Json.Serialization;
+
 public class TokenRenewalNotificationContract
 {
+    [JsonPropertyName("id")]
     public string? Id { get; set; }
 
+    [JsonPropertyName("timeLeft")]
     public int? TimeLeft { get; set; }
 }

@@ -4,9 +4,11 @@ public class AsyncRequestResult<T>
 {
     public AsyncRequestResult(T result, Exception? exception)
     {
+        Result = result;
+        Exception = exception;
     }
 
-    public T Result { get; set; }
+    public T Result { get; }
 
-    public Exception? Exception { get; set; }
+    public Exception? Exception { get; }
 }

@@ -6,7 +6,8 @@ public class GatewayConfigRelay
 {
     public GatewayConfigRelay(List<RelayGatewayContract> gateways)
     {
+        Gateways = gateways;
     }
 
-    public List<RelayGatewayContract> Gateways { get; set; }
+    public List<RelayGatewayContract> Gateways { get; }
 }

@@ -6,5 +6,17 @@ public class RemedyOtp : RemedyAction
 {
     public RemedyOtp(string? message, RemedyProperties remedyProperties, string? actionIdentifier, string? groupId = null)
     {
+        Message = message;
+        RemedyProperties = remedyProperties;
+        ActionIdentifier = actionIdentifier;
+        GroupId = groupId;
     }
+
+    public string? Message { get; }
+
+    public RemedyProperties RemedyProperties { get; }
+
+    public string? ActionIdentifier { get; }
+
+    public string? GroupId { get; }
 }

@@ -4,5 +4,8 @@ public class SessionRemoved
 {
     public SessionRemoved(string? reason)
     {
+        Reason = reason;
     }
+
+    public string? Reason { get; }
 }

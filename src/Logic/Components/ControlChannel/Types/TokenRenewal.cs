@@ -4,9 +4,11 @@ public class TokenRenewal
 {
     public TokenRenewal(string? tokenId, int? timeLeft)
     {
+        TokenId = tokenId;
+        TimeLeft = timeLeft;
     }
 
-    public string? TokenId { get; set; }
+    public string? TokenId { get; }
 
-    public int? TimeLeft { get; set; }
+    public int? TimeLeft { get; }
 }

@@ -4,9 +4,14 @@ public class TokenRevocation
 {
     public TokenRevocation(string? tokenId, string? reason, int? timeLeft)
     {
+        TokenId = tokenId;
+        Reason = reason;
+        TimeLeft = timeLeft;
     }
 
-    public string? TokenId { get; set; }
+    public string? TokenId { get; }
 
-    public int? TimeLeft { get; set; }
+    public int? TimeLeft { get; }
+
+    public string? Reason { get; }
 }

@@ -4,9 +4,14 @@ public class RemedyProperties
 {
     public RemedyProperties(string? claimSuffix, Guid providerId, string? remedyName)
     {
+        ClaimSuffix = claimSuffix;
+        ProviderId = providerId;
+        RemedyName = remedyName;
     }
 
-    public string ClaimSuffix { get; set; }
+    public string ClaimSuffix { get; }
 
-    public Guid ProviderId { get; set; }
+    public Guid ProviderId { get; }
+
+    public string? RemedyName { get; }
 }

@@ -4,5 +4,8 @@ public class NoSeed : IOtpSeed
 {
     public NoSeed(string? inputType)
     {
+        InputType = inputType;
     }
+
+    public string? InputType { get; }
 }

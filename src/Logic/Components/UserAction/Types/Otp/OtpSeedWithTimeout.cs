@@ -2,5 +2,5 @@ namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 
 public abstract class OtpSeedWithTimeout : IOtpSeed
 {
-    public int? Timeout { get; set; }
+    public int? Timeout { get; protected init; }
 }

@@ -4,7 +4,9 @@ public class PushOtp : OtpSeedWithTimeout
 {
     public PushOtp(bool? sendPassword, int? timeout)
     {
+        SendPassword = sendPassword;
+        Timeout = timeout;
     }
 
-    public bool? SendPassword { get; set; }
+    public bool? SendPassword { get; }
 }
