@@ -3,13 +3,20 @@ namespace Shared.Client.App;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Setup;
 
+/// <summary>
+/// The settings the running client works with. The start fills them from the settings manager;
+/// StatusProvider writes changes back to it.
+/// </summary>
 public class AppSettings
 {
-    public ClientType ClientType { get; set; }
+    public ClientType ClientType { get; init; }
 
-    public string CryptoKey { get; set; }
+    /// <summary>
+    /// The key that protects stored credentials.
+    /// </summary>
+    public string CryptoKey { get; init; }
 
-    public UpdateClientData UpdateClientData { get; set; }
+    public UpdateClientData UpdateClientData { get; } = new();
 
     public SwitchingProfileInformation? LastProfileSwitch { get; set; }
 
@@ -21,7 +28,10 @@ public class AppSettings
 
     public bool NoIntroMessage { get; set; }
 
+    /// <summary>
+    /// The host a web client's UI is served from.
+    /// </summary>
     public string? BrowserHost { get; set; }
 
-    public Setup Setup { get; set; }
+    public Setup Setup { get; init; }
 }

@@ -1,7 +1,8 @@
 namespace Shared.Client.App;
 
-using Shared.Client.Logic.Components.Ui.Types;
-
+/// <summary>
+/// The state of a client update as the UI shows it.
+/// </summary>
 public class UpdateClientData
 {
     public string? UpdateLink { get; set; }

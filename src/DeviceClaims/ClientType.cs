@@ -2,6 +2,7 @@ namespace Shared.Client.DeviceClaims;
 
 public enum ClientType
 {
+    Desktop,
     Web,
     Connector,
     Sso,

@@ -1,14 +1,76 @@
 namespace Shared.Client.Logic;
 
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Debug;
 
+/// <summary>
+/// The business loop: idle, then setup until the setup is created, then profile (the sessions of
+/// the selected profile). Work queued on the setup takes the loop back to setup, which hands over
+/// to profile again once that work is done.
+/// </summary>
 public class BusinessLogic : IStateLogic
 {
-    public Task ProcessSetupAsync(Time currentTime) => throw new NotImplementedException();
+    private readonly SetupLogic _setupLogic;
+    private readonly SessionCollectionLogic _sessionCollectionLogic;
+    private BusinessLogicState _state;
+    private volatile bool _setupPending;
 
-    public Task ProcessProfileAsync(Time currentTime) => throw new NotImplementedException();
+    public BusinessLogic(SetupLogic setupLogic, SessionCollectionLogic sessionCollectionLogic)
+    {
+        _setupLogic = setupLogic;
+        _sessionCollectionLogic = sessionCollectionLogic;
+        _state = new BusinessIdleState(this);
+        _setupLogic.OnSetupWillBeUpdated += () => _setupPending = true;
+    }
 
-    public Task DiscardStateAsync(IInternalState internalState) => throw new NotImplementedException();
+    /// <summary>
+    /// One tick. An exception is logged and does not stop later ticks.
+    /// </summary>
+    public async Task ProcessAsync(Time currentTime)
+    {
+        try
+        {
+            if (_state is BusinessIdleState)
+            {
+                await _state.DoTransitionAsync(new SetupState(this)).ConfigureAwait(false);
+            }
 
-    public Task PrepareStateAsync(IInternalState internalState) => throw new NotImplementedException();
+            await _state.ProcessAsync(currentTime).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            Log.Error($"Business logic tick failed in state '{_state}': {e}");
+        }
+    }
+
+    public async Task ProcessSetupAsync(Time currentTime)
+    {
+        if (await _setupLogic.ProcessAsync(currentTime).ConfigureAwait(false))
+        {
+            await _state.DoTransitionAsync(new ProfileState(this)).ConfigureAwait(false);
+        }
+    }
+
+    public async Task ProcessProfileAsync(Time currentTime)
+    {
+        if (_setupPending)
+        {
+            _setupPending = false;
+            await _state.DoTransitionAsync(new SetupState(this)).ConfigureAwait(false);
+            return;
+        }
+
+        await _sessionCollectionLogic.ProcessAsync(currentTime).ConfigureAwait(false);
+    }
+
+    public Task DiscardStateAsync(IInternalState internalState) => Task.CompletedTask;
+
+    public Task PrepareStateAsync(IInternalState internalState)
+    {
+        Log.Debug($"Business logic state '{_state}' -> '{internalState}'");
+        _state = (BusinessLogicState)internalState;
+        return Task.CompletedTask;
+    }
 }

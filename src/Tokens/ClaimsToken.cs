@@ -1,8 +1,11 @@
 namespace Shared.Client.Tokens;
 
+/// <summary>
+/// The controller's claims token (a JWT) and what its payload says.
+/// </summary>
 public class ClaimsToken
 {
-    public string Token { get; set; }
+    public string Token { get; init; }
 
-    public ClaimsTokenInfo Info { get; set; }
+    public ClaimsTokenInfo Info { get; init; }
 }

@@ -7,4 +7,6 @@ public class ClaimsTokenInfo
     public string? DistinguishedName { get; set; }
 
     public string? Username { get; set; }
+
+    public override string ToString() => $"id: {TokenId}, user: {Username}, distinguished name: {DistinguishedName}";
 }

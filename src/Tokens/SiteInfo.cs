@@ -2,6 +2,9 @@ namespace Shared.Client.Tokens;
 
 using Shared.Client.Logic.Components.ControlChannel.Types;
 
+/// <summary>
+/// The site an entitlement token is for: its gateways, connection brokers and routes.
+/// </summary>
 public class SiteInfo
 {
     public string Id { get; set; }
@@ -14,11 +17,11 @@ public class SiteInfo
 
     public List<GatewayInfo>? Gateways { get; set; }
 
-    public List<ConnectionBrokerInfo> ConnectionBrokers { get; set; }
+    public List<ConnectionBrokerInfo> ConnectionBrokers { get; set; } = new();
 
-    public List<string> Routes { get; set; }
+    public List<string> Routes { get; set; } = new();
 
-    public List<string> ExcludedRoutes { get; set; }
+    public List<string> ExcludedRoutes { get; set; } = new();
 
     public bool EntitlementBasedRouting { get; set; }
 
@@ -26,5 +29,5 @@ public class SiteInfo
 
     public string? SpaKeyName { get; set; }
 
-    public OtelCollectorEndpoint OtelCollector { get; set; }
+    public OtelCollectorEndpoint OtelCollector { get; set; } = new();
 }

@@ -2,11 +2,21 @@ namespace Shared.Client.App.Configuration;
 
 using Shared.Client.App.Interfaces;
 
+/// <summary>
+/// The platform services a session works with.
+/// </summary>
 public class AppConfiguration
 {
-    public ISettingsManager SettingsManager { get; set; }
+    public AppConfiguration(ISettingsManager settingsManager, ISecureStorage secureStorage, IPlatformTools platformTools)
+    {
+        SettingsManager = settingsManager;
+        SecureStorage = secureStorage;
+        PlatformTools = platformTools;
+    }
 
-    public ISecureStorage SecureStorage { get; set; }
+    public ISettingsManager SettingsManager { get; }
 
-    public IPlatformTools PlatformTools { get; set; }
+    public ISecureStorage SecureStorage { get; }
+
+    public IPlatformTools PlatformTools { get; }
 }

@@ -2,5 +2,8 @@ namespace Shared.Client.App.Configuration;
 
 public class TimeoutSettings
 {
-    public int ConnectingStatusTimeout { get; set; }
+    /// <summary>
+    /// Seconds a signed-in session may show "connecting" before it reports a problem.
+    /// </summary>
+    public int ConnectingStatusTimeout { get; init; } = 30;
 }

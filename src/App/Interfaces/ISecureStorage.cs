@@ -22,6 +22,10 @@ public interface ISecureStorage
 
     Task StoreOnBoardingCookieAsync(string onBoardingKey, string? onBoardingCookie);
 
+    Task<string?> FetchCredentialsAsync(string profile);
+
+    Task StoreCredentialsAsync(string profile, string credentials);
+
     Task RemoveCredentialsAsync(string profile);
 
     Task RemoveOidcRefreshTokenAsync(string identityProviderName);

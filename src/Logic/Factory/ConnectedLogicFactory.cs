@@ -10,19 +10,36 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 
+/// <summary>
+/// Makes the logics of one session that run while it is signed in.
+/// </summary>
 public class ConnectedLogicFactory
 {
-    public Task<SiteStatusProvider> CreateSiteStatusProviderAsync(LoginData loginData) => throw new NotImplementedException();
+    private const int UpdateDeviceClaimsFrequencySeconds = 300;
 
-    public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider) => throw new NotImplementedException();
+    private readonly ControllerApi _controllerApi;
+    private readonly ITokenProvider _tokenProvider;
+    private readonly ICertificateProvider _certificateProvider;
 
-    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => throw new NotImplementedException();
+    public ConnectedLogicFactory(ControllerApi controllerApi, ITokenProvider tokenProvider, ICertificateProvider certificateProvider)
+    {
+        _controllerApi = controllerApi;
+        _tokenProvider = tokenProvider;
+        _certificateProvider = certificateProvider;
+    }
 
-    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) => throw new NotImplementedException();
+    public Task<SiteStatusProvider> CreateSiteStatusProviderAsync(LoginData loginData) => Task.FromResult(new SiteStatusProvider());
 
-    public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) => throw new NotImplementedException();
+    public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider) => new NullDeviceNetworkLogic();
 
-    public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic) => throw new NotImplementedException();
+    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new();
 
-    public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) => throw new NotImplementedException();
+    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) => new();
+
+    public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) => new();
+
+    public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic) => new();
+
+    public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
+        => new(loginData.ControllerUrl, loginData.IdentityProvider, _controllerApi, userActionLifeCycleLogic, _tokenProvider, _certificateProvider, siteStatusProvider, UpdateDeviceClaimsFrequencySeconds);
 }

@@ -1,6 +1,25 @@
 namespace Shared.Client.Logic.IdentityProviders;
 
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+/// <summary>
+/// Signs in with data signed by the user's certificate.
+/// </summary>
 public class CertificateIdentityProvider : IdentityProvider
 {
+    public CertificateIdentityProvider(ProviderNameObject details) : base(details)
+    {
+    }
+
+    public override string Type => "Certificate";
+
     public SecureCertificate? SecureCertificate { get; set; }
+
+    public string? SignedData { get; set; }
+
+    public override bool RequireUiAction => SignedData == null;
+
+    public override void DiscardToken() => SignedData = null;
+
+    protected override void FillAuthenticationContract(LoginContract contract) => contract.SignedData = SignedData;
 }

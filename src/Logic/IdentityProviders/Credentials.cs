@@ -2,5 +2,7 @@ namespace Shared.Client.Logic.IdentityProviders;
 
 public class Credentials
 {
-    public string? Password { get; set; }
+    public string? Username { get; init; }
+
+    public string? Password { get; init; }
 }

@@ -1,6 +1,11 @@
 namespace Shared.Client.Logic.IdentityProviders;
 
+/// <summary>
+/// The user's sign-in certificate and the PIN that unlocks it, when the PIN is cached.
+/// </summary>
 public class SecureCertificate
 {
-    public void RemoveCertificatePin() => throw new NotImplementedException();
+    public string? Pin { get; set; }
+
+    public void RemoveCertificatePin() => Pin = null;
 }

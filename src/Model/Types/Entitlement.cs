@@ -2,5 +2,7 @@ namespace Shared.Client.Model.Types;
 
 public class Entitlement
 {
-    public List<string> PolicyNames { get; set; }
+    public string? Name { get; set; }
+
+    public List<string> PolicyNames { get; set; } = new();
 }

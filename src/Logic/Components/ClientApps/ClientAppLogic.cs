@@ -2,11 +2,19 @@ namespace Shared.Client.Logic.Components.ClientApps;
 
 using Shared.Client.Model.Types;
 
+/// <summary>
+/// The client apps of a signed-in session. Until apps are launched (apps issue) there are none to
+/// run: a tick, the entitlements and disposing do nothing.
+/// </summary>
 public class ClientAppLogic : IDisposable
 {
-    public Task ProcessAsync() => throw new NotImplementedException();
+    public Task ProcessAsync() => Task.CompletedTask;
 
-    public void ParseEntitlementToken(List<SiteEntitlements> siteEntitlements) => throw new NotImplementedException();
+    public void ParseEntitlementToken(List<SiteEntitlements> siteEntitlements)
+    {
+    }
 
-    public void Dispose() => throw new NotImplementedException();
+    public void Dispose()
+    {
+    }
 }

@@ -2,12 +2,25 @@ namespace Shared.Client.Logic.Components.Controller;
 
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Cryptography;
 
+/// <summary>
+/// On-boarding cookies are kept per collective (its CA), user and device.
+/// </summary>
 public static class ControllerOnBoarding
 {
-    public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, IdentityProvider provider, DeviceInfo deviceInfo) => throw new NotImplementedException();
+    /// <summary>
+    /// The key of the user that the provider signs in (only credential providers know it before
+    /// signing in); null when there is none.
+    /// </summary>
+    public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, IdentityProvider provider, DeviceInfo deviceInfo) =>
+        DistinguishedOnBoardingCookieKey(caCertificate, (provider as CredentialProvider)?.Credentials?.Username, deviceInfo);
 
-    public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, string? username, DeviceInfo deviceInfo) => throw new NotImplementedException();
+    public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, string? username, DeviceInfo deviceInfo) =>
+        string.IsNullOrEmpty(caCertificate) || string.IsNullOrEmpty(username) ? null : $"{GetOnBoardingPrefix(caCertificate)}{username.ToLowerInvariant()}@{deviceInfo?.DeviceId}";
 
-    public static string GetOnBoardingPrefix(string caCertificate) => throw new NotImplementedException();
+    /// <summary>
+    /// "onboarding:&lt;CA fingerprint&gt;:", the start of every key of the collective.
+    /// </summary>
+    public static string GetOnBoardingPrefix(string caCertificate) => $"onboarding:{caCertificate.GetSha256ThumbprintLower()}:";
 }

@@ -12,9 +12,16 @@ public class LoginData
 
     public IdentityProvider IdentityProvider { get; set; }
 
-    public List<IConsumable> Consumables { get; set; }
+    /// <summary>
+    /// Actions gathered while signing in (password warning, message of the day); they are handed to
+    /// the user action logic once signed in.
+    /// </summary>
+    public List<IConsumable> Consumables { get; } = new();
 
     public IOtpSeed? OnBoardingOtpSeed { get; set; }
 
+    /// <summary>
+    /// The controller's keep-me-signed-in policy; Disabled means no credentials are remembered.
+    /// </summary>
     public Toggle? ForceKeepMeSignedIn { get; set; }
 }

@@ -1,14 +1,19 @@
 namespace Shared.Client.Logic.Components.Session;
 
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Ui.Types;
 
+/// <summary>
+/// Signing out: the session clears its sign-in and goes back to <see cref="LoggingInState"/>.
+/// </summary>
 public class DisconnectingState : SessionLogicState
 {
     public DisconnectingState(SessionLogic sessionLogic) : base(sessionLogic)
     {
+        ConnectionStatus = ConnectionStatus.Disconnecting;
     }
 
-    public override Task ProcessAsync(Time currentTime) => throw new NotImplementedException();
+    public override Task ProcessAsync(Time currentTime) => Logic.ProcessDisconnectingAsync();
 
-    protected override bool IsValidTransition(IInternalState newState) => throw new NotImplementedException();
+    protected override bool IsValidTransition(IInternalState newState) => newState is LoggingInState;
 }

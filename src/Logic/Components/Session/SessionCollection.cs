@@ -4,13 +4,38 @@ using Shared.Client.Logic.Components.Profiles;
 
 public class SessionCollection
 {
+    private readonly Setup.Setup _setup;
+
+    public SessionCollection(Setup.Setup setup)
+    {
+        _setup = setup;
+        _setup.SessionCollection = this;
+    }
+
+    /// <summary>
+    /// Raised with the incoming session (null when none) while the old one is still current.
+    /// </summary>
     public event Action<ISessionLogic>? OnSessionChanging;
 
     public event Action? OnStartProfileSwitch;
 
-    public ISessionLogic? CurrentSessionLogic { get; set; }
+    public ISessionLogic? CurrentSessionLogic => CurrentSession;
 
-    public IEnumerable<Profile> Profiles { get; set; }
+    /// <summary>
+    /// The session of the selected profile; <see cref="SessionCollectionLogic"/> creates and
+    /// replaces it.
+    /// </summary>
+    public SessionLogic? CurrentSession { get; private set; }
 
-    public Profile? SelectedProfile { get; set; }
+    public void SetCurrentSession(SessionLogic? sessionLogic)
+    {
+        OnSessionChanging?.Invoke(sessionLogic!);
+        CurrentSession = sessionLogic;
+    }
+
+    public void StartProfileSwitch() => OnStartProfileSwitch?.Invoke();
+
+    public IEnumerable<Profile> Profiles => _setup.Profiles;
+
+    public Profile? SelectedProfile => _setup.SelectedProfile;
 }

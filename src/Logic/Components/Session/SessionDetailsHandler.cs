@@ -1,34 +1,90 @@
 namespace Shared.Client.Logic.Components.Session;
 
-using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens;
 
+/// <summary>
+/// Keeps <see cref="SessionDetails"/> in step with the session's tokens and sites and tells the
+/// session when they change, which pushes the state to the UI.
+/// </summary>
 public class SessionDetailsHandler
 {
+    private string? _sitesSignature;
+
     public event Action? OnSessionDetailsUpdated;
 
     public event Action<List<string>, List<string>>? OnSitesUnreachableUpdated;
 
     public event Action? OnWebStatusUpdated;
 
-    public SessionDetails SessionDetails { get; set; }
+    public SessionDetails SessionDetails { get; } = new();
 
-    public void OnNewClaimsToken(AuthenticationData? authenticationData) => throw new NotImplementedException();
+    public void OnNewClaimsToken(AuthenticationData? authenticationData)
+    {
+        SessionDetails.Username = authenticationData?.ClaimsToken?.Info?.Username;
+        OnWebStatusUpdated?.Invoke();
+        OnSessionDetailsUpdated?.Invoke();
+    }
 
-    public void OnClaimsTokenExpired() => throw new NotImplementedException();
+    public void OnClaimsTokenExpired() => OnSessionDetailsUpdated?.Invoke();
 
-    public Task OnNewEntitlementTokensAsync(AuthorizationData? authorizationData) => throw new NotImplementedException();
+    public Task OnNewEntitlementTokensAsync(AuthorizationData? authorizationData)
+    {
+        SessionDetails.Entitlements = authorizationData?.SiteEntitlements?.Where(entitlements => entitlements != null).ToList() ?? new();
+        OnSessionDetailsUpdated?.Invoke();
+        return Task.CompletedTask;
+    }
 
-    public void OnPortalBannerShown() => throw new NotImplementedException();
+    public void OnPortalBannerShown()
+    {
+        SessionDetails.PortalBannerShown = true;
+        OnSessionDetailsUpdated?.Invoke();
+    }
 
-    public void Suspend(bool byPolicy) => throw new NotImplementedException();
+    public void Suspend(bool byPolicy)
+    {
+        SessionDetails.Suspended = true;
+        SessionDetails.SuspendedByPolicy = byPolicy;
+        OnSessionDetailsUpdated?.Invoke();
+    }
 
-    public void Resume() => throw new NotImplementedException();
+    public void Resume()
+    {
+        SessionDetails.Suspended = false;
+        SessionDetails.SuspendedByPolicy = false;
+        OnSessionDetailsUpdated?.Invoke();
+    }
 
-    public void UpdateSites(List<SiteDefinition> sites) => throw new NotImplementedException();
+    /// <summary>
+    /// Called on every tick of a signed-in session; the UI hears of it only when the sites changed.
+    /// </summary>
+    public void UpdateSites(List<SiteDefinition> sites)
+    {
+        var sitesSignature = string.Join("|", sites.Select(site => $"{site.Name}:{site.Description}:{site.EntitlementCount}"));
+        if (sitesSignature == _sitesSignature)
+        {
+            return;
+        }
 
-    public void CleanUp() => throw new NotImplementedException();
+        _sitesSignature = sitesSignature;
+        SessionDetails.Sites = sites;
+        OnSessionDetailsUpdated?.Invoke();
+    }
 
-    public object GetEntitlementsContracts() => throw new NotImplementedException();
+    /// <summary>
+    /// Forgets the signed-out session; whether the portal banner was shown is kept.
+    /// </summary>
+    public void CleanUp()
+    {
+        SessionDetails.Username = null;
+        SessionDetails.Suspended = false;
+        SessionDetails.SuspendedByPolicy = false;
+        SessionDetails.Sites = new();
+        SessionDetails.Entitlements = new();
+        _sitesSignature = null;
+        OnWebStatusUpdated?.Invoke();
+        OnSessionDetailsUpdated?.Invoke();
+    }
+
+    public object GetEntitlementsContracts() => SessionDetails.Entitlements;
 }

@@ -1,14 +1,19 @@
 namespace Shared.Client.Logic.Components.Session;
 
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Ui.Types;
 
+/// <summary>
+/// The state of a session being created; it only leaves for signing in.
+/// </summary>
 public class SessionIdleState : SessionLogicState
 {
     public SessionIdleState(SessionLogic sessionLogic) : base(sessionLogic)
     {
+        ConnectionStatus = ConnectionStatus.Idle;
     }
 
-    public override Task ProcessAsync(Time currentTime) => throw new NotImplementedException();
+    public override Task ProcessAsync(Time currentTime) => Task.CompletedTask;
 
-    protected override bool IsValidTransition(IInternalState newState) => throw new NotImplementedException();
+    protected override bool IsValidTransition(IInternalState newState) => newState is LoggingInState;
 }

@@ -6,23 +6,33 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens;
 
+/// <summary>
+/// The sites of a signed-in session. Until sites are connected through their gateways (sites
+/// issue) it holds none: with nothing to connect, every site counts as connected.
+/// </summary>
 public class SitesLogic
 {
     public LogicStatus Status { get; set; }
 
     public event Func<Task<bool>>? OnAllSitesUnavailableAsync;
 
-    public Task SynchronizeSitesAsync(Sites? sites, bool suspendSites, Time currentTime) => throw new NotImplementedException();
+    public Task SynchronizeSitesAsync(Sites? sites, bool suspendSites, Time currentTime) => Task.CompletedTask;
 
-    public void ResetAllSitesDownTimeStamp() => throw new NotImplementedException();
+    public void ResetAllSitesDownTimeStamp()
+    {
+    }
 
-    public SessionLogic.ConnectedSitesStatus GetConnectedSites() => throw new NotImplementedException();
+    public SessionLogic.ConnectedSitesStatus GetConnectedSites() => SessionLogic.ConnectedSitesStatus.All;
 
-    public List<SiteDefinition>? GetSites() => throw new NotImplementedException();
+    public List<SiteDefinition>? GetSites() => new();
 
-    public void NotifySitesUnreachableUpdated(List<string> fallbackSites, List<string> unreachableSites) => throw new NotImplementedException();
+    public void NotifySitesUnreachableUpdated(List<string> fallbackSites, List<string> unreachableSites)
+    {
+    }
 
-    public void UpdateSiteUuids(List<EntitlementToken> entitlementTokens) => throw new NotImplementedException();
+    public void UpdateSiteUuids(List<EntitlementToken> entitlementTokens)
+    {
+    }
 
-    public ValueTask DisposeAsync() => throw new NotImplementedException();
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }

@@ -5,5 +5,5 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public static class ActionExtensions
 {
-    public static LoginAction? FindFirstLoginAction(this List<IAction> actions) => throw new NotImplementedException();
+    public static LoginAction? FindFirstLoginAction(this List<IAction> actions) => actions.OfType<LoginAction>().FirstOrDefault();
 }

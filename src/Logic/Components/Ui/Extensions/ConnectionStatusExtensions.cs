@@ -4,5 +4,9 @@ using Shared.Client.Logic.Components.Ui.Types;
 
 public static class ConnectionStatusExtensions
 {
-    public static bool IsDisconnected(this ConnectionStatus connectionStatus) => throw new NotImplementedException();
+    /// <summary>
+    /// Not signed in, suspended or signing out.
+    /// </summary>
+    public static bool IsDisconnected(this ConnectionStatus connectionStatus)
+        => connectionStatus is ConnectionStatus.Idle or ConnectionStatus.Suspended or ConnectionStatus.Disconnecting;
 }

@@ -1,5 +1,8 @@
 namespace Shared.Client.Logic.Components.Ui.Interfaces;
 
-public interface IUserAction
+/// <summary>
+/// A pending action raised inside a session that the UI answers by its id.
+/// </summary>
+public interface IUserAction : IAction
 {
 }

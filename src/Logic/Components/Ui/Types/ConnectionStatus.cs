@@ -4,4 +4,8 @@ public enum ConnectionStatus
 {
     Idle,
     Connecting,
+    Connected,
+    PartiallyConnected,
+    Suspended,
+    Disconnecting,
 }

@@ -1,17 +1,56 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
-using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Exceptions;
+using Shared.Debug;
+using StreamJsonRpc;
 
+/// <summary>
+/// Runs the contract logic of each incoming UI call against the client's services.
+/// </summary>
 public class EmpowerIncomingContractLogic
 {
-    public Task<object?> ContractResponseAsync<TContract>(IncomingContractLogic<TContract> contractLogic) => throw new NotImplementedException();
+    /// <summary>
+    /// The JSON-RPC error code of a call that failed with a message for the user.
+    /// </summary>
+    public const int ErrorMessageCode = -1;
 
-    public void Logout() => throw new NotImplementedException();
+    public EmpowerIncomingContractLogic(StatusProvider statusProvider)
+    {
+        StatusProvider = statusProvider;
+    }
 
-    public Task SuspendAsync() => throw new NotImplementedException();
+    public StatusProvider StatusProvider { get; }
 
-    public void Resume() => throw new NotImplementedException();
+    /// <summary>
+    /// Returns what the contract logic computes; the UI receives it as the call's result. A call
+    /// that fails with an <see cref="ErrorMessageException"/> reaches the UI as a JSON-RPC error
+    /// with code <see cref="ErrorMessageCode"/> whose message is the user-friendly text. Any other
+    /// exception reaches it as StreamJsonRpc reports it (code -32000 and the exception's message).
+    /// </summary>
+    public async Task<object?> ContractResponseAsync<TContract>(IncomingContractLogic<TContract> contractLogic)
+    {
+        try
+        {
+            return await contractLogic.ExecuteAsync(this).ConfigureAwait(false);
+        }
+        catch (ErrorMessageException e)
+        {
+            var message = e.ErrorMessage?.Message ?? e.Message;
+            Log.Info($"{contractLogic.GetType().Name} failed: {message}");
+            throw new LocalRpcException(message) { ErrorCode = ErrorMessageCode };
+        }
+    }
 
-    public void Shutdown() => throw new NotImplementedException();
+    /// <summary>
+    /// A sign-out the user asked for also forgets the stored credentials.
+    /// </summary>
+    public void Logout() => StatusProvider.Logout(true);
+
+    public Task SuspendAsync() => StatusProvider.SuspendAsync();
+
+    public void Resume() => StatusProvider.Resume();
+
+    public void Shutdown() => StatusProvider.Shutdown();
 }

@@ -8,5 +8,9 @@ public class AbortProfileSelectionContractLogic : IncomingContractLogic<EmptyCon
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        context.StatusProvider.AbortProfileSelection();
+        return Task.FromResult<object?>(null);
+    }
 }

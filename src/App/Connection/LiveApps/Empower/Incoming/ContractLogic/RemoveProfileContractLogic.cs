@@ -8,5 +8,19 @@ public class RemoveProfileContractLogic : IncomingContractLogic<SetProfileContra
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// Removes the profile with the id (a selected one gives way to the first left). Returns
+    /// whether such a profile was found.
+    /// </summary>
+    public override async Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        var profiles = await context.StatusProvider.SetupLogic.ListProfilesAsync().ConfigureAwait(false);
+        var profile = profiles.FirstOrDefault(candidate => candidate.ExtractedId == Contract.Profile);
+        if (profile != null)
+        {
+            context.StatusProvider.SetupLogic.RemoveProfileAsync(profile);
+        }
+
+        return profile != null;
+    }
 }

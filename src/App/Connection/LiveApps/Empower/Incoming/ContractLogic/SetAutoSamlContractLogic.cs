@@ -8,5 +8,12 @@ public class SetAutoSamlContractLogic : IncomingContractLogic<SetAutoSamlContrac
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// Returns the SAML auto sign-in setting now in force.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        context.StatusProvider.SetAutoSaml(Contract.AutoSaml);
+        return Task.FromResult<object?>(context.StatusProvider.AppSettings.AutoSaml);
+    }
 }

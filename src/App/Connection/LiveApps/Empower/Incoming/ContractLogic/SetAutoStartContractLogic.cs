@@ -8,5 +8,12 @@ public class SetAutoStartContractLogic : IncomingContractLogic<SetAutoStartContr
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// Returns the auto start setting now in force.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        context.StatusProvider.SetAutoStart(Contract.AutoStart);
+        return Task.FromResult<object?>(context.StatusProvider.AppSettings.AutoStart);
+    }
 }

@@ -8,5 +8,12 @@ public class SetLocaleContractLogic : IncomingContractLogic<SetLocaleContract>
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// Returns whether the locale was applied: a null locale is ignored.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        context.StatusProvider.SetLocale(Contract.Locale);
+        return Task.FromResult<object?>(Contract.Locale != null);
+    }
 }

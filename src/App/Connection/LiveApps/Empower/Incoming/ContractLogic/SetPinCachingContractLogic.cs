@@ -8,5 +8,12 @@ public class SetPinCachingContractLogic : IncomingContractLogic<SetPinCachingCon
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// Returns the PIN caching setting now in force.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        context.StatusProvider.SetPinCaching(Contract.PinCaching);
+        return Task.FromResult<object?>(context.StatusProvider.AppSettings.PinCaching);
+    }
 }

@@ -8,5 +8,12 @@ public class SetProfileContractLogic : IncomingContractLogic<SetProfileContract>
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// Selects the profile with the id; the session switches to it and the state shows it.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        context.StatusProvider.SwitchProfile(Contract.Profile);
+        return Task.FromResult<object?>(null);
+    }
 }

@@ -8,5 +8,12 @@ public class SetSystemInformationContractLogic : IncomingContractLogic<SetSystem
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// Hands the web UI's system information on; the contract carries no version. Returns null.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        context.StatusProvider.SetSystemInformation(Contract.Locale, Contract.Os, null, Contract.DeviceId, Contract.Browser, Contract.Host);
+        return Task.FromResult<object?>(null);
+    }
 }

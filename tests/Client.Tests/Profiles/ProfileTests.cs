@@ -1,0 +1,106 @@
+namespace Client.Tests.Profiles;
+
+using System.Text.Json;
+using Client.Tests.Controller;
+using Client.Tests.Support;
+using Shared.Client.Resources;
+using StreamJsonRpc;
+
+public class ProfileTests
+{
+    [Fact]
+    public async Task AProfileUrlAddsAndSelectsTheProfile()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        await using var host = await ServiceHost.StartAsync();
+        await host.InvokeAsync("readyAsync", false);
+
+        Assert.True(await host.InvokeAsync<bool>("validateUrlAsync", collective.ProfileUrl));
+        var id = await host.InvokeAsync<string>("setProvidedUrlAsync", collective.ProfileUrl);
+
+        var state = await WaitForSelectedAsync(host, id);
+        var profile = Assert.Single(state.GetProperty("profiles").EnumerateArray());
+        Assert.Equal("127.0.0.1-local", profile.GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task ProfilesAreSwitchedRemovedAndKeptOverARestart()
+    {
+        await using var first = await TestCollective.StartAsync();
+        await using var second = await TestCollective.StartAsync();
+        await using var host = await ServiceHost.StartAsync();
+        await host.InvokeAsync("readyAsync", false);
+        var firstId = await host.InvokeAsync<string>("setProvidedUrlAsync", first.ProfileUrl);
+        var secondId = await host.InvokeAsync<string>("setMimeUrlAsync", second.ProfileUrl, false);
+        await WaitForSelectedAsync(host, secondId);
+
+        host.ClearNotifications();
+        await host.InvokeAsync("setProfileAsync", firstId);
+        await WaitForSelectedAsync(host, firstId);
+
+        host.ClearNotifications();
+        Assert.True(await host.InvokeAsync<bool>("removeProfileAsync", secondId));
+        await host.WaitForNotificationAsync("currentState", n => n.Argument.GetProperty("profiles").GetArrayLength() == 1);
+        await host.InvokeAsync("abortProfileSelectionAsync");
+
+        await host.RestartAsync();
+        await host.InvokeAsync("readyAsync", false);
+        var state = await WaitForSelectedAsync(host, firstId);
+        Assert.Equal(firstId, Assert.Single(state.GetProperty("profiles").EnumerateArray()).GetProperty("id").GetString());
+    }
+
+    [Fact]
+    public async Task AUrlThatCannotGiveAProfileReachesTheUiAsItsError()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        await using var host = await ServiceHost.StartAsync();
+        var server = collective.Server;
+
+        await AssertErrorAsync(DisplayMessages.InvalidControllerUrl, host.InvokeAsync("setProvidedUrlAsync", "https://127.0.0.1/?idp=local"));
+        await AssertErrorAsync(DisplayMessages.InvalidControllerUrl, host.InvokeAsync("validateUrlAsync", "ftp://127.0.0.1/"));
+        await AssertErrorAsync(DisplayMessages.InvalidIdentityProvider, host.InvokeAsync("setProvidedUrlAsync", server.ProfileUrl("nobody")));
+        await AssertErrorAsync(DisplayMessages.NotAController, host.InvokeAsync("setProvidedUrlAsync", collective.ProfileUrl.Replace("/?", "/identity-providers/local/?")));
+        await server.DisposeAsync();
+        var error = await Assert.ThrowsAsync<RemoteInvocationException>(() => host.InvokeAsync("setProvidedUrlAsync", collective.ProfileUrl));
+        Assert.StartsWith("Could not connect to the controller", error.Message);
+    }
+
+    [Fact]
+    public async Task TheCaIsAcceptedByItsCurrentOrNextFingerprintOnly()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        await using var host = await ServiceHost.StartAsync();
+        var server = collective.Server;
+        var other = new string('a', 64);
+
+        await AssertErrorAsync(DisplayMessages.InvalidCertificateError, host.InvokeAsync("setProvidedUrlAsync", server.ProfileUrl("local", other)));
+        await AssertErrorAsync(DisplayMessages.InvalidCertificateError, host.InvokeAsync("setProvidedUrlAsync", server.ProfileUrl("local", other) + "&nextFingerprint=" + new string('b', 64)));
+        var id = await host.InvokeAsync<string>("setProvidedUrlAsync", server.ProfileUrl("local", other) + "&nextFingerprint=" + server.Ca.Fingerprint);
+
+        await WaitForSelectedAsync(host, id);
+        var stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(host.DataFolder, "profiles.json"))).RootElement;
+        Assert.Equal(server.Ca.Fingerprint, stored.GetProperty("profiles")[0].GetProperty("caFingerprint").GetString());
+    }
+
+    [Fact]
+    public async Task NoProfileIsAddedWhileACollectiveControlsTheProfiles()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        var dataFolder = Directory.CreateTempSubdirectory("client-tests-").FullName;
+        File.WriteAllText(Path.Combine(dataFolder, "profiles.json"), JsonSerializer.Serialize(new
+        {
+            profiles = new[] { new { id = "configured", name = "Configured", controllerUrl = collective.Server.ControllerUrl.ToString(), configuringCollective = collective.Server.Ca.Fingerprint } },
+        }));
+        await using var host = await ServiceHost.StartAsync(dataFolder);
+
+        await AssertErrorAsync(DisplayMessages.ProfilesControlledByAdmin, host.InvokeAsync("validateUrlAsync", collective.ProfileUrl));
+        await AssertErrorAsync(DisplayMessages.ProfilesControlledByAdmin, host.InvokeAsync("setProvidedUrlAsync", collective.ProfileUrl));
+        Directory.Delete(dataFolder, true);
+    }
+
+    private static async Task<JsonElement> WaitForSelectedAsync(ServiceHost host, string id) =>
+        (await host.WaitForNotificationAsync("currentState", n => n.Argument.GetProperty("selectedProfile").GetString() == id)).Argument;
+
+    private static async Task AssertErrorAsync(string message, Task call) =>
+        Assert.Equal(message, (await Assert.ThrowsAsync<RemoteInvocationException>(() => call)).Message);
+}
