@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 public sealed class CollectiveServer : IAsyncDisposable
@@ -54,6 +55,9 @@ public sealed class CollectiveServer : IAsyncDisposable
     /// <summary>The URL a user gives the client: controller address, identity provider and CA fingerprint.</summary>
     public string ProfileUrl(string identityProviderName, string? fingerprint = null) =>
         $"{ControllerUrl}?idp={Uri.EscapeDataString(identityProviderName)}&fingerprint={fingerprint ?? Ca.Fingerprint}";
+
+    /// <summary>Completes when the process is asked to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _controller!.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync()
     {

@@ -1,6 +1,6 @@
 // Stand-in for the collective (controller and gateways) of the VPN client: not the real product.
 // Usage: dotnet run --project stubs/Collective -- --data <folder> [--port <port>]
-// Prints the profile URL to give the client, then serves until stopped (Ctrl+C).
+// Prints the profile URL to give the client, then serves until stopped (Ctrl+C or SIGTERM).
 using Collective;
 
 string? dataFolder = null;
@@ -24,8 +24,5 @@ await using var server = new CollectiveServer();
 var profileUrl = await server.StartAsync(dataFolder, port);
 Console.WriteLine($"Controller: {server.ControllerUrl}");
 Console.WriteLine($"Profile URL: {profileUrl}");
-var stopped = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stopped.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stopped.TrySetResult();
-await stopped.Task;
+await server.WaitForShutdownAsync();
 return 0;

@@ -2,4 +2,7 @@ namespace Shared.Client.Logic.Exceptions;
 
 public class InvalidClaimsTokenException : Exception
 {
+    public InvalidClaimsTokenException(string message) : base(message)
+    {
+    }
 }

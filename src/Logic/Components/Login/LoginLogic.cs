@@ -106,10 +106,15 @@ public class LoginLogic
             _loginAction.SetErrorMessage(logoutErrorMessage);
         }
 
-        if (!removeCredentials && identityProvider is CredentialProvider)
+        if (identityProvider is CredentialProvider credentialProvider)
         {
-            var stored = await CredentialProvider.FetchStoredCredentialsAsync(_secureStorage, _credentialsKey, _cryptoKey).ConfigureAwait(false);
+            var stored = removeCredentials ? null : await CredentialProvider.FetchStoredCredentialsAsync(_secureStorage, _credentialsKey, _cryptoKey).ConfigureAwait(false);
             _loginAction.StoredUsername = stored?.Username;
+            if (stored == null)
+            {
+                // Nothing remembered any more: the provider holds nothing to sign in with silently.
+                credentialProvider.ClearRememberMe();
+            }
         }
 
         await _actionCenter.AddActionAsync(_loginAction).ConfigureAwait(false);

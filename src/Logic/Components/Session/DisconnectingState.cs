@@ -10,7 +10,12 @@ public class DisconnectingState : SessionLogicState
 {
     public DisconnectingState(SessionLogic sessionLogic) : base(sessionLogic)
     {
-        ConnectionStatus = ConnectionStatus.Disconnecting;
+    }
+
+    public override ConnectionStatus ConnectionStatus
+    {
+        get => ConnectionStatus.Disconnecting;
+        set { }
     }
 
     public override Task ProcessAsync(Time currentTime) => Logic.ProcessDisconnectingAsync();

@@ -11,15 +11,15 @@ public class LoggingInState : SessionLogicState
 {
     public LoggingInState(SessionLogic sessionLogic) : base(sessionLogic)
     {
-        ConnectionStatus = ConnectionStatus.Idle;
     }
 
-    public override async Task ProcessAsync(Time currentTime)
+    public override ConnectionStatus ConnectionStatus
     {
-        // A resume writes Connecting on whatever state is current; signed out it stays Idle.
-        ConnectionStatus = ConnectionStatus.Idle;
-        await Logic.ProcessLoggingInAsync(currentTime).ConfigureAwait(false);
+        get => ConnectionStatus.Idle;
+        set { }
     }
+
+    public override Task ProcessAsync(Time currentTime) => Logic.ProcessLoggingInAsync(currentTime);
 
     protected override bool IsValidTransition(IInternalState newState) => newState is LoggedInState;
 }

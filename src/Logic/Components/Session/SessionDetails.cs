@@ -25,7 +25,8 @@ public class SessionDetails
     public List<SiteDefinition> Sites { get; set; } = new();
 
     /// <summary>
-    /// The entitlements of the user's sites, from the latest entitlement tokens.
+    /// The entitlements of each site the user may reach, by site name, from the latest entitlement
+    /// tokens.
     /// </summary>
-    public List<SiteEntitlements> Entitlements { get; set; } = new();
+    public Dictionary<string, SiteEntitlements> Entitlements { get; set; } = new();
 }

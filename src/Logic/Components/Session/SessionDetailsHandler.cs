@@ -30,7 +30,8 @@ public class SessionDetailsHandler
 
     public Task OnNewEntitlementTokensAsync(AuthorizationData? authorizationData)
     {
-        SessionDetails.Entitlements = authorizationData?.SiteEntitlements?.Where(entitlements => entitlements != null).ToList() ?? new();
+        SessionDetails.Entitlements = (authorizationData?.Tokens ?? new()).Where(token => token.SiteInfo?.Name != null)
+            .GroupBy(token => token.SiteInfo.Name).ToDictionary(site => site.Key, site => site.First().SiteEntitlements);
         OnSessionDetailsUpdated?.Invoke();
         return Task.CompletedTask;
     }

@@ -10,7 +10,12 @@ public class SessionIdleState : SessionLogicState
 {
     public SessionIdleState(SessionLogic sessionLogic) : base(sessionLogic)
     {
-        ConnectionStatus = ConnectionStatus.Idle;
+    }
+
+    public override ConnectionStatus ConnectionStatus
+    {
+        get => ConnectionStatus.Idle;
+        set { }
     }
 
     public override Task ProcessAsync(Time currentTime) => Task.CompletedTask;

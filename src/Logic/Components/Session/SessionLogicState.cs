@@ -13,7 +13,10 @@ public abstract class SessionLogicState : InternalState<SessionLogic>
     {
     }
 
-    public ConnectionStatus ConnectionStatus { get; set; }
+    /// <summary>
+    /// Signed out states keep theirs: a resume writes Connecting on whatever state is current.
+    /// </summary>
+    public virtual ConnectionStatus ConnectionStatus { get; set; }
 
     public override string ToString() => GetType().Name;
 }

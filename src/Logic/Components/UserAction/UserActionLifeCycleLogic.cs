@@ -53,7 +53,7 @@ public class UserActionLifeCycleLogic
         return Task.CompletedTask;
     }
 
-    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => new();
+    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => new(identityProvider);
 
     public Task ProcessAsync() => Task.CompletedTask;
 
