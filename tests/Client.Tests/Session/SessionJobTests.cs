@@ -25,6 +25,8 @@ public class SessionJobTests
 
         var state = await AnswerAsync(host, "alice-password", s => Status(s) == "Connected");
         Assert.Empty(state.GetProperty("pendingActions").EnumerateArray());
+        Assert.Equal("alice", state.GetProperty("username").GetString());
+        Assert.Equal("Intranet", state.GetProperty("entitlements").GetProperty("Site A")[0].GetString());
         var certificate = Assert.Single(Secrets(host)["clientCertificates"]!.AsObject());
         Assert.False(string.IsNullOrEmpty(certificate.Value!.GetValue<string>()));
     }

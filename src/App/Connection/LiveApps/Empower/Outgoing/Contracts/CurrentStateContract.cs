@@ -33,6 +33,9 @@ public class CurrentStateContract
     [JsonPropertyName("setupError")]
     public string? SetupError { get; set; }
 
+    [JsonPropertyName("userApprovalPending")]
+    public bool UserApprovalPending { get; set; }
+
     [JsonPropertyName("profileSelectionOngoing")]
     public bool ProfileSelectionOngoing { get; set; }
 
@@ -47,6 +50,15 @@ public class CurrentStateContract
 
     [JsonPropertyName("sites")]
     public List<UiSiteContract> Sites { get; set; }
+
+    [JsonPropertyName("username")]
+    public string? Username { get; set; }
+
+    /// <summary>
+    /// The names of the entitlements the signed-in user has, by site name.
+    /// </summary>
+    [JsonPropertyName("entitlements")]
+    public Dictionary<string, List<string?>> Entitlements { get; set; }
 
     [JsonPropertyName("helpUrl")]
     public string? HelpUrl { get; set; }
@@ -67,6 +79,7 @@ public class CurrentStateContract
             SelectedProfile = setup.SelectedProfile?.ExtractedId,
             SetupLoading = setup.Loading,
             SetupError = setup.ErrorMessage,
+            UserApprovalPending = setup.UserApprovalPending,
             ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
             PendingActions = statusProvider.GetPendingConsumerActions().Select(UiActionContract.FromAction).ToList(),
             Settings = new UiSettingsContract
@@ -79,6 +92,9 @@ public class CurrentStateContract
             },
             ControllerSettings = UiControllerSettingsContract.FromControllerSettings(statusProvider.ClientSettings),
             Sites = UiSiteContract.FromSessionDetails(statusProvider.SessionDetailsHandler.SessionDetails),
+            Username = statusProvider.SessionDetailsHandler.SessionDetails.Username,
+            Entitlements = statusProvider.SessionDetailsHandler.SessionDetails.Entitlements.ToDictionary(
+                site => site.Key, site => site.Value.Entitlements.Select(entitlement => entitlement.Name).ToList()),
             HelpUrl = statusProvider.HelpUrl,
             Update = new UiUpdateContract
             {
