@@ -3,15 +3,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types;
 public class RemedyDisplayMessage : RemedyAction
 {
     public RemedyDisplayMessage(string? message, string? actionIdentifier, string? groupId = null)
+        : base(message, null, actionIdentifier, groupId)
     {
-        Message = message;
-        ActionIdentifier = actionIdentifier;
-        GroupId = groupId;
     }
-
-    public string? Message { get; }
-
-    public string? ActionIdentifier { get; }
-
-    public string? GroupId { get; }
 }

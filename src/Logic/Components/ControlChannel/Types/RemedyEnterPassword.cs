@@ -5,18 +5,7 @@ using Shared.Client.Logic.Components.UserAction.Types;
 public class RemedyEnterPassword : RemedyAction
 {
     public RemedyEnterPassword(string? message, RemedyProperties remedyProperties, string? actionIdentifier, string? groupId = null)
+        : base(message, remedyProperties, actionIdentifier, groupId)
     {
-        Message = message;
-        RemedyProperties = remedyProperties;
-        ActionIdentifier = actionIdentifier;
-        GroupId = groupId;
     }
-
-    public string? Message { get; }
-
-    public RemedyProperties RemedyProperties { get; }
-
-    public string? ActionIdentifier { get; }
-
-    public string? GroupId { get; }
 }
