@@ -1,5 +1,6 @@
 namespace Shared.Client.App;
 
+using Shared.Base.Types;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Setup;
 
@@ -34,4 +35,9 @@ public class AppSettings
     public string? BrowserHost { get; set; }
 
     public Setup Setup { get; init; }
+
+    /// <summary>
+    /// When a UI last called the service; the session is signed out after the inactivity timeout.
+    /// </summary>
+    public Time LastUiCall { get; set; } = Time.GetTimeInSecondsSinceStart();
 }

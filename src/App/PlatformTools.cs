@@ -12,9 +12,12 @@ public class PlatformTools : IPlatformTools
     public PlatformTools(string dataFolder)
     {
         CookieFolder = Path.Combine(dataFolder, "cookies");
+        CertificateFolder = Path.Combine(dataFolder, "certificates");
     }
 
     public string CookieFolder { get; }
+
+    public string CertificateFolder { get; }
 
     /// <summary>
     /// While paused, the session skips its sub logic.

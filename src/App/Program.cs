@@ -58,9 +58,9 @@ public static class Program
         var settingsManager = new SettingsManager(dataFolder, clientType);
         var secureStorage = new SecureStorage(dataFolder, settingsManager);
         var systemInformationProvider = new SystemInformationProvider(settingsManager.DeviceId);
-        var versionUpdateLogic = new VersionUpdateLogic();
+        var versionUpdateLogic = new VersionUpdateLogic(Path.Combine(dataFolder, "updates"), secureStorage);
         var appConfiguration = new AppConfiguration(settingsManager, secureStorage, new PlatformTools(dataFolder));
-        var setup = new Setup(dataFolder, settingsManager);
+        var setup = new Setup(dataFolder, settingsManager, secureStorage);
         var appSettings = new AppSettings
         {
             ClientType = clientType,
@@ -79,8 +79,9 @@ public static class Program
             var controllerApi = new ControllerApi(secureStorage, systemInformationProvider, certificateProvider, tokenProvider, setup, new DeviceClaimsHandler(), new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds);
             return new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
         });
-        var statusProvider = new StatusProvider(setupLogic, new LogPackageHandler(logFolder), settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
-        var sessionCollectionLogic = new SessionCollectionLogic(sessionCollection, setup, statusProvider, appConfiguration, appSettings, versionUpdateLogic, systemInformationProvider);
+        var logPackageHandler = new LogPackageHandler(logFolder);
+        var statusProvider = new StatusProvider(setupLogic, logPackageHandler, settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
+        var sessionCollectionLogic = new SessionCollectionLogic(sessionCollection, setup, statusProvider, appConfiguration, appSettings, versionUpdateLogic, systemInformationProvider, logPackageHandler);
         statusProvider.SessionCollectionLogic = sessionCollectionLogic;
         var businessLogic = new BusinessLogic(setupLogic, sessionCollectionLogic);
         var incomingContractLogic = new EmpowerIncomingContractLogic(statusProvider);

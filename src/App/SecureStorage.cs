@@ -45,6 +45,8 @@ public class SecureStorage : ISecureStorage
 
     public Task<string?> FetchCaCertificateAsync(string? host, bool throwIfNotStoredInSystem) => Task.FromResult(host == null ? null : Fetch(CaCertificates, host));
 
+    public Task StoreCaCertificateAsync(string host, string caCertificate) => StoreAsync(CaCertificates, host, caCertificate);
+
     public Task<string?> FetchNextCaCertificateAsync(string host) => Task.FromResult(Fetch(NextCaCertificates, host));
 
     public Task StoreNextCaCertificateAsync(string host, string nextCaCertificate) => StoreAsync(NextCaCertificates, host, nextCaCertificate);

@@ -27,6 +27,24 @@ public sealed class CollectiveData
 
     public int EntitlementTokenMinutes { get; set; } = 60;
 
+    /// <summary>When above 0, the lifetime of claims tokens in seconds instead of ClaimsTokenMinutes.</summary>
+    public int ClaimsTokenSeconds { get; set; }
+
+    /// <summary>When above 0, the lifetime of entitlement tokens in seconds instead of EntitlementTokenMinutes.</summary>
+    public int EntitlementTokenSeconds { get; set; }
+
+    [JsonIgnore]
+    public TimeSpan ClaimsTokenLifetime => ClaimsTokenSeconds > 0 ? TimeSpan.FromSeconds(ClaimsTokenSeconds) : TimeSpan.FromMinutes(ClaimsTokenMinutes);
+
+    [JsonIgnore]
+    public TimeSpan EntitlementTokenLifetime => EntitlementTokenSeconds > 0 ? TimeSpan.FromSeconds(EntitlementTokenSeconds) : TimeSpan.FromMinutes(EntitlementTokenMinutes);
+
+    /// <summary>Profile configurations handed out with the entitlements (profileSettings), as the client reads them.</summary>
+    public JsonObject? ProfileSettings { get; set; }
+
+    /// <summary>A file in the data folder's client-update folder, announced as the client update and served at /client-update/{name}.</summary>
+    public string? ClientUpdateFile { get; set; }
+
     public int InactivityTimeoutMinutes { get; set; }
 
     /// <summary>Highest client API version (request header Api-Version) answered; higher gets 406.</summary>
@@ -90,6 +108,12 @@ public sealed class UserEntry
     /// <summary>When set, a new device must be on-boarded with this one-time code (412 first).</summary>
     public string? OnBoardingOtp { get; set; }
 
+    /// <summary>A second factor asked for at every sign-in of a new device and for OTP remedies: Totp (code of TotpSecret) or Push.</summary>
+    public string? Mfa { get; set; }
+
+    /// <summary>Base32 secret of the user's TOTP codes (Mfa Totp).</summary>
+    public string? TotpSecret { get; set; }
+
     [JsonIgnore]
     public string DistinguishedName => $"CN={Name},OU={IdentityProvider}";
 }
@@ -125,4 +149,7 @@ public sealed class EntitlementEntry
     public string Name { get; set; } = "";
 
     public List<string> PolicyNames { get; set; } = new();
+
+    /// <summary>Apps of the entitlement: {"name", "url"} or {"name", "host", "port"}.</summary>
+    public List<JsonObject> AppShortcuts { get; set; } = new();
 }

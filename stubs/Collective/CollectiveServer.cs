@@ -4,6 +4,7 @@ namespace Collective;
 
 using System.Net;
 using Collective.Controller;
+using Collective.Gateway;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -15,6 +16,9 @@ using Microsoft.Extensions.Logging;
 public sealed class CollectiveServer : IAsyncDisposable
 {
     private WebApplication? _controller;
+
+    /// <summary>The gateways of the sites (started with the controller).</summary>
+    public GatewayServer? Gateways { get; private set; }
 
     public string DataFolder { get; private set; } = "";
 
@@ -37,6 +41,8 @@ public sealed class CollectiveServer : IAsyncDisposable
         Data = CollectiveData.LoadOrCreate(DataFolder);
         Ca = CertificateAuthority.LoadOrCreate(DataFolder, "ca");
         NextCa = Data.NextCa ? CertificateAuthority.LoadOrCreate(DataFolder, "next-ca") : null;
+        Gateways = new GatewayServer(this);
+        Gateways.Start();
 
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = DataFolder });
         builder.Logging.ClearProviders();
@@ -45,6 +51,8 @@ public sealed class CollectiveServer : IAsyncDisposable
         builder.Services.Configure<Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions>(options => options.Limits.MaxRequestBodySize = 64 * 1024 * 1024);
         _controller = builder.Build();
         ControllerRoutes.Map(_controller, this);
+        UpkeepRoutes.Map(_controller, this);
+        Gateways.MapAdminRoute(_controller);
         await _controller.StartAsync().ConfigureAwait(false);
 
         var address = _controller.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>().Features.GetRequiredFeature<IServerAddressesFeature>().Addresses.First();
@@ -61,6 +69,11 @@ public sealed class CollectiveServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        if (Gateways != null)
+        {
+            await Gateways.DisposeAsync().ConfigureAwait(false);
+        }
+
         if (_controller != null)
         {
             await _controller.DisposeAsync().ConfigureAwait(false);

@@ -6,5 +6,10 @@ public interface IPlatformTools
 
     bool ShouldIBeRunning { get; }
 
+    /// <summary>
+    /// The user's certificate store (sign-in certificates).
+    /// </summary>
+    string CertificateFolder { get; }
+
     void ClearCookies();
 }

@@ -6,6 +6,8 @@ public interface ISecureStorage
 
     Task<string?> FetchCaCertificateAsync(string? host, bool throwIfNotStoredInSystem);
 
+    Task StoreCaCertificateAsync(string host, string caCertificate);
+
     Task<string?> FetchNextCaCertificateAsync(string host);
 
     Task StoreNextCaCertificateAsync(string host, string nextCaCertificate);

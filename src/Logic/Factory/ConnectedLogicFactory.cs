@@ -1,11 +1,15 @@
 namespace Shared.Client.Logic.Factory;
 
+using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -20,25 +24,37 @@ public class ConnectedLogicFactory
     private readonly ControllerApi _controllerApi;
     private readonly ITokenProvider _tokenProvider;
     private readonly ICertificateProvider _certificateProvider;
+    private readonly IDeviceClaimsTokenConsumer _deviceClaimsTokenConsumer;
+    private readonly LogPackageHandler _logPackageHandler;
+    private readonly ActionCenter _actionCenter;
+    private readonly ISystemInformationProvider? _systemInformationProvider;
 
-    public ConnectedLogicFactory(ControllerApi controllerApi, ITokenProvider tokenProvider, ICertificateProvider certificateProvider)
+    public ConnectedLogicFactory(ControllerApi controllerApi, ITokenProvider tokenProvider, ICertificateProvider certificateProvider, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer, LogPackageHandler logPackageHandler, ActionCenter? actionCenter = null, ISystemInformationProvider? systemInformationProvider = null)
     {
+        _systemInformationProvider = systemInformationProvider;
+        _actionCenter = actionCenter ?? new ActionCenter();
+        _deviceClaimsTokenConsumer = deviceClaimsTokenConsumer;
+        _logPackageHandler = logPackageHandler;
         _controllerApi = controllerApi;
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
     }
 
-    public Task<SiteStatusProvider> CreateSiteStatusProviderAsync(LoginData loginData) => Task.FromResult(new SiteStatusProvider());
+    public Task<SiteStatusProvider> CreateSiteStatusProviderAsync(LoginData loginData) => Task.FromResult(new SiteStatusProvider(_tokenProvider, _certificateProvider));
 
-    public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider) => new NullDeviceNetworkLogic();
+    public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider) => _systemInformationProvider == null
+        ? new NullDeviceNetworkLogic()
+        : new DeviceNetworkLogic(_tokenProvider, siteStatusProvider, _systemInformationProvider);
 
-    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new();
+    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new(siteStatusProvider);
 
-    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) => new();
+    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) => new(_actionCenter, _controllerApi, _tokenProvider, loginData);
 
-    public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) => new();
+    public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) =>
+        new(tokenProvider, siteStatusProvider, new GatewayLogicFactory(siteStatusProvider.Communication, tokenProvider, _deviceClaimsTokenConsumer, siteStatusProvider,
+            (userActionLifeCycleLogic as IRemedyConsumer)!, _logPackageHandler));
 
-    public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic) => new();
+    public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic) => new(tokenProvider, sitesLogic, _actionCenter);
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
         => new(loginData.ControllerUrl, loginData.IdentityProvider, _controllerApi, userActionLifeCycleLogic, _tokenProvider, _certificateProvider, siteStatusProvider, UpdateDeviceClaimsFrequencySeconds);

@@ -16,9 +16,12 @@ public class LoginLogicFactory
     private readonly string? _credentialsKey;
     private readonly string? _cryptoKey;
     private readonly string? _caFingerprint;
+    private readonly string? _certificateFolder;
 
-    public LoginLogicFactory(ControllerLoginApi controllerLoginApi, ActionCenter actionCenter, ISecureStorage secureStorage, string? credentialsKey, string? cryptoKey, string? caFingerprint)
+    /// <param name="certificateFolder">The user's certificate store (certificate sign-in).</param>
+    public LoginLogicFactory(ControllerLoginApi controllerLoginApi, ActionCenter actionCenter, ISecureStorage secureStorage, string? credentialsKey, string? cryptoKey, string? caFingerprint, string? certificateFolder = null)
     {
+        _certificateFolder = certificateFolder;
         _controllerLoginApi = controllerLoginApi;
         _actionCenter = actionCenter;
         _secureStorage = secureStorage;
@@ -28,5 +31,5 @@ public class LoginLogicFactory
     }
 
     public LoginLogic Create(LoginData loginData, Func<bool> shouldAutoLogin, bool isSso)
-        => new(loginData, shouldAutoLogin, _controllerLoginApi, _actionCenter, _secureStorage, _credentialsKey, _cryptoKey, _caFingerprint);
+        => new(loginData, shouldAutoLogin, _controllerLoginApi, _actionCenter, _secureStorage, _credentialsKey, _cryptoKey, _caFingerprint, _certificateFolder);
 }

@@ -21,5 +21,12 @@ public class CertificateIdentityProvider : IdentityProvider
 
     public override void DiscardToken() => SignedData = null;
 
+    /// <summary>
+    /// Signs the proof for the controller of <paramref name="controllerUrl"/> (its address and the
+    /// time, so a proof is not taken elsewhere or later) with the selected certificate.
+    /// </summary>
+    public string SignProof(Uri? controllerUrl) =>
+        (SecureCertificate ?? throw new InvalidOperationException("No certificate is selected.")).Sign($"{controllerUrl?.Host}:{controllerUrl?.Port}|{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
+
     protected override void FillAuthenticationContract(LoginContract contract) => contract.SignedData = SignedData;
 }

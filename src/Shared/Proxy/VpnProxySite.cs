@@ -575,7 +575,7 @@ namespace Shared.Proxy
                     }
 
                     uint fragmentLen = GetUInt32(packet, 6);
-                    int currentLen = payloadLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE;
+                    int currentLen = len - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE;
                     // A zero position marks the first fragment, which fixes the inner subtype, the
                     // compression byte and the total length. The buffer holds a 4-byte header, the
                     // compression byte and the total.

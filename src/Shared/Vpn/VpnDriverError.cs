@@ -4,5 +4,7 @@ public struct VpnDriverError
 {
     public VpnErrorCode VpnErrorCode { get; set; }
 
-    public string ToLogString() => throw new NotImplementedException();
+    public string? Message { get; set; }
+
+    public string ToLogString() => Message == null ? VpnErrorCode.ToString() : $"{VpnErrorCode}: {Message}";
 }

@@ -20,6 +20,7 @@ public static class ControllerRoutes
         var revokedTokenIds = new ConcurrentDictionary<string, bool>();
         var onBoardingCookies = new ConcurrentDictionary<string, string>();
         CollectiveData data = server.Data;
+        var signIn = new SignInRoutes(server);
 
         // A client that speaks a newer API than this controller gets 406.
         app.Use(async (context, next) =>
@@ -72,9 +73,9 @@ public static class ControllerRoutes
         {
             var login = await ReadAsync(context);
             var provider = data.IdentityProviders.Find(idp => string.Equals(idp.Name, login?["providerName"]?.GetValue<string>(), StringComparison.OrdinalIgnoreCase));
-            var user = provider?.Type != "Credentials" ? null : data.Users.Find(user =>
-                string.Equals(user.Name, login?["username"]?.GetValue<string>(), StringComparison.OrdinalIgnoreCase) && user.IdentityProvider == provider.Name);
-            if (user == null || user.Password != login?["password"]?.GetValue<string>())
+            var user = provider?.Type != "Credentials" ? (provider == null ? null : signIn.ExternalUser(provider, login)) : data.Users.Find(user =>
+                string.Equals(user.Name, login?["username"]?.GetValue<string>(), StringComparison.OrdinalIgnoreCase) && user.IdentityProvider == provider.Name && user.Password == login?["password"]?.GetValue<string>());
+            if (user == null)
             {
                 await WriteAsync(context, 401, new JsonObject { ["message"] = "Invalid user name or password." });
                 return (null, login);
@@ -90,7 +91,7 @@ public static class ControllerRoutes
             ["distinguishedName"] = user.DistinguishedName,
             ["identityProvider"] = user.IdentityProvider,
             ["iat"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            ["exp"] = DateTimeOffset.UtcNow.AddMinutes(data.ClaimsTokenMinutes).ToUnixTimeSeconds(),
+            ["exp"] = DateTimeOffset.UtcNow.Add(data.ClaimsTokenLifetime).ToUnixTimeSeconds(),
         });
 
         JsonObject AuthenticationResponse(UserEntry user, string? onBoardingCookie = null) => new()
@@ -125,7 +126,7 @@ public static class ControllerRoutes
             }
 
             var cookie = login?["onBoardingCookie"]?.GetValue<string>();
-            if (user.OnBoardingOtp != null && (cookie == null || onBoardingCookies.GetValueOrDefault(cookie) != user.DistinguishedName))
+            if (SignInRoutes.NeedsSecondFactor(user) && (cookie == null || onBoardingCookies.GetValueOrDefault(cookie) != user.DistinguishedName))
             {
                 await WriteAsync(context, 412, new JsonObject { ["otpRequired"] = true, ["otpMessage"] = "Enter the on-boarding code.", ["username"] = user.Name });
                 return;
@@ -135,9 +136,9 @@ public static class ControllerRoutes
         });
         app.MapPost("/authentication/on-boarding/otp/initialize/", async context =>
         {
-            if ((await SignInAsync(context)).User != null)
+            if ((await SignInAsync(context)).User is { } user)
             {
-                await WriteAsync(context, 200, new JsonObject { ["type"] = "Initialized", ["inputType"] = "numeric" });
+                await WriteAsync(context, 200, SignInRoutes.Seed(user));
             }
         });
         app.MapPost("/authentication/on-boarding/otp/", async context =>
@@ -148,7 +149,7 @@ public static class ControllerRoutes
                 return;
             }
 
-            if (user.OnBoardingOtp == null || login?["otp"]?["otp"]?.GetValue<string>() != user.OnBoardingOtp)
+            if (!await signIn.CheckSecondFactorAsync(user, login?["otp"]?["otp"]?.GetValue<string>()))
             {
                 await WriteAsync(context, 401, new JsonObject { ["message"] = "Invalid on-boarding code." });
                 return;
@@ -171,7 +172,7 @@ public static class ControllerRoutes
             var tokens = new JsonArray();
             foreach (var (site, index) in data.Sites.Where(site => user.Sites.Contains(site.Name)).Select((site, index) => (site, index)))
             {
-                var expires = DateTimeOffset.UtcNow.AddMinutes(data.EntitlementTokenMinutes);
+                var expires = DateTimeOffset.UtcNow.Add(data.EntitlementTokenLifetime);
                 tokens.Add(server.Ca.CreateJwt(new JsonObject
                 {
                     ["siteInfo"] = new JsonObject
@@ -201,6 +202,8 @@ public static class ControllerRoutes
                 ["clientSettings"] = data.ClientSettings?.DeepClone(),
                 ["helpUrl"] = data.HelpUrl,
                 ["messageOfTheDay"] = data.MessageOfTheDay,
+                ["profileSettings"] = data.ProfileSettings?.DeepClone(),
+                ["clientUpdateUrl"] = data.ClientUpdateFile == null ? null : $"{server.ControllerUrl}client-update/{Uri.EscapeDataString(data.ClientUpdateFile)}",
             });
         }));
         app.MapPost("/certificate-authority/csr/client/", Authorized(async (context, user) =>
@@ -215,6 +218,7 @@ public static class ControllerRoutes
                 await WriteAsync(context, 400, new JsonObject { ["message"] = "The public key is not a PEM RSA key." });
             }
         }));
+        signIn.Map(app, Authorized, AuthenticationResponse);
         app.MapGet("/device-scripts/download", Authorized((context, _) => WriteAsync(context, 200, new JsonObject { ["data"] = new JsonArray() })));
         app.MapPost("/logs/{id}", Authorized(async (context, _) =>
         {

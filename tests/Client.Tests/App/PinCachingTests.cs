@@ -29,7 +29,7 @@ public class PinCachingTests
             setup.SetProfile(new Profile("p", new ControllerUrl(new Uri("https://127.0.0.1"), null), null,
                 new CertificateIdentityProvider(new ProviderNameObject { Name = "certificate" }) { SecureCertificate = certificate }));
             var statusProvider = new StatusProvider(new SetupLogic(setup, settings, () => null), new LogPackageHandler(folder), settings, new SecureStorage(folder, settings),
-                new SystemInformationProvider("device"), new VersionUpdateLogic(), new AppSettings { Setup = setup }, new SessionCollection(setup));
+                new SystemInformationProvider("device"), new VersionUpdateLogic(folder, new SecureStorage(folder, settings)), new AppSettings { Setup = setup }, new SessionCollection(setup));
             var context = new EmpowerIncomingContractLogic(statusProvider);
 
             await new SetPinCachingContractLogic(new SetPinCachingContract { PinCaching = true }).ExecuteAsync(context);

@@ -31,7 +31,8 @@ public class ProfileTests
         await using var host = await ServiceHost.StartAsync();
         await host.InvokeAsync("readyAsync", false);
         var firstId = await host.InvokeAsync<string>("setProvidedUrlAsync", first.ProfileUrl);
-        var secondId = await host.InvokeAsync<string>("setMimeUrlAsync", second.ProfileUrl, false);
+        // Another host name: the client keeps one CA per controller host.
+        var secondId = await host.InvokeAsync<string>("setMimeUrlAsync", second.ProfileUrl.Replace("127.0.0.1", "localhost"), false);
         await WaitForSelectedAsync(host, secondId);
 
         host.ClearNotifications();

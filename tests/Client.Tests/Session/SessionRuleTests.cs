@@ -111,7 +111,7 @@ public class SessionRuleTests
             var controllerApi = new ControllerApi(session.Storage.Object, systemInformation, certificates, tokens, setup, new DeviceClaimsHandler(), new OverrideSrcIpProvider(), 1);
             session.Logic = await SessionLogic.CreateAsync(actionCenter, profile, tokens, new DeviceClaimsHandler(),
                 new LoginLogicFactory(controllerLoginApi, actionCenter, session.Storage.Object, "profile", "key", null),
-                new ConnectedLogicFactory(controllerApi, tokens, certificates), new AppConfiguration(settings.Object, session.Storage.Object, platform.Object),
+                new ConnectedLogicFactory(controllerApi, tokens, certificates, new DeviceClaimsHandler(), new LogPackageHandler(folder)), new AppConfiguration(settings.Object, session.Storage.Object, platform.Object),
                 versionUpdate, statusProvider, new SessionDetailsHandler(), certificates, ClientType.Desktop, controllerApi, controllerLoginApi, new SessionTelemetryScope("test"));
             return session;
         }

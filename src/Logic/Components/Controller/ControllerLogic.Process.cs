@@ -82,11 +82,25 @@ namespace Shared.Client.Logic.Components.Controller
         }
 
         /// <summary>
-        /// With no update under way, an expiring claims token is refreshed, an expired one updated
-        /// (or renewed through the user), and expiring or expired entitlement tokens updated.
+        /// Tokens near or past their expiry time become expiring or expired. With no update under
+        /// way, an expiring claims token is refreshed, an expired one updated (or renewed through the
+        /// user), and expiring or expired entitlement tokens updated.
         /// </summary>
         private void TakeTokenValidity()
         {
+            if (_tokenProvider.ClaimsTokenValidity == TokenValidity.Valid && _tokenProvider.ClaimsToken is { Info.ExpiresAt: > 0 } claimsToken &&
+                LifetimeValidity(claimsToken, DateTimeOffset.FromUnixTimeSeconds(claimsToken.Info.ExpiresAt), ref _claimsTokenSeen) is { } claimsValidity)
+            {
+                _tokenProvider.ClaimsTokenValidity = claimsValidity;
+            }
+
+            var tokens = _tokenProvider.AuthorizationData?.Tokens;
+            if (_tokenProvider.EntitlementTokensValidity == TokenValidity.Valid && tokens is { Count: > 0 } &&
+                LifetimeValidity(tokens, tokens.Min(token => new DateTimeOffset(DateTime.SpecifyKind(token.TokenInfo.ExpirationTime, DateTimeKind.Utc))), ref _entitlementTokensSeen) is { } entitlementValidity)
+            {
+                _tokenProvider.EntitlementTokensValidity = entitlementValidity;
+            }
+
             if (_tokenUpdateStatus != TokenUpdateStatus.NoUpdate)
             {
                 return;
@@ -104,6 +118,29 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 _tokenUpdateStatus = TokenUpdateStatus.UpdateEntitlement;
             }
+        }
+
+        private (object? Token, DateTimeOffset SeenAt) _claimsTokenSeen;
+        private (object? Token, DateTimeOffset SeenAt) _entitlementTokensSeen;
+
+        /// <summary>
+        /// Expired once the time has passed, expiring in the last quarter of the time the token had
+        /// left when it was first seen here; null while it is good.
+        /// </summary>
+        private static TokenValidity? LifetimeValidity(object token, DateTimeOffset expiresAt, ref (object? Token, DateTimeOffset SeenAt) seen)
+        {
+            var now = DateTimeOffset.UtcNow;
+            if (!ReferenceEquals(seen.Token, token))
+            {
+                seen = (token, now);
+            }
+
+            if (expiresAt <= now)
+            {
+                return TokenValidity.Expired;
+            }
+
+            return expiresAt - now < (expiresAt - seen.SeenAt) / 4 ? TokenValidity.Expiring : null;
         }
 
         private async Task RefreshClaimsTokenAsync()

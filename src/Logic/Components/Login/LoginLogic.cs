@@ -1,12 +1,15 @@
 namespace Shared.Client.Logic.Components.Login;
 
+using System.Security.Cryptography;
 using Shared.Base.Types;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
@@ -17,6 +20,9 @@ using Shared.Debug;
 /// answer on the next tick and runs the attempt in the background, so the UI can cancel it: a
 /// cancelled attempt is left to end and its result dropped. With auto login allowed and remembered
 /// credentials, it signs in once by itself. <see cref="ProcessAsync"/> returns true once signed in.
+/// SAML providers sign in through the browser, certificate providers with the chosen certificate
+/// (a PIN prompt first when its key needs one); a controller that asks for a second factor gets it
+/// through the second-factor prompt (code, push), which replaces the first factor's answer.
 /// </summary>
 public class LoginLogic
 {
@@ -28,18 +34,25 @@ public class LoginLogic
     private readonly string? _credentialsKey;
     private readonly string? _cryptoKey;
     private readonly string? _caFingerprint;
+    private readonly string? _certificateFolder;
     private readonly AuthenticationDisplayMessages _displayMessages = new();
     private LoginAction? _loginAction;
     private Task<(bool loggedIn, ErrorMessage? error)>? _attempt;
     private bool _attemptIsAuto;
     private bool _attemptAbandoned;
     private bool _autoLoginTried;
+    private CancellationTokenSource? _attemptCancellation;
+    private UserAction? _mfaAction;
+    private UserAction? _pinAction;
+    private UserActionAnswer? _mfaAnswer;
 
     /// <param name="credentialsKey">The key remembered credentials are stored under (the profile).</param>
     /// <param name="cryptoKey">The key that protects remembered credentials.</param>
     /// <param name="caFingerprint">The profile's CA fingerprint, checked when the CA certificate is fetched again.</param>
-    public LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, ControllerLoginApi controllerLoginApi, ActionCenter actionCenter, ISecureStorage secureStorage, string? credentialsKey, string? cryptoKey, string? caFingerprint)
+    /// <param name="certificateFolder">The user's certificate store.</param>
+    public LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, ControllerLoginApi controllerLoginApi, ActionCenter actionCenter, ISecureStorage secureStorage, string? credentialsKey, string? cryptoKey, string? caFingerprint, string? certificateFolder = null)
     {
+        _certificateFolder = certificateFolder;
         _loginData = loginData;
         _shouldAutoLogin = shouldAutoLogin;
         _controllerLoginApi = controllerLoginApi;
@@ -64,8 +77,21 @@ public class LoginLogic
             return await ProcessAttemptAsync(_loginAction!).ConfigureAwait(false);
         }
 
-        // A cancel with no attempt running has nothing to cancel.
-        _loginAction!.TakeCancel();
+        // A cancel with no attempt running leaves the second-factor prompt for the first factor's.
+        if (_loginAction!.TakeCancel())
+        {
+            await RemoveAsync(_mfaAction).ConfigureAwait(false);
+            _mfaAction = null;
+        }
+
+        var mfaAnswer = Interlocked.Exchange(ref _mfaAnswer, null);
+        if (mfaAnswer != null && _mfaAction != null)
+        {
+            Log.Info("Answering the second factor.");
+            StartAttempt(() => LoginWithSecondFactorAsync(mfaAnswer));
+            return false;
+        }
+
         var request = _loginAction.TakeRequest();
         _attemptIsAuto = request == null && !_autoLoginTried && _loginAction.StoredUsername != null && _shouldAutoLogin();
         if (_attemptIsAuto)
@@ -74,22 +100,96 @@ public class LoginLogic
             request = new LoginRequest(null, null, true, true, _cryptoKey);
         }
 
-        if (request == null)
+        if (request == null || !await SelectCertificateAsync(request).ConfigureAwait(false))
         {
             return false;
         }
 
         Log.Info($"Signing in to '{_loginData.ControllerUrl}'{(_attemptIsAuto ? " automatically" : "")}.");
-        _loginAction.InProgress = true;
-        _loginAction.SetErrorMessage(null);
-        _attempt = Task.Run(() => LoginAsync(request));
+        await RemoveAsync(_mfaAction).ConfigureAwait(false);
+        _mfaAction = null;
+        StartAttempt(token => LoginAsync(request, token));
         await _actionCenter.NotifyUpdatedAsync().ConfigureAwait(false);
+        return false;
+    }
+
+    private void StartAttempt(Func<CancellationToken, Task<(bool loggedIn, ErrorMessage? error)>> attempt)
+    {
+        _loginAction!.InProgress = true;
+        _loginAction.SetErrorMessage(null);
+        _attemptCancellation = new CancellationTokenSource();
+        var token = _attemptCancellation.Token;
+        _attempt = Task.Run(() => attempt(token));
+    }
+
+    private void StartAttempt(Func<Task<(bool loggedIn, ErrorMessage? error)>> attempt) => StartAttempt(_ => attempt());
+
+    private async Task RemoveAsync(IAction? action)
+    {
+        if (action != null)
+        {
+            await _actionCenter.RemoveActionAsync(action).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// A certificate answer selects the certificate of its thumbprint; false while its PIN is asked
+    /// for (the PIN prompt answers again) or when there is no such certificate.
+    /// </summary>
+    private async Task<bool> SelectCertificateAsync(LoginRequest request)
+    {
+        if (_loginData.IdentityProvider is not CertificateIdentityProvider provider || request.Thumbprint == null)
+        {
+            return true;
+        }
+
+        if (provider.SecureCertificate?.Thumbprint != request.Thumbprint)
+        {
+            provider.SecureCertificate = SecureCertificate.FindAll(_certificateFolder).Find(certificate => certificate.Thumbprint == request.Thumbprint);
+        }
+
+        if (provider.SecureCertificate == null)
+        {
+            _loginAction!.SetErrorMessage(new ErrorMessage(DisplayMessages.CertificateFailed));
+            await _actionCenter.NotifyUpdatedAsync().ConfigureAwait(false);
+            return false;
+        }
+
+        if (!provider.SecureCertificate.PinRequired)
+        {
+            return true;
+        }
+
+        var certificate = provider.SecureCertificate;
+        var loginAction = _loginAction!;
+        await RemoveAsync(_pinAction).ConfigureAwait(false);
+        _pinAction = new UserAction("LoginCertificatePin", certificate.Subject, async (action, answer) =>
+        {
+            if (answer.Kind is not (UserActionAnswerKind.CertificatePin or UserActionAnswerKind.Cancel))
+            {
+                return false;
+            }
+
+            await _actionCenter.RemoveActionAsync(action).ConfigureAwait(false);
+            if (answer.Kind == UserActionAnswerKind.CertificatePin)
+            {
+                certificate.Pin = answer.Text;
+                loginAction.Submit(request);
+            }
+
+            return true;
+        });
+        await _actionCenter.AddActionAsync(_pinAction).ConfigureAwait(false);
         return false;
     }
 
     public async ValueTask DisposeAsync()
     {
         _attemptAbandoned = _attempt != null;
+        _attemptCancellation?.Cancel();
+        await RemoveAsync(_mfaAction).ConfigureAwait(false);
+        await RemoveAsync(_pinAction).ConfigureAwait(false);
+        _mfaAction = _pinAction = null;
         if (_loginAction != null)
         {
             await _actionCenter.RemoveActionAsync(_loginAction).ConfigureAwait(false);
@@ -100,7 +200,9 @@ public class LoginLogic
     private async Task ShowLoginActionAsync(ErrorMessage? logoutErrorMessage, bool removeCredentials)
     {
         var identityProvider = _loginData.IdentityProvider;
-        _loginAction = new LoginAction(LoginActionType(identityProvider), identityProvider.Name);
+        _loginAction = identityProvider is CertificateIdentityProvider
+            ? new CertificateLoginAction(identityProvider.Name, _certificateFolder)
+            : new LoginAction(LoginActionType(identityProvider), identityProvider.Name);
         if (logoutErrorMessage.HasError())
         {
             _loginAction.SetErrorMessage(logoutErrorMessage);
@@ -136,6 +238,7 @@ public class LoginLogic
         {
             Log.Info("Sign-in cancelled.");
             _attemptAbandoned = true;
+            _attemptCancellation?.Cancel();
             loginAction.InProgress = false;
             await _actionCenter.NotifyUpdatedAsync().ConfigureAwait(false);
         }
@@ -161,20 +264,88 @@ public class LoginLogic
 
         if (loggedIn)
         {
+            await RemoveAsync(_mfaAction).ConfigureAwait(false);
+            _mfaAction = null;
             await _actionCenter.RemoveActionAsync(loginAction).ConfigureAwait(false);
             _loginAction = null;
             return true;
         }
 
         loginAction.InProgress = false;
-        loginAction.SetErrorMessage(error);
+        if (_mfaAction == null && _loginData.OnBoardingOtpSeed is { } seed)
+        {
+            await ShowSecondFactorAsync(seed, error).ConfigureAwait(false);
+        }
+        else if (_mfaAction != null)
+        {
+            _mfaAction.ErrorMessage = error;
+        }
+        else
+        {
+            loginAction.SetErrorMessage(error);
+        }
+
         await _actionCenter.NotifyUpdatedAsync().ConfigureAwait(false);
         return false;
     }
 
-    private async Task<(bool loggedIn, ErrorMessage? error)> LoginAsync(LoginRequest request)
+    /// <summary>
+    /// The prompt for the second factor of the seed the controller gave; its answer is taken on the
+    /// next tick.
+    /// </summary>
+    private async Task ShowSecondFactorAsync(IOtpSeed seed, ErrorMessage? otpMessage)
+    {
+        var type = seed switch
+        {
+            PushOtp => "LoginMfaPush",
+            FIDO2Otp => "LoginMfaFido2",
+            _ => "LoginMfaCode",
+        };
+        _mfaAction = new UserAction(type, otpMessage?.Message, (_, answer) =>
+        {
+            _mfaAnswer = answer;
+            return Task.FromResult(true);
+        }, seed);
+        await _actionCenter.AddActionAsync(_mfaAction).ConfigureAwait(false);
+    }
+
+    private async Task<(bool loggedIn, ErrorMessage? error)> LoginWithSecondFactorAsync(UserActionAnswer answer)
+    {
+        try
+        {
+            var otp = answer.Kind switch
+            {
+                UserActionAnswerKind.Code => answer.Text,
+                UserActionAnswerKind.Push => null,
+                _ => throw new ErrorMessageException(ControllerOtp.GetOtpErrorMessage(false, true, false)),
+            };
+            await _controllerLoginApi.LoginWithOnBoardingOtpAsync(_loginData, otp, () => _attemptAbandoned).ConfigureAwait(false);
+            if (_loginData.IdentityProvider is CredentialProvider credentialProvider)
+            {
+                await RememberCredentialsAsync(credentialProvider, _cryptoKey).ConfigureAwait(false);
+            }
+
+            Log.Info("Signed in with a second factor.");
+            return (true, null);
+        }
+        catch (OnBoardingLoginException)
+        {
+            // The first factor is no longer valid: back to the sign-in prompt.
+            await RemoveAsync(_mfaAction).ConfigureAwait(false);
+            _mfaAction = null;
+            _loginData.OnBoardingOtpSeed = null;
+            return (false, new ErrorMessage(_displayMessages.AuthenticationFailed));
+        }
+        catch (Exception e)
+        {
+            return (false, ToErrorMessage(e));
+        }
+    }
+
+    private async Task<(bool loggedIn, ErrorMessage? error)> LoginAsync(LoginRequest request, CancellationToken cancellationToken)
     {
         var credentialProvider = _loginData.IdentityProvider as CredentialProvider;
+        _loginData.OnBoardingOtpSeed = null;
         try
         {
             if (credentialProvider != null)
@@ -187,6 +358,17 @@ public class LoginLogic
                 await _controllerLoginApi.InitializeControllerAsync(_loginData.ControllerUrl, _caFingerprint, _loginData.IdentityProvider.Name).ConfigureAwait(false);
             }
 
+            switch (_loginData.IdentityProvider)
+            {
+                case SamlProvider samlProvider:
+                    samlProvider.SamlResponse = await SamlBrowserSignIn.RunAsync(_loginData.ControllerUrl.Url!, samlProvider.Name, request.SwitchUser,
+                        link => _actionCenter.SendSamlLink(link, request.Instance), cancellationToken).ConfigureAwait(false);
+                    break;
+                case CertificateIdentityProvider certificateProvider:
+                    certificateProvider.SignedData = SignProof(certificateProvider);
+                    break;
+            }
+
             await _controllerLoginApi.LoginAsync(_loginData, _displayMessages).ConfigureAwait(false);
 
             if (credentialProvider != null)
@@ -197,11 +379,43 @@ public class LoginLogic
             Log.Info("Signed in.");
             return (true, null);
         }
+        catch (OnBoardingOtpException e)
+        {
+            // The credentials stay for the second factor.
+            Log.Info("The controller asks for a second factor.");
+            try
+            {
+                _loginData.OnBoardingOtpSeed = await _controllerLoginApi.InitializeOnBoardingOtpSeedAsync().ConfigureAwait(false);
+                return (false, new ErrorMessage(e.OtpMessage ?? ""));
+            }
+            catch (Exception initializeException)
+            {
+                credentialProvider?.ClearRememberMe();
+                return (false, ToErrorMessage(initializeException));
+            }
+        }
         catch (Exception e)
         {
             // Credentials that did not sign in are not kept for a later silent renewal.
             credentialProvider?.ClearRememberMe();
             return (false, ToErrorMessage(e));
+        }
+    }
+
+    /// <summary>
+    /// A wrong PIN is forgotten, so the PIN is asked for again.
+    /// </summary>
+    private string SignProof(CertificateIdentityProvider provider)
+    {
+        try
+        {
+            return provider.SignProof(_loginData.ControllerUrl.Url);
+        }
+        catch (CryptographicException e)
+        {
+            Log.Info($"The certificate did not sign: {e.Message}");
+            provider.SecureCertificate?.RemoveCertificatePin();
+            throw new ErrorMessageException(I18NHelper.Localize("InvalidPin"));
         }
     }
 
@@ -212,6 +426,9 @@ public class LoginLogic
             case ErrorMessageException e:
                 Log.Info($"Sign-in failed: {e.Message}");
                 return e.ErrorMessage;
+            case OperationCanceledException:
+                Log.Info("Sign-in through the browser ended without an answer.");
+                return new ErrorMessage(DisplayMessages.SamlFailed);
             case CollectiveFailoverPendingException:
                 Log.Info("Sign-in stopped: the profile group moves to another collective.");
                 return null;

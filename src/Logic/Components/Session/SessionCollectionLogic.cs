@@ -30,18 +30,20 @@ public class SessionCollectionLogic
     private readonly StatusProvider _statusProvider;
     private readonly AppConfiguration _appConfiguration;
     private readonly AppSettings _appSettings;
+    private readonly LogPackageHandler _logPackageHandler;
     private readonly IVersionUpdateLogic _versionUpdateLogic;
     private readonly ISystemInformationProvider _systemInformationProvider;
     private bool _failoverPending;
     private SessionLogic? _failoverSession;
 
-    public SessionCollectionLogic(SessionCollection sessionCollection, Setup.Setup setup, StatusProvider statusProvider, AppConfiguration appConfiguration, AppSettings appSettings, IVersionUpdateLogic versionUpdateLogic, ISystemInformationProvider systemInformationProvider)
+    public SessionCollectionLogic(SessionCollection sessionCollection, Setup.Setup setup, StatusProvider statusProvider, AppConfiguration appConfiguration, AppSettings appSettings, IVersionUpdateLogic versionUpdateLogic, ISystemInformationProvider systemInformationProvider, LogPackageHandler logPackageHandler)
     {
         _sessionCollection = sessionCollection;
         _setup = setup;
         _statusProvider = statusProvider;
         _appConfiguration = appConfiguration;
         _appSettings = appSettings;
+        _logPackageHandler = logPackageHandler;
         _versionUpdateLogic = versionUpdateLogic;
         _systemInformationProvider = systemInformationProvider;
     }
@@ -90,6 +92,7 @@ public class SessionCollectionLogic
         }
 
         await session.ProcessAsync(currentTime).ConfigureAwait(false);
+        await session.EvaluateIdleTimeoutAsync((int)(currentTime - _appSettings.LastUiCall).Seconds, currentTime).ConfigureAwait(false);
 
         if (_failoverSession == session && !session.ConnectionStatus.IsDisconnected())
         {
@@ -168,8 +171,11 @@ public class SessionCollectionLogic
         var sessionTelemetry = new SessionTelemetryScope(profile.Name);
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false, sessionTelemetry.Signin);
         var actionCenter = new ActionCenter();
-        var loginLogicFactory = new LoginLogicFactory(controllerLoginApi, actionCenter, secureStorage, profile.ExtractedId, _appSettings.CryptoKey, profile.CaFingerprint);
-        var connectedLogicFactory = new ConnectedLogicFactory(controllerApi, tokenProvider, certificateProvider);
+        var loginLogicFactory = new LoginLogicFactory(controllerLoginApi, actionCenter, secureStorage, profile.ExtractedId, _appSettings.CryptoKey, profile.CaFingerprint,
+            _appConfiguration.PlatformTools.CertificateFolder);
+        tokenProvider.OnSendLogs += logs => _ = controllerApi.UploadLogsAsync(logs.Id, logs.Hostname, logs.LogsPackagePath)
+            .ContinueWith(upload => Log.Warn($"Uploading the logs failed: {upload.Exception?.GetBaseException().Message}"), TaskContinuationOptions.OnlyOnFaulted);
+        var connectedLogicFactory = new ConnectedLogicFactory(controllerApi, tokenProvider, certificateProvider, deviceClaimsHandler, _logPackageHandler, actionCenter, _systemInformationProvider);
 
         var session = await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory,
             _appConfiguration, _versionUpdateLogic, _statusProvider, new SessionDetailsHandler(), certificateProvider, _appSettings.ClientType,

@@ -1,7 +1,10 @@
 namespace Shared.Client.Logic.Components.Session;
 
+using System.Text.Json.Nodes;
+
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens;
+using Shared.Utility.Json;
 
 /// <summary>
 /// Keeps <see cref="SessionDetails"/> in step with the session's tokens and sites and tells the
@@ -61,7 +64,7 @@ public class SessionDetailsHandler
     /// </summary>
     public void UpdateSites(List<SiteDefinition> sites)
     {
-        var sitesSignature = string.Join("|", sites.Select(site => $"{site.Name}:{site.Description}:{site.EntitlementCount}"));
+        var sitesSignature = string.Join("|", sites.Select(site => $"{site.Name}:{site.Description}:{site.EntitlementCount}:{site.Status}"));
         if (sitesSignature == _sitesSignature)
         {
             return;
@@ -87,5 +90,8 @@ public class SessionDetailsHandler
         OnSessionDetailsUpdated?.Invoke();
     }
 
-    public object GetEntitlementsContracts() => SessionDetails.Entitlements;
+    /// <summary>
+    /// The entitlements by site name, with camelCase names as the UI reads them.
+    /// </summary>
+    public object GetEntitlementsContracts() => JsonNode.Parse(SessionDetails.Entitlements.ToJson())!;
 }

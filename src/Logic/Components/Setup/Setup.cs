@@ -20,10 +20,12 @@ public class Setup
 {
     private readonly string _path;
     private readonly ISettingsManager _settingsManager;
+    private readonly ISecureStorage? _secureStorage;
     private readonly Dictionary<string, DateTimeOffset> _unavailableSince = new();
 
-    public Setup(string dataFolder, ISettingsManager settingsManager)
+    public Setup(string dataFolder, ISettingsManager settingsManager, ISecureStorage? secureStorage = null)
     {
+        _secureStorage = secureStorage;
         _path = Path.Combine(dataFolder, "profiles.json");
         _settingsManager = settingsManager;
     }
@@ -131,12 +133,17 @@ public class Setup
     public Task<IList<Profile>> FetchAllProfilesAsync() => Task.FromResult<IList<Profile>>(Read().Profiles.Select(ToProfile).OfType<Profile>().ToList());
 
     /// <summary>
-    /// Stores the profile in place of the one with its id. The CA certificate the controller gave
-    /// is not kept: the profile keeps its fingerprint, against which the certificate is checked
-    /// each time it is fetched.
+    /// Stores the profile in place of the one with its id, and the CA certificate the controller
+    /// gave (<paramref name="jwt"/>, checked against the profile's fingerprint) for its host, where
+    /// the certificate provider looks for it.
     /// </summary>
-    public Task StoreProfileAsync(Profile profile, string? jwt = null)
+    public async Task StoreProfileAsync(Profile profile, string? jwt = null)
     {
+        if (jwt != null && _secureStorage != null && profile.ControllerUrl?.Url?.Host is { } host)
+        {
+            await _secureStorage.StoreCaCertificateAsync(host, jwt).ConfigureAwait(false);
+        }
+
         Log.Info($"Storing {profile.ToLogString()}.");
         Update(file =>
         {
@@ -151,7 +158,6 @@ public class Setup
                 file.Profiles[index] = record;
             }
         });
-        return Task.CompletedTask;
     }
 
     /// <summary>

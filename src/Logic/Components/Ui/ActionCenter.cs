@@ -2,6 +2,7 @@ namespace Shared.Client.Logic.Components.Ui;
 
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Debug;
 
 /// <summary>
@@ -69,6 +70,76 @@ public class ActionCenter : IActionCenter
         Log.Debug($"Pending action '{action.Type}' ({action.Id}) removed.");
         await NotifyUpdatedAsync().ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// Puts <paramref name="next"/> where <paramref name="action"/> was (a prompt that moves on, or
+    /// back).
+    /// </summary>
+    public async Task ReplaceActionAsync(IAction action, IAction next)
+    {
+        lock (_actions)
+        {
+            var index = _actions.IndexOf(action);
+            if (index < 0)
+            {
+                _actions.Add(next);
+            }
+            else
+            {
+                _actions[index] = next;
+            }
+        }
+
+        await NotifyUpdatedAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The UI shows (or stops showing) the prompt: of a group of alternatives only one is active.
+    /// </summary>
+    public async Task<bool> SetActiveAsync(string id, bool active)
+    {
+        if (GetUserActionFromId(id) is not UserAction action)
+        {
+            return false;
+        }
+
+        foreach (var other in GetPendingConsumerActions().OfType<UserAction>().Where(other => active && other.GroupId != null && other.GroupId == action.GroupId))
+        {
+            other.Active = false;
+        }
+
+        action.Active = active;
+        await NotifyUpdatedAsync().ConfigureAwait(false);
+        return true;
+    }
+
+    /// <summary>
+    /// Back from a prompt: to the prompt it was opened from, or out of the active one.
+    /// </summary>
+    public async Task<bool> BackAsync(string id)
+    {
+        switch (GetUserActionFromId(id))
+        {
+            case UserAction { Previous: { } previous } action:
+                previous.ErrorMessage = null;
+                await ReplaceActionAsync(action, previous).ConfigureAwait(false);
+                return true;
+            case UserAction { Active: true } action:
+                return await SetActiveAsync(action.Id, false).ConfigureAwait(false);
+            default:
+                return false;
+        }
+    }
+
+    public void SendSamlLink(string url, Guid? instance) => OnSendSamlLink?.Invoke(url, instance);
+
+    public void SendWeblink(string url) => OnSendWeblink?.Invoke(url);
+
+    public void SendRemoteSession(RemoteSessionLaunchInfo info, Guid? instance) => OnSendRemoteSession?.Invoke(info, instance);
+
+    public Task AppShortcutLaunchedAsync(string uri, string source, bool succeeded) => OnAppShortcutLaunchedAsync?.Invoke(uri, source, succeeded) ?? Task.CompletedTask;
+
+    public void ConfirmMessageOfTheDay(string messageOfTheDay) => OnMessageOfTheDayConfirmed?.Invoke(messageOfTheDay);
 
     /// <summary>
     /// Tells the UI that a pending action changed (an error, progress).

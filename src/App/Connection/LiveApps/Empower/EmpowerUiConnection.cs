@@ -24,7 +24,7 @@ public sealed class EmpowerUiConnection
     public EmpowerUiConnection(Stream stream, StatusProvider statusProvider, EmpowerIncomingContractLogic incomingContractLogic, bool isWeb)
     {
         _statusProvider = statusProvider;
-        _rpc = new EmpowerJsonRpc(new HeaderDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
+        _rpc = new EmpowerJsonRpc(new HeaderDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()), statusProvider);
         _rpc.AddLocalRpcTarget(new EmpowerRpcService(statusProvider, incomingContractLogic, isWeb, _liveAppInstance));
     }
 
@@ -137,8 +137,14 @@ public sealed class EmpowerUiConnection
     /// EmpowerRpcService.NotAllowedOnWeb) reaches the UI with that exception's code and message;
     /// StreamJsonRpc would report it as -32000.
     /// </summary>
-    private sealed class EmpowerJsonRpc(IJsonRpcMessageHandler messageHandler) : JsonRpc(messageHandler)
+    private sealed class EmpowerJsonRpc(IJsonRpcMessageHandler messageHandler, StatusProvider statusProvider) : JsonRpc(messageHandler)
     {
+        protected override ValueTask<JsonRpcMessage> DispatchRequestAsync(JsonRpcRequest request, TargetMethod targetMethod, CancellationToken cancellationToken)
+        {
+            statusProvider.AppSettings.LastUiCall = Shared.Base.Types.Time.GetTimeInSecondsSinceStart();
+            return base.DispatchRequestAsync(request, targetMethod, cancellationToken);
+        }
+
         protected override JsonRpcError.ErrorDetail CreateErrorDetails(JsonRpcRequest request, Exception exception) =>
             exception is RemoteInvocationException refused
                 ? new JsonRpcError.ErrorDetail { Code = (JsonRpcErrorCode)refused.ErrorCode, Message = refused.Message }

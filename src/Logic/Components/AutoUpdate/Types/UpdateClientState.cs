@@ -4,4 +4,6 @@ public enum UpdateClientState
 {
     Downloading,
     Error,
+    Downloaded,
+    Available,
 }

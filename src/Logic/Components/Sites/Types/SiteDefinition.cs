@@ -42,4 +42,9 @@ public class SiteDefinition
     public string? Description { get; set; }
 
     public int EntitlementCount { get; set; }
+
+    /// <summary>
+    /// Connected, Connecting or Disconnected, as the sites logic sees the site.
+    /// </summary>
+    public string? Status { get; set; }
 }

@@ -3,4 +3,6 @@ namespace Shared.Client.Logic.Components.Sites.Types;
 public enum SiteState
 {
     Disconnected,
+    Connecting,
+    Connected,
 }

@@ -1,6 +1,7 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
 
 public class ActivateActionContractLogic : IncomingContractLogic<UserActionContract>
 {
@@ -8,5 +9,9 @@ public class ActivateActionContractLogic : IncomingContractLogic<UserActionContr
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// The UI shows the prompt (of its alternatives only this one); returns whether it is pending.
+    /// </summary>
+    public override async Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) =>
+        context.StatusProvider.ActionCenter is ActionCenter actionCenter && await actionCenter.SetActiveAsync(Contract.Id, true).ConfigureAwait(false);
 }

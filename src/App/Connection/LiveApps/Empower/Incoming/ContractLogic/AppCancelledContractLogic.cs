@@ -8,5 +8,9 @@ public class AppCancelledContractLogic : IncomingContractLogic<AppCancelledContr
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// Withdraws the app's launch (every launch without an id); false when none was waiting.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) =>
+        Task.FromResult<object?>(context.StatusProvider.AppShortcutStore.Cancel(Contract.Id));
 }

@@ -8,5 +8,9 @@ public class GetEntitlementsContractLogic : IncomingContractLogic<EmptyContract>
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// The entitlements of the signed-in user by site name (empty while signed out).
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) =>
+        Task.FromResult<object?>(context.StatusProvider.SessionDetailsHandler.GetEntitlementsContracts());
 }

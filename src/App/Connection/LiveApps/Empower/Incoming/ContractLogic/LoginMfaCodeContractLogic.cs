@@ -1,6 +1,7 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.Types;
 
 public class LoginMfaCodeContractLogic : IncomingContractLogic<LoginMfaCodeContract>
 {
@@ -8,5 +9,5 @@ public class LoginMfaCodeContractLogic : IncomingContractLogic<LoginMfaCodeContr
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => UserActionResponse.AnswerFirstAsync(context, "LoginMfa", UserActionAnswerKind.Code, Contract.Pin);
 }

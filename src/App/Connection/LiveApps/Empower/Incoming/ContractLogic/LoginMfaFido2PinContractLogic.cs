@@ -1,6 +1,7 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.Types;
 
 public class LoginMfaFido2PinContractLogic : IncomingContractLogic<LoginMfaCodeContract>
 {
@@ -8,5 +9,5 @@ public class LoginMfaFido2PinContractLogic : IncomingContractLogic<LoginMfaCodeC
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => UserActionResponse.AnswerFirstAsync(context, "LoginMfa", UserActionAnswerKind.Fido2Pin, Contract.Pin);
 }

@@ -1,6 +1,7 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Exceptions;
 
 public class RespondClientUpdateContractLogic : IncomingContractLogic<EmptyContract>
 {
@@ -8,5 +9,12 @@ public class RespondClientUpdateContractLogic : IncomingContractLogic<EmptyContr
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// The user accepted the client update: it is downloaded. Fails with the reason it could not be.
+    /// </summary>
+    public override async Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        var (success, error) = await context.StatusProvider.StartUpdatingAsync().ConfigureAwait(false);
+        return success ? true : throw new ErrorMessageException(error?.Message ?? "The client update failed.");
+    }
 }

@@ -1,6 +1,7 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.Types;
 
 public class RespondMotdContractLogic : IncomingContractLogic<MessageOfTheDayContract>
 {
@@ -8,5 +9,5 @@ public class RespondMotdContractLogic : IncomingContractLogic<MessageOfTheDayCon
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => UserActionResponse.AnswerAsync(context, Contract.Id, UserActionAnswerKind.Confirm);
 }

@@ -8,5 +8,17 @@ public class RespondReconnectFallbackProfileCancelContractLogic : IncomingContra
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// The user stays on the fallback profile; returns whether the session is on one.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        var fallback = context.StatusProvider.IsSessionFallback() == true;
+        if (fallback)
+        {
+            context.StatusProvider.ManuallyTriggeredFallback();
+        }
+
+        return Task.FromResult<object?>(fallback);
+    }
 }

@@ -8,5 +8,20 @@ public class RespondReconnectFallbackProfileContractLogic : IncomingContractLogi
     {
     }
 
-    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context) => throw new NotImplementedException();
+    /// <summary>
+    /// In a session on a fallback profile, goes back to the first profile of the group; returns
+    /// whether the session was on a fallback profile.
+    /// </summary>
+    public override Task<object?> ExecuteAsync(EmpowerIncomingContractLogic context)
+    {
+        var statusProvider = context.StatusProvider;
+        if (statusProvider.IsSessionFallback() != true)
+        {
+            return Task.FromResult<object?>(false);
+        }
+
+        statusProvider.SetupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
+        statusProvider.SetupLogic.RefreshSelectedProfile();
+        return Task.FromResult<object?>(true);
+    }
 }

@@ -201,7 +201,7 @@ public class UiSiteContract
     /// The one place that reads the session's sites for the UI.
     /// </summary>
     public static List<UiSiteContract> FromSessionDetails(SessionDetails sessionDetails) =>
-        sessionDetails.Sites.ToList().Select(site => new UiSiteContract { Name = site.Name, Description = site.Description }).ToList();
+        sessionDetails.Sites.ToList().Select(site => new UiSiteContract { Name = site.Name, Description = site.Description, Status = site.Status }).ToList();
 }
 
 public class UiUpdateContract

@@ -1,0 +1,70 @@
+namespace Client.Tests.Sites;
+
+using Client.Tests.Session;
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Ssl;
+
+public class SitesRuleTests
+{
+    [Fact]
+    public void ZlibPackingRoundTripsAndRefusesWhatDoesNotFit()
+    {
+        var text = System.Text.Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("{\"jsonrpc\":\"2.0\"}", 50)));
+        var packed = new byte[text.Length + 5];
+        var packedLength = SslWrapper.shim_pack(2, text, text.Length, packed, 5, text.Length);
+        Assert.InRange(packedLength, 1, text.Length - 1);
+
+        var unpacked = new byte[text.Length];
+        Assert.Equal(text.Length, SslWrapper.shim_unpack(2, packed, 5, packedLength, unpacked, unpacked.Length));
+        Assert.Equal(text, unpacked);
+        Assert.Equal(-1, SslWrapper.shim_unpack(2, packed, 5, packedLength, new byte[text.Length - 1], text.Length - 1));
+        Assert.Equal(-1, SslWrapper.shim_unpack(2, text, 0, text.Length, unpacked, unpacked.Length));
+    }
+
+    [Fact]
+    public void UnreachableSitesAfterTheFirstReportGoOutOnceTheDelayEndsAsOneReport()
+    {
+        var reports = new List<List<SiteIdentifier>>();
+        var client = Fake<IControlChannelClient>.Create()
+            .On(nameof(IControlChannelClient.BeginLogin), _ => Collected(true))
+            .On(nameof(IControlChannelClient.BeginSendUnreachableSites), args => { reports.Add((List<SiteIdentifier>)args[0]!); return null; });
+        var factory = Fake<IControlChannelFactory>.Create().On(nameof(IControlChannelFactory.CreateControlChannelClient), _ => client.Object);
+        var tokens = Fake<ITokenProvider>.Create()
+            .On("get_" + nameof(ITokenProvider.ClaimsToken), _ => new ClaimsToken())
+            .On(nameof(ITokenProvider.GetEntitlementToken), _ => new EntitlementToken { TokenInfo = new EntitlementTokenInfo { ExpirationTime = DateTime.Now.AddHours(1) } });
+        var device = Fake<IDeviceClaimsTokenConsumer>.Create().On("get_" + nameof(IDeviceClaimsTokenConsumer.DeviceClaimsToken), _ => new DeviceClaimsToken());
+        using var logic = new GatewayLogic("Site A", "gw", "test", factory.Object, tokens.Object, device.Object,
+            new RetryTimerIncreasing(1.0, 30.0, RetryTimer.TimerState.Due), new RetryTimerIncreasing(3.0, 10.0, RetryTimer.TimerState.Due));
+
+        logic.Process(new Time(0));
+        logic.Process(new Time(0.1));
+        Assert.True(logic.IsConnected);
+
+        logic.NotifySitesUnreachableUpdated([new SiteIdentifier { Name = "B" }]);
+        logic.Process(new Time(1));
+        Assert.Single(reports);
+
+        logic.NotifySitesUnreachableUpdated([new SiteIdentifier { Name = "C" }]);
+        logic.Process(new Time(2));
+        logic.NotifySitesUnreachableUpdated([new SiteIdentifier { Name = "D" }]);
+        logic.Process(new Time(5.5));
+        Assert.Single(reports);
+
+        logic.Process(new Time(8.1));
+        Assert.Equal(["B", "D"], reports.Select(report => Assert.Single(report).Name));
+    }
+
+    private static ControlChannelRequestHandler Collected(bool result)
+    {
+        var handler = new ControlChannelRequestHandler("test");
+        handler.CreateRequest()(new(result, null), "test");
+        return handler;
+    }
+}

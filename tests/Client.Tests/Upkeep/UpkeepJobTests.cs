@@ -1,0 +1,146 @@
+namespace Client.Tests.Upkeep;
+
+using System.IO.Compression;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Client.Tests.Controller;
+using Client.Tests.Support;
+using Collective;
+using StreamJsonRpc;
+
+/// <summary>
+/// A signed-in session as time passes and as the UI uses it, through the UI link against the
+/// collective stand-in (alice may reach Site A with the entitlement Intranet).
+/// </summary>
+public class UpkeepJobTests
+{
+    [Fact]
+    public async Task TokensAreRenewedBeforeTheyExpire()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        collective.Server.Data.ClaimsTokenSeconds = 4;
+        collective.Server.Data.EntitlementTokenSeconds = 4;
+        await using var host = await SignInAsync(collective);
+
+        // New entitlements only reach the client with new entitlement tokens; the second ones are
+        // given after the first claims token expired, so only for a refreshed one.
+        foreach (var name in new[] { "Wiki", "Mail" })
+        {
+            collective.Server.Data.Sites[0].Entitlements = [new EntitlementEntry { Name = name }];
+            var state = await StateAsync(host, s => Entitlement(s) == name);
+            Assert.Equal("Connected", Status(state));
+            Assert.Empty(state.GetProperty("pendingActions").EnumerateArray());
+        }
+    }
+
+    [Fact]
+    public async Task APushedProfileConfigurationIsAppliedWhenTheUserAgrees()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        collective.Server.Data.ProfileSettings = JsonNode.Parse($$"""{"controlledByAdmin": true, "profiles": [{"name": "Managed", "url": "{{collective.ProfileUrl}}"}]}""")!.AsObject();
+        await using var host = await SignInAsync(collective, untilState: s => Action(s, "ProfileConfigurationUpdate") != null);
+
+        var id = Action(await StateAsync(host, s => Action(s, "ProfileConfigurationUpdate") != null), "ProfileConfigurationUpdate")!.Value.GetProperty("id").GetString();
+        Assert.True(await host.InvokeAsync<bool>("respondProfileConfigurationUpdateAsync", id));
+        await StateAsync(host, s => s.GetProperty("profiles").EnumerateArray().Select(p => p.GetProperty("name").GetString()).SequenceEqual(["Managed"]));
+    }
+
+    [Fact]
+    public async Task WithoutUiCallsTheSessionIsSignedOutAfterTheInactivityTimeout()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        collective.Server.Data.InactivityTimeoutMinutes = 1;
+        await using var host = await SignInAsync(collective);
+
+        var deadline = DateTime.UtcNow.AddSeconds(80);
+        while (!host.Notifications.Any(n => n.Method == "currentState" && Action(n.Argument, "LoginCredentials")?.GetProperty("error").GetString() is { } error && error.Contains("inactiv", StringComparison.OrdinalIgnoreCase)))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "No sign-out after the inactivity timeout.");
+            await Task.Delay(500);
+        }
+    }
+
+    [Fact]
+    public async Task AnEntitledWebAppOpensAsAWebLinkAndAnUnsupportedOnePrompts()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        collective.Server.Data.Sites[0].Entitlements[0].AppShortcuts =
+            [new JsonObject { ["name"] = "Wiki", ["url"] = "https://wiki.example/" }, new JsonObject { ["name"] = "Files", ["url"] = "ftp://files.example/" }];
+        await using var host = await SignInAsync(collective);
+
+        Assert.True(await host.InvokeAsync<bool>("appTriggeredAsync", "Intranet/Wiki"));
+        Assert.Equal("https://wiki.example/", (await host.WaitForNotificationAsync("webLink")).Argument.GetString());
+        Assert.True(await host.InvokeAsync<bool>("appTriggeredAsync", "Intranet/Files"));
+        await StateAsync(host, s => Action(s, "UnsupportedShortcut") != null);
+        var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() => host.InvokeAsync<bool>("appTriggeredAsync", "Intranet/None"));
+        Assert.Equal(-1, refused.ErrorCode);
+    }
+
+    [Fact]
+    public async Task EntitlementsAndLogsAreHandedOut()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        await using var host = await SignInAsync(collective);
+
+        var entitlements = await host.InvokeAsync<JsonElement>("getEntitlementsAsync");
+        Assert.Equal("Intranet", entitlements.GetProperty("Site A").GetProperty("entitlements")[0].GetProperty("name").GetString());
+
+        var package = await host.InvokeAsync<string>("saveLogs");
+        Assert.Equal(Path.GetFullPath(host.DataFolder), Path.GetDirectoryName(package));
+        using (var zip = ZipFile.OpenRead(package))
+        {
+            Assert.Contains(zip.Entries, entry => entry.Name == "entitlements.json");
+            Assert.Contains(zip.Entries, entry => entry.Name == "apps.json");
+        }
+
+        // A gateway asks for the logs: they are uploaded to the controller.
+        await collective.Server.Gateways!.SendToClientsAsync("send-logs", new JsonObject { ["id"] = "req-1", ["hostname"] = "gw" });
+        var logs = Path.Combine(collective.Server.DataFolder, "logs");
+        for (var i = 0; i < 100 && !(Directory.Exists(logs) && Directory.GetFiles(logs, "req-1-*").Length > 0); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Single(Directory.GetFiles(logs, "req-1-*"));
+    }
+
+    [Fact]
+    public async Task AClientUpdateIsDownloadedWhenTheUserAgrees()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        Directory.CreateDirectory(Path.Combine(collective.Server.DataFolder, "client-update"));
+        File.WriteAllText(Path.Combine(collective.Server.DataFolder, "client-update", "client-2.0.pkg"), "package");
+        collective.Server.Data.ClientUpdateFile = "client-2.0.pkg";
+        await using var host = await SignInAsync(collective, untilState: s => s.GetProperty("update").GetProperty("pending").GetBoolean());
+
+        host.ClearNotifications();
+        Assert.True(await host.InvokeAsync<bool>("respondClientUpdateAsync"));
+        Assert.Equal("package", File.ReadAllText(Path.Combine(host.DataFolder, "updates", "client-2.0.pkg")));
+        var update = (await StateAsync(host, s => !s.GetProperty("update").GetProperty("isDownloading").GetBoolean())).GetProperty("update");
+        Assert.False(update.GetProperty("hasError").GetBoolean());
+        Assert.EndsWith("/client-update/client-2.0.pkg", update.GetProperty("updateLink").GetString());
+    }
+
+    private static async Task<ServiceHost> SignInAsync(TestCollective collective, Func<JsonElement, bool>? untilState = null)
+    {
+        var host = await ServiceHost.StartAsync();
+        await host.InvokeAsync("readyAsync", false);
+        await host.InvokeAsync<string>("setProvidedUrlAsync", collective.ProfileUrl);
+        await StateAsync(host, s => Action(s, "LoginCredentials") != null);
+        host.ClearNotifications();
+        await host.InvokeAsync<string>("loginCredentialsAsync", "alice", "alice-password", false, false);
+        await StateAsync(host, s => Status(s) == "Connected" && (untilState == null || untilState(s)));
+        return host;
+    }
+
+    private static async Task<JsonElement> StateAsync(ServiceHost host, Func<JsonElement, bool> match) =>
+        (await host.WaitForNotificationAsync("currentState", n => match(n.Argument))).Argument;
+
+    private static string? Status(JsonElement state) => state.GetProperty("connectionStatus").GetString();
+
+    private static string? Entitlement(JsonElement state) =>
+        state.GetProperty("entitlements").TryGetProperty("Site A", out var site) && site.GetArrayLength() > 0 ? site[0].GetString() : null;
+
+    private static JsonElement? Action(JsonElement state, string type) =>
+        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == type).Cast<JsonElement?>().FirstOrDefault();
+}
