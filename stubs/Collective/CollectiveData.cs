@@ -21,6 +21,9 @@ public sealed class CollectiveData
 
     public string? HelpUrl { get; set; }
 
+    /// <summary>Device claims the controller asks each client for at authentication, e.g. ["os", "hostname"].</summary>
+    public List<string> OnDemandClaims { get; set; } = new();
+
     public string? MessageOfTheDay { get; set; }
 
     public int ClaimsTokenMinutes { get; set; } = 60;
@@ -108,8 +111,11 @@ public sealed class UserEntry
     /// <summary>When set, a new device must be on-boarded with this one-time code (412 first).</summary>
     public string? OnBoardingOtp { get; set; }
 
-    /// <summary>A second factor asked for at every sign-in of a new device and for OTP remedies: Totp (code of TotpSecret) or Push.</summary>
+    /// <summary>A second factor asked for at every sign-in of a new device and for OTP remedies: Totp (code of TotpSecret), Push or Fido2.</summary>
     public string? Mfa { get; set; }
+
+    /// <summary>Base64 public key (SubjectPublicKeyInfo, P-256) of the user's security key (Mfa Fido2); the first key that answers registers when none.</summary>
+    public string? Fido2PublicKey { get; set; }
 
     /// <summary>Base32 secret of the user's TOTP codes (Mfa Totp).</summary>
     public string? TotpSecret { get; set; }

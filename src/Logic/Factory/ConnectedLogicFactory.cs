@@ -28,9 +28,12 @@ public class ConnectedLogicFactory
     private readonly LogPackageHandler _logPackageHandler;
     private readonly ActionCenter _actionCenter;
     private readonly ISystemInformationProvider? _systemInformationProvider;
+    private readonly string? _keyFolder;
 
-    public ConnectedLogicFactory(ControllerApi controllerApi, ITokenProvider tokenProvider, ICertificateProvider certificateProvider, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer, LogPackageHandler logPackageHandler, ActionCenter? actionCenter = null, ISystemInformationProvider? systemInformationProvider = null)
+    /// <param name="keyFolder">Where the security key of FIDO2 answers is kept.</param>
+    public ConnectedLogicFactory(ControllerApi controllerApi, ITokenProvider tokenProvider, ICertificateProvider certificateProvider, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer, LogPackageHandler logPackageHandler, ActionCenter? actionCenter = null, ISystemInformationProvider? systemInformationProvider = null, string? keyFolder = null)
     {
+        _keyFolder = keyFolder;
         _systemInformationProvider = systemInformationProvider;
         _actionCenter = actionCenter ?? new ActionCenter();
         _deviceClaimsTokenConsumer = deviceClaimsTokenConsumer;
@@ -48,7 +51,7 @@ public class ConnectedLogicFactory
 
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) => new(siteStatusProvider);
 
-    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) => new(_actionCenter, _controllerApi, _tokenProvider, loginData);
+    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) => new(_actionCenter, _controllerApi, _tokenProvider, loginData, _keyFolder);
 
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) =>
         new(tokenProvider, siteStatusProvider, new GatewayLogicFactory(siteStatusProvider.Communication, tokenProvider, _deviceClaimsTokenConsumer, siteStatusProvider,

@@ -97,7 +97,7 @@ public static class ControllerRoutes
         JsonObject AuthenticationResponse(UserEntry user, string? onBoardingCookie = null) => new()
         {
             ["claimsToken"] = ClaimsToken(user),
-            ["onDemandClaims"] = new JsonArray(),
+            ["onDemandClaims"] = new JsonArray(data.OnDemandClaims.Select(command => (JsonNode)new JsonObject { ["command"] = command }).ToArray()),
             ["deviceScriptChecksums"] = new JsonArray(),
             ["verifiedDnsNamesJwts"] = new JsonArray(),
             ["onBoardingCookie"] = onBoardingCookie,
@@ -138,7 +138,7 @@ public static class ControllerRoutes
         {
             if ((await SignInAsync(context)).User is { } user)
             {
-                await WriteAsync(context, 200, SignInRoutes.Seed(user));
+                await WriteAsync(context, 200, signIn.Seed(user));
             }
         });
         app.MapPost("/authentication/on-boarding/otp/", async context =>

@@ -121,6 +121,28 @@ public class UpkeepJobTests
         Assert.EndsWith("/client-update/client-2.0.pkg", update.GetProperty("updateLink").GetString());
     }
 
+    [Fact]
+    public async Task TheDeviceClaimsTheControllerAsksForReachTheGateway()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        collective.Server.Data.OnDemandClaims = ["hostname", "unknown"];
+        await using var host = await SignInAsync(collective);
+
+        JsonObject? login = null;
+        for (var tries = 0; login == null && tries < 100; tries++, await Task.Delay(100))
+        {
+            lock (collective.Server.Gateways!.Requests)
+            {
+                login = collective.Server.Gateways.Requests.FirstOrDefault(r => r.Method == "login").Params;
+            }
+        }
+
+        var payload = login!["deviceClaimsToken"]!.GetValue<string>().Split('.')[1].Replace('-', '+').Replace('_', '/');
+        var claims = JsonNode.Parse(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')))!.AsObject();
+        Assert.Equal(System.Net.Dns.GetHostName(), claims["hostname"]!.GetValue<string>());
+        Assert.False(claims.ContainsKey("unknown"));
+    }
+
     private static async Task<ServiceHost> SignInAsync(TestCollective collective, Func<JsonElement, bool>? untilState = null)
     {
         var host = await ServiceHost.StartAsync();

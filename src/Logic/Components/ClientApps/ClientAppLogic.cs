@@ -32,7 +32,7 @@ public class ClientAppLogic : IDisposable
     public async Task ProcessAsync()
     {
         var store = _actionCenter.AppShortcutStore;
-        store.Apps = _entitlementApps.Concat(_sitesLogic.ClientAppSource.ClientApps).ToList();
+        store.Apps = _entitlementApps.Concat(_sitesLogic.ClientApps).ToList();
         foreach (var (id, app, instance) in store.TakeLaunches(IsReady))
         {
             await LaunchAsync(id, app, instance).ConfigureAwait(false);

@@ -22,7 +22,8 @@ using Shared.Debug;
 /// credentials, it signs in once by itself. <see cref="ProcessAsync"/> returns true once signed in.
 /// SAML providers sign in through the browser, certificate providers with the chosen certificate
 /// (a PIN prompt first when its key needs one); a controller that asks for a second factor gets it
-/// through the second-factor prompt (code, push), which replaces the first factor's answer.
+/// through the second-factor prompt (code, push, security key with its PIN), which replaces the
+/// first factor's answer.
 /// </summary>
 public class LoginLogic
 {
@@ -88,7 +89,7 @@ public class LoginLogic
         if (mfaAnswer != null && _mfaAction != null)
         {
             Log.Info("Answering the second factor.");
-            StartAttempt(() => LoginWithSecondFactorAsync(mfaAnswer));
+            StartAttempt(() => LoginWithSecondFactorAsync(_mfaAction, mfaAnswer));
             return false;
         }
 
@@ -309,16 +310,15 @@ public class LoginLogic
         await _actionCenter.AddActionAsync(_mfaAction).ConfigureAwait(false);
     }
 
-    private async Task<(bool loggedIn, ErrorMessage? error)> LoginWithSecondFactorAsync(UserActionAnswer answer)
+    private async Task<(bool loggedIn, ErrorMessage? error)> LoginWithSecondFactorAsync(UserAction mfaAction, UserActionAnswer answer)
     {
         try
         {
-            var otp = answer.Kind switch
+            if (!ControllerOtp.TryGetOtp(mfaAction, answer, _loginData.OnBoardingOtpSeed, _certificateFolder, "LoginMfaFido2Pin", out var otp))
             {
-                UserActionAnswerKind.Code => answer.Text,
-                UserActionAnswerKind.Push => null,
-                _ => throw new ErrorMessageException(ControllerOtp.GetOtpErrorMessage(false, true, false)),
-            };
+                return (false, null);
+            }
+
             await _controllerLoginApi.LoginWithOnBoardingOtpAsync(_loginData, otp, () => _attemptAbandoned).ConfigureAwait(false);
             if (_loginData.IdentityProvider is CredentialProvider credentialProvider)
             {

@@ -165,7 +165,7 @@ public class SessionCollectionLogic
         Log.Info($"Starting a session for {profile.ToLogString()}.");
         var secureStorage = _appConfiguration.SecureStorage;
         var tokenProvider = new TokenProvider();
-        var deviceClaimsHandler = new DeviceClaimsHandler();
+        var deviceClaimsHandler = new DeviceClaimsHandler(_systemInformationProvider);
         var certificateProvider = new CertificateProvider(secureStorage, tokenProvider);
         var controllerApi = new ControllerApi(secureStorage, _systemInformationProvider, certificateProvider, tokenProvider, _setup, deviceClaimsHandler, new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds);
         var sessionTelemetry = new SessionTelemetryScope(profile.Name);
@@ -175,7 +175,8 @@ public class SessionCollectionLogic
             _appConfiguration.PlatformTools.CertificateFolder);
         tokenProvider.OnSendLogs += logs => _ = controllerApi.UploadLogsAsync(logs.Id, logs.Hostname, logs.LogsPackagePath)
             .ContinueWith(upload => Log.Warn($"Uploading the logs failed: {upload.Exception?.GetBaseException().Message}"), TaskContinuationOptions.OnlyOnFaulted);
-        var connectedLogicFactory = new ConnectedLogicFactory(controllerApi, tokenProvider, certificateProvider, deviceClaimsHandler, _logPackageHandler, actionCenter, _systemInformationProvider);
+        var connectedLogicFactory = new ConnectedLogicFactory(controllerApi, tokenProvider, certificateProvider, deviceClaimsHandler, _logPackageHandler, actionCenter, _systemInformationProvider,
+            _appConfiguration.PlatformTools.CertificateFolder);
 
         var session = await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory,
             _appConfiguration, _versionUpdateLogic, _statusProvider, new SessionDetailsHandler(), certificateProvider, _appSettings.ClientType,

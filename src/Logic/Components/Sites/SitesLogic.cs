@@ -3,6 +3,7 @@ namespace Shared.Client.Logic.Components.Sites;
 using Shared.Base.Types;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites.Types;
@@ -39,8 +40,10 @@ public class SitesLogic
         _gatewayLogicFactory = gatewayLogicFactory;
     }
 
-    /// <summary>The apps the gateways announce.</summary>
-    public ClientAppSource ClientAppSource { get; } = new();
+    private readonly Dictionary<string, ClientAppSource> _clientAppSources = new();
+
+    /// <summary>The apps the gateways announce, each site's own.</summary>
+    public IEnumerable<ClientApp> ClientApps => _clientAppSources.Values.SelectMany(source => source.ClientApps);
 
     public LogicStatus Status => _gatewayLogics.Values.Any(logic => logic.NeedsUpdate) ? LogicStatus.Working : LogicStatus.Idle;
 
@@ -67,7 +70,7 @@ public class SitesLogic
 
         foreach (var (site, gateway) in wanted.Where(entry => !_gatewayLogics.ContainsKey(entry.Key)))
         {
-            if (_gatewayLogicFactory.CreateGatewayLogic(site, gateway, $"{site}/{gateway}", ClientAppSource) is { } logic)
+            if (_gatewayLogicFactory.CreateGatewayLogic(site, gateway, $"{site}/{gateway}", _clientAppSources.TryGetValue(site, out var source) ? source : _clientAppSources[site] = new()) is { } logic)
             {
                 if (_unreachableSites != null)
                 {

@@ -30,10 +30,13 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private readonly IRemedyActionHandler _remedyActionHandler;
     private readonly ITokenProvider _tokenProvider;
     private readonly LoginData _loginData;
+    private readonly string? _keyFolder;
     private readonly List<UserAction> _actions = new();
 
-    public UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler, ITokenProvider tokenProvider, LoginData loginData)
+    /// <param name="keyFolder">Where the security key of FIDO2 answers is kept.</param>
+    public UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler, ITokenProvider tokenProvider, LoginData loginData, string? keyFolder = null)
     {
+        _keyFolder = keyFolder;
         _actionCenter = actionCenter;
         _remedyActionHandler = remedyActionHandler;
         _tokenProvider = tokenProvider;
@@ -197,9 +200,14 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
 
         return new UserAction(SeedPromptType(seed), mfa.OtpMessage, async (action, answer) =>
         {
+            if (!ControllerOtp.TryGetOtp(action, answer, seed, _keyFolder, "MfaFido2Pin", out var otp))
+            {
+                return true;
+            }
+
             try
             {
-                var response = await _remedyActionHandler.ValidateOnBoardingOtpAsync(Provider, seed, OtpOf(answer), () => !IsPending(action)).ConfigureAwait(false);
+                var response = await _remedyActionHandler.ValidateOnBoardingOtpAsync(Provider, seed, otp, () => !IsPending(action)).ConfigureAwait(false);
                 await mfa.OnNewClaimsTokenAsync(response ?? new PostAuthenticationResponse()).ConfigureAwait(false);
             }
             catch (OnBoardingLoginException)
@@ -215,7 +223,8 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     {
         var (succeed, seed) = await _remedyActionHandler.InitializeOtpSeedAsync(Provider, remedy.RemedyProperties!.ProviderId).ConfigureAwait(false);
         seed = succeed ? seed : new NoSeed(null);
-        return new UserAction(SeedPromptType(seed), remedy.Message, (action, answer) => ValidateOtpAsync(action, remedy, OtpOf(answer), seed), remedy, remedy.GroupId);
+        return new UserAction(SeedPromptType(seed), remedy.Message, (action, answer) =>
+            ControllerOtp.TryGetOtp(action, answer, seed, _keyFolder, "MfaFido2Pin", out var otp) ? ValidateOtpAsync(action, remedy, otp, seed) : Task.FromResult(true), remedy, remedy.GroupId);
     }
 
     private async Task<bool> ValidateOtpAsync(UserAction action, RemedyAction remedy, string? otp, IOtpSeed? seed)
@@ -344,13 +353,6 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         PushOtp => "MfaPush",
         FIDO2Otp => "MfaFido2",
         _ => "Mfa",
-    };
-
-    private static string? OtpOf(UserActionAnswer answer) => answer.Kind switch
-    {
-        UserActionAnswerKind.Code => answer.Text,
-        UserActionAnswerKind.Push => null,
-        _ => throw new ErrorMessageException(ControllerOtp.GetOtpErrorMessage(false, true, false)),
     };
 
     private async Task AddAsync(UserAction action)
