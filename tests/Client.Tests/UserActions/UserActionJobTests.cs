@@ -88,6 +88,8 @@ public class UserActionJobTests
             new() { Name = "alice", Password = "alice-password", IdentityProvider = "local", Sites = ["Site A"] },
             new() { Name = "dave", Password = "dave-password", IdentityProvider = "local", Sites = ["Site A"], Mfa = "Totp", TotpSecret = TotpSecret },
             new() { Name = "frank", Password = "frank-password", IdentityProvider = "local", Sites = ["Site A"], Mfa = "Push" },
+            new() { Name = "gina", Password = "gina-password", IdentityProvider = "local", Sites = ["Site A"], Mfa = "Fido2" },
+            new() { Name = "hank", Password = "hank-password", IdentityProvider = "local", Sites = ["Site A"], Mfa = "Fido2", Fido2PublicKey = Convert.ToBase64String(ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfo()) },
             new() { Name = "erin", Password = "erin-password", IdentityProvider = "sso", Sites = ["Site A"] },
             new() { Name = "carol", IdentityProvider = "certs", Sites = ["Site A"] },
         ],
