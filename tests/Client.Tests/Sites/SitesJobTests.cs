@@ -44,6 +44,22 @@ public class SitesJobTests
     }
 
     [Fact]
+    public async Task AMessageFromTheGatewayBecomesAPromptUntilAnswered()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        await using var host = await SignInAsync(collective);
+        await WaitForStateAsync(host, s => Site(s)?.GetProperty("status").GetString() == "Connected");
+
+        await collective.Server.Gateways!.SendToClientsAsync("display-message", new JsonObject { ["message"] = "Update your system", ["actionIdentifier"] = "update-1" });
+        var state = await WaitForStateAsync(host, s => Prompt(s) != null);
+        await host.InvokeAsync<object?>("respondMessageAsync", Prompt(state)!.Value.GetProperty("id").GetString());
+        await WaitForStateAsync(host, s => Prompt(s) == null);
+    }
+
+    private static JsonElement? Prompt(JsonElement state) => state.GetProperty("pendingActions").EnumerateArray()
+        .Cast<JsonElement?>().FirstOrDefault(action => action!.Value.GetProperty("text").GetString() == "Update your system");
+
+    [Fact]
     public async Task AMessageLargerThanAControlPacketArrivesInFragments()
     {
         await using var collective = await TestCollective.StartAsync();
