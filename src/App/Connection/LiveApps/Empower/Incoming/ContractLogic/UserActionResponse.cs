@@ -1,5 +1,7 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
@@ -17,6 +19,18 @@ internal static class UserActionResponse
 
     public static Task<object?> AnswerFirstAsync(EmpowerIncomingContractLogic context, string typePrefix, UserActionAnswerKind kind, string? text = null) =>
         AnswerAsync(context, context.StatusProvider.GetPendingConsumerActions().OfType<IUserAction>().FirstOrDefault(action => action.Type.StartsWith(typePrefix, StringComparison.Ordinal)), kind, text);
+
+    /// <summary>
+    /// Hands a sign-in request to the pending sign-in prompt and returns the prompt's id.
+    /// </summary>
+    public static Task<object?> SubmitLoginAsync(EmpowerIncomingContractLogic context, LoginRequest request)
+    {
+        var loginAction = context.StatusProvider.GetPendingConsumerActions().FindFirstLoginAction()
+                          ?? throw new ErrorMessageException(DisplayMessages.LoginFailed);
+        loginAction.Submit(request);
+        context.StatusProvider.SendCurrentState();
+        return Task.FromResult<object?>(loginAction.Id);
+    }
 
     private static async Task<object?> AnswerAsync(EmpowerIncomingContractLogic context, IUserAction? action, UserActionAnswerKind kind, string? text)
     {
