@@ -12,13 +12,10 @@ public static class I18NHelper
 {
     private static readonly Dictionary<string, string> _strings = Load();
 
-    public static string Locale { get; private set; } = "en";
-
     public static string Localize(string key) => _strings.TryGetValue(key, out var text) ? text : key;
 
     public static void SetLanguageFromLocale(string locale)
     {
-        Locale = locale;
         if (!locale.StartsWith("en", StringComparison.OrdinalIgnoreCase))
         {
             Log.Info($"No string table for locale '{locale}'; texts stay in English.");

@@ -1,7 +1,8 @@
 // Stand-in for the native proxy engine (sdpproxy) of the VPN client (not the real product): the
 // members the proxy device calls, in managed code. It reads the control packets of each gateway's
-// tunnel and hands them to the control and close callbacks; routes, DNS and PAC settings are only
-// recorded in memory (Instances). There is no HTTP proxying engine.
+// tunnel and hands them to the control and close callbacks. Listen hosts and ports, routes, DNS,
+// PAC and proxy settings are accepted and dropped; the log, error and PAC callbacks are never
+// called. There is no HTTP proxying engine.
 namespace Shared.Proxy;
 
 using System.Collections.Concurrent;
@@ -23,9 +24,6 @@ public static class SdpProxyWrapper
     private static readonly ConcurrentDictionary<IntPtr, SdpProxy> _proxies = new();
     private static long _nextId;
 
-    /// <summary>The proxies not freed yet, with what was set on them.</summary>
-    public static IReadOnlyList<SdpProxy> Instances => _proxies.Values.ToList();
-
     public static IntPtr sdp_proxy_new()
     {
         var handle = (IntPtr)Interlocked.Increment(ref _nextId);
@@ -33,7 +31,9 @@ public static class SdpProxyWrapper
         return handle;
     }
 
-    public static void sdp_proxy_free(IntPtr proxy) => _proxies.TryRemove(proxy, out _);
+    public static void sdp_proxy_free(IntPtr proxy)
+    {
+    }
 
     public static int sdp_proxy_run(IntPtr proxy)
     {
@@ -43,26 +43,19 @@ public static class SdpProxyWrapper
 
     public static void sdp_proxy_stop(IntPtr proxy) => Get(proxy).Stopped.Set();
 
-    public static void sdp_proxy_reset(IntPtr proxy)
-    {
-        var state = Get(proxy);
-        lock (state)
-        {
-            state.Gateways.Clear();
-            state.Routes.Clear();
-            state.ExcludedRoutes.Clear();
-            state.DnsServers.Clear();
-            state.DnsSearchDomains.Clear();
-        }
-    }
+    public static void sdp_proxy_reset(IntPtr proxy) => Update(proxy, state => state.Gateways.Clear());
 
-    public static void sdp_proxy_set_listen_host(IntPtr proxy, string host) => Get(proxy).ListenHost = host;
+    public static void sdp_proxy_set_listen_host(IntPtr proxy, string host)
+    {
+    }
 
     public static void sdp_proxy_set_pac_listen_host(IntPtr proxy, string host)
     {
     }
 
-    public static void sdp_proxy_set_listen_port_range(IntPtr proxy, ushort port, sbyte maxPorts) => Get(proxy).ListenPort = port;
+    public static void sdp_proxy_set_listen_port_range(IntPtr proxy, ushort port, sbyte maxPorts)
+    {
+    }
 
     public static void sdp_proxy_set_pac_listen_port_range(IntPtr proxy, ushort port, sbyte maxPorts)
     {
@@ -80,13 +73,21 @@ public static class SdpProxyWrapper
     {
     }
 
-    public static void sdp_proxy_set_current_pac_script(IntPtr proxy, string pacScript) => Get(proxy).PacScript = pacScript;
+    public static void sdp_proxy_set_current_pac_script(IntPtr proxy, string pacScript)
+    {
+    }
 
-    public static void sdp_proxy_update_current_pac_script(IntPtr proxy, string pacScript) => Get(proxy).PacScript = pacScript;
+    public static void sdp_proxy_update_current_pac_script(IntPtr proxy, string pacScript)
+    {
+    }
 
-    public static void sdp_proxy_set_default_proxy(IntPtr proxy, string hostAndPort) => Get(proxy).DefaultProxy = hostAndPort;
+    public static void sdp_proxy_set_default_proxy(IntPtr proxy, string hostAndPort)
+    {
+    }
 
-    public static void sdp_proxy_add_noproxy_regexp(IntPtr proxy, string regexp) => Update(proxy, state => state.NoProxy.Add(regexp));
+    public static void sdp_proxy_add_noproxy_regexp(IntPtr proxy, string regexp)
+    {
+    }
 
     /// <summary>
     /// Registers the tunnel as a gateway and reads its control packets ([0xfa, subtype, length
@@ -137,26 +138,35 @@ public static class SdpProxyWrapper
         return id;
     }
 
-    public static void sdp_proxy_del_gateway(IntPtr proxy, long gatewayId) => Update(proxy, state =>
+    public static void sdp_proxy_del_gateway(IntPtr proxy, long gatewayId) => Update(proxy, state => state.Gateways.Remove(gatewayId));
+
+    public static void sdp_proxy_add_route(IntPtr proxy, string address, string prefix, long gatewayId)
     {
-        state.Gateways.Remove(gatewayId);
-        state.Routes.RemoveAll(route => route.GatewayId == gatewayId);
-        state.ExcludedRoutes.RemoveAll(route => route.GatewayId == gatewayId);
-    });
+    }
 
-    public static void sdp_proxy_add_route(IntPtr proxy, string address, string prefix, long gatewayId) => Update(proxy, state => state.Routes.Add(($"{address}/{prefix}", gatewayId)));
+    public static void sdp_proxy_del_route(IntPtr proxy, string address, string prefix, long gatewayId)
+    {
+    }
 
-    public static void sdp_proxy_del_route(IntPtr proxy, string address, string prefix, long gatewayId) => Update(proxy, state => state.Routes.Remove(($"{address}/{prefix}", gatewayId)));
+    public static void sdp_proxy_add_excluded_route(IntPtr proxy, string address, string prefix, long gatewayId)
+    {
+    }
 
-    public static void sdp_proxy_add_excluded_route(IntPtr proxy, string address, string prefix, long gatewayId) => Update(proxy, state => state.ExcludedRoutes.Add(($"{address}/{prefix}", gatewayId)));
+    public static void sdp_proxy_del_excluded_route(IntPtr proxy, string address, string prefix, long gatewayId)
+    {
+    }
 
-    public static void sdp_proxy_del_excluded_route(IntPtr proxy, string address, string prefix, long gatewayId) => Update(proxy, state => state.ExcludedRoutes.Remove(($"{address}/{prefix}", gatewayId)));
+    public static void sdp_proxy_add_dns_server(IntPtr proxy, string server)
+    {
+    }
 
-    public static void sdp_proxy_add_dns_server(IntPtr proxy, string server) => Update(proxy, state => state.DnsServers.Add(server));
+    public static void sdp_proxy_add_dns_search_domain(IntPtr proxy, string domain)
+    {
+    }
 
-    public static void sdp_proxy_add_dns_search_domain(IntPtr proxy, string domain) => Update(proxy, state => state.DnsSearchDomains.Add(domain));
-
-    public static void sdp_proxy_setup_dns_rewriter(IntPtr proxy, string dnsServers, string dnsDomains) => Get(proxy).DnsRewriter = (dnsServers, dnsDomains);
+    public static void sdp_proxy_setup_dns_rewriter(IntPtr proxy, string dnsServers, string dnsDomains)
+    {
+    }
 
     private static SdpProxy Get(IntPtr proxy) => _proxies.TryGetValue(proxy, out var state) ? state : throw new ObjectDisposedException("sdpproxy");
 
@@ -194,32 +204,12 @@ public static class SdpProxyWrapper
         return true;
     }
 
-    /// <summary>What the proxy device set on one proxy (lock it to read).</summary>
+    /// <summary>The gateways registered on one proxy (lock it to read) and its stop signal.</summary>
     public sealed class SdpProxy
     {
         public ManualResetEventSlim Stopped { get; } = new();
 
-        public string? ListenHost { get; set; }
-
-        public int ListenPort { get; set; }
-
-        public string PacScript { get; set; } = "";
-
-        public string? DefaultProxy { get; set; }
-
-        public List<string> NoProxy { get; } = new();
-
         /// <summary>Gateway id to site name.</summary>
         public Dictionary<long, string> Gateways { get; } = new();
-
-        public List<(string Route, long GatewayId)> Routes { get; } = new();
-
-        public List<(string Route, long GatewayId)> ExcludedRoutes { get; } = new();
-
-        public List<string> DnsServers { get; } = new();
-
-        public List<string> DnsSearchDomains { get; } = new();
-
-        public (string Servers, string Domains)? DnsRewriter { get; set; }
     }
 }

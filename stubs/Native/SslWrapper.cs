@@ -1,6 +1,7 @@
 // Stand-in for the native TLS shim of the VPN client (not the real product): the members the proxy
 // device calls, in managed code. A tunnel is a TLS connection over TCP to the gateway, with the
 // client certificate of the session and the collective's CA; zlib packing is System.IO.Compression.
+// shim_get_nat_mode always gives null (no NAT mode is detected).
 namespace Shared.Ssl;
 
 using System.Collections.Concurrent;

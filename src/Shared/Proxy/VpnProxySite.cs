@@ -11,6 +11,7 @@ using Shared.Debug;
 using Shared.Vpn;
 using Shared.Client.Spa;
 using Shared.Ssl;
+using Shared.Utility;
 using Shared.Utility.Url;
 using Shared.Extensions;
 using Shared.Utility.Version;

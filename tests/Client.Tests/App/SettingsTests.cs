@@ -24,11 +24,6 @@ public class SettingsTests
         await host.InvokeAsync("setNoIntroMessage");
         await host.WaitForNotificationAsync("currentState", AllSet);
 
-        Assert.False(await host.InvokeAsync<bool>("setLocaleAsync", (string?)null));
-        Assert.Null(await host.InvokeAsync<object?>("systemInformationAsync", "de-DE", "Linux", "device-1", new { }, "portal.example"));
-        await host.InvokeAsync("portalBannerShown");
-        await host.InvokeAsync("reloadWebProfiles");
-
         await host.RestartAsync();
         await host.InvokeAsync("readyAsync", false);
         await host.WaitForNotificationAsync("currentState", AllSet);

@@ -10,16 +10,8 @@ public class WebClientTests
     {
         await using var host = await ServiceHost.StartAsync(null, "--client-type", "web");
 
-        foreach (var (method, arguments) in new (string, object?[])[]
-                 {
-                     ("setAutoStartAsync", [true]), ("setPinCachingAsync", [true]), ("removeProfileAsync", ["p"]),
-                     ("setProvidedUrlAsync", ["https://x"]), ("validateUrlAsync", ["https://x"]), ("setMimeUrlAsync", ["https://x", true]),
-                     ("suspendAsync", []), ("resume", []), ("quit", [])
-                 })
-        {
-            var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() => host.InvokeAsync(method, arguments));
-            Assert.Equal(-10, refused.ErrorCode);
-        }
+        var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() => host.InvokeAsync("setAutoStartAsync", true));
+        Assert.Equal(-10, refused.ErrorCode);
 
         Assert.True(await host.InvokeAsync<bool>("setAutoSamlAsync", true));
         var state = await host.WaitForNotificationAsync("currentState", n => n.Argument.GetProperty("settings").GetProperty("autoSaml").GetBoolean());

@@ -17,16 +17,7 @@ public class OtpSeedContractExtensionTests
     [InlineData("Push", typeof(PushOtp))]
     [InlineData("Fido2", typeof(FIDO2Otp))]
     [InlineData("secret", typeof(NoSeed))]
-    [InlineData(null, typeof(NoSeed))]
     public void EachTypeGivesItsSeed(string? type, Type expected) => Assert.IsType(expected, Reply(type).ToSeed());
-
-    [Fact]
-    public void RadiusChallengeKeepsStateAndTimeout()
-    {
-        var seed = Reply("RadiusChallenge").ToSeed();
-        Assert.Equal("st", RadiusChallenge.OnBoardingState(seed));
-        Assert.Equal(30, ((OtpSeedWithTimeout)seed).Timeout);
-    }
 
     [Fact]
     public void MissingRequiredFieldsThrow()

@@ -28,7 +28,7 @@ using Shared.Client.Tokens;
 using Shared.Telemetry;
 
 /// <summary>
-/// A session of the first commit's <see cref="SessionLogic"/>, ticked by the test, over a
+/// A session of the program's own <see cref="SessionLogic"/>, ticked by the test, over a
 /// controller link whose answers the test sets (a fake <see cref="IControllerApi"/>).
 /// </summary>
 public class SessionRuleTests

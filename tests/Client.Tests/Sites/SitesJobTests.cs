@@ -7,8 +7,8 @@ using Client.Tests.Controller;
 using Client.Tests.Support;
 
 /// <summary>
-/// Sites connect through the stand-in gateways once alice signed in (J12), and what a gateway sends
-/// reaches the client (J13), through the UI link and the real tunnel.
+/// Sites connect through the stand-in gateways once alice signed in, and what a gateway sends
+/// reaches the client, through the UI link and the real tunnel.
 /// </summary>
 public class SitesJobTests
 {
@@ -71,7 +71,7 @@ public class SitesJobTests
         var response = Assert.Single(await collective.Server.Gateways!.SendToClientsAsync("otel-config",
             new JsonObject { ["collectorIpv4"] = "127.0.0.1", ["collectorPort"] = 4317, ["padding"] = padding }));
 
-        Assert.True(response.ContainsKey("result"), response.ToJsonString());
+        Assert.True(response.TryGetPropertyValue("result", out var result) && result is null, response.ToJsonString());
     }
 
     private static async Task<ServiceHost> SignInAsync(TestCollective collective)

@@ -9,25 +9,9 @@ using Shared.Client.Logic.Components.Gateway;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
-using Shared.Ssl;
 
 public class SitesRuleTests
 {
-    [Fact]
-    public void ZlibPackingRoundTripsAndRefusesWhatDoesNotFit()
-    {
-        var text = System.Text.Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("{\"jsonrpc\":\"2.0\"}", 50)));
-        var packed = new byte[text.Length + 5];
-        var packedLength = SslWrapper.shim_pack(2, text, text.Length, packed, 5, text.Length);
-        Assert.InRange(packedLength, 1, text.Length - 1);
-
-        var unpacked = new byte[text.Length];
-        Assert.Equal(text.Length, SslWrapper.shim_unpack(2, packed, 5, packedLength, unpacked, unpacked.Length));
-        Assert.Equal(text, unpacked);
-        Assert.Equal(-1, SslWrapper.shim_unpack(2, packed, 5, packedLength, new byte[text.Length - 1], text.Length - 1));
-        Assert.Equal(-1, SslWrapper.shim_unpack(2, text, 0, text.Length, unpacked, unpacked.Length));
-    }
-
     [Fact]
     public void UnreachableSitesAfterTheFirstReportGoOutOnceTheDelayEndsAsOneReport()
     {

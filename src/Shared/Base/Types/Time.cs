@@ -5,7 +5,7 @@ namespace Shared.Base.Types;
 /// <summary>
 /// A point in time, in seconds since the process started (monotonic).
 /// </summary>
-public readonly struct Time : IComparable<Time>
+public readonly struct Time
 {
     private static readonly Stopwatch _sinceStart = Stopwatch.StartNew();
 
@@ -18,15 +18,9 @@ public readonly struct Time : IComparable<Time>
 
     public static Time GetTimeInSecondsSinceStart() => new(_sinceStart.Elapsed.TotalSeconds);
 
-    public int CompareTo(Time other) => Seconds.CompareTo(other.Seconds);
-
     public static Time operator +(Time time, TimePassed passed) => new(time.Seconds + passed.Seconds);
 
     public static TimePassed operator -(Time a, Time b) => a.Seconds - b.Seconds;
-
-    public static bool operator <(Time a, Time b) => a.Seconds < b.Seconds;
-
-    public static bool operator >(Time a, Time b) => a.Seconds > b.Seconds;
 
     public static bool operator <=(Time a, Time b) => a.Seconds <= b.Seconds;
 

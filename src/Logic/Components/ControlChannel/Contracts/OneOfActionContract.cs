@@ -2,20 +2,8 @@ namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
 
 using System.Text.Json.Serialization;
 
-public class OneOfActionContract
+public class OneOfActionContract : RemedyContract
 {
     [JsonPropertyName("type")]
     public string? Type { get; set; }
-
-    [JsonPropertyName("message")]
-    public string? Message { get; set; }
-
-    [JsonPropertyName("actionIdentifier")]
-    public string? ActionIdentifier { get; set; }
-
-    [JsonPropertyName("claimSuffix")]
-    public string? ClaimSuffix { get; set; }
-
-    [JsonPropertyName("providerId")]
-    public Guid ProviderId { get; set; }
 }
