@@ -92,6 +92,8 @@ public class SettingsManager : ISettingsManager
         Store.Set("confirmedMessagesOfTheDay", Store.Get<List<string>>("confirmedMessagesOfTheDay").AddIfNotPresent(messageOfTheDay));
     }
 
+    public bool IsMessageOfTheDayConfirmed(string messageOfTheDay) => Store.Get<List<string>>("confirmedMessagesOfTheDay")?.Contains(messageOfTheDay) == true;
+
     public void Wipe()
     {
         Store.Replace(new());

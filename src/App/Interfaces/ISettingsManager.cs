@@ -33,5 +33,7 @@ public interface ISettingsManager
 
     void AddOrUpdateConfirmedMessageOfTheDay(string messageOfTheDay);
 
+    bool IsMessageOfTheDayConfirmed(string messageOfTheDay);
+
     void Wipe();
 }

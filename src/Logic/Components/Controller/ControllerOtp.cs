@@ -41,7 +41,7 @@ public static class ControllerOtp
         var key = new Fido2Key(keyFolder) { Pin = answer.Kind == UserActionAnswerKind.Fido2Pin ? answer.Text ?? "" : null };
         if (key.PinRequired)
         {
-            action.Type = pinType;
+            action.Open(pinType);
             return false;
         }
 
@@ -52,7 +52,7 @@ public static class ControllerOtp
         }
         catch (CryptographicException)
         {
-            action.Type = pinType;
+            action.Open(pinType);
             throw new ErrorMessageException(I18NHelper.Localize("InvalidPin"));
         }
     }

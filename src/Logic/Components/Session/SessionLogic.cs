@@ -1110,6 +1110,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
             _userActionLifeCycleLogic = _connectedLogicFactory.CreateUserActionLifeCycleLogic(_loginData);
             // Actions kept during login are handed over before the sites and client apps exist.
+            _loginData.Consumables.RemoveAll(consumable => consumable is MotdConsumable motd && _settingsManager.IsMessageOfTheDayConfirmed(motd.MessageOfTheDay));
             await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables);
 
             _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic, _siteStatusProvider);

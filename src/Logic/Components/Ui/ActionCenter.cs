@@ -72,28 +72,6 @@ public class ActionCenter : IActionCenter
     }
 
     /// <summary>
-    /// Puts <paramref name="next"/> where <paramref name="action"/> was (a prompt that moves on, or
-    /// back).
-    /// </summary>
-    public async Task ReplaceActionAsync(IAction action, IAction next)
-    {
-        lock (_actions)
-        {
-            var index = _actions.IndexOf(action);
-            if (index < 0)
-            {
-                _actions.Add(next);
-            }
-            else
-            {
-                _actions[index] = next;
-            }
-        }
-
-        await NotifyUpdatedAsync().ConfigureAwait(false);
-    }
-
-    /// <summary>
     /// The UI shows (or stops showing) the prompt: of a group of alternatives only one is active.
     /// </summary>
     public async Task<bool> SetActiveAsync(string id, bool active)
@@ -121,8 +99,8 @@ public class ActionCenter : IActionCenter
         switch (GetUserActionFromId(id))
         {
             case UserAction { Previous: { } previous } action:
-                previous.ErrorMessage = null;
-                await ReplaceActionAsync(action, previous).ConfigureAwait(false);
+                (action.Type, action.Previous, action.ErrorMessage) = (previous, null, null);
+                await NotifyUpdatedAsync().ConfigureAwait(false);
                 return true;
             case UserAction { Active: true } action:
                 return await SetActiveAsync(action.Id, false).ConfigureAwait(false);

@@ -48,9 +48,9 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     public async Task ConsumeAsync(IConsumable consumable)
     {
         Log.Debug($"Consuming '{consumable.GetType().Name}'.");
-        if (consumable is PasswordWarningConsumable)
+        if (consumable is PasswordWarningConsumable or ProfileConfigurationUpdateConsumable)
         {
-            await RemoveRequestsAsync(typeof(PasswordExpirationAction)).ConfigureAwait(false);
+            await RemoveRequestsAsync(consumable.GetType()).ConfigureAwait(false);
         }
 
         var action = consumable switch
@@ -144,6 +144,9 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         }
     }
 
+    /// <summary>
+    /// Asked for while the provider still holds a password, the controller refused that password.
+    /// </summary>
     private UserAction RenewalPrompt(TokenRenewalConsumable renewal)
     {
         var type = Provider switch
@@ -181,7 +184,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
 
             renewal.TokenRenewalCompleted();
             return await DoneAsync(action).ConfigureAwait(false);
-        }, renewal);
+        }, renewal) { ErrorMessage = Provider is CredentialProvider { Credentials.Password: not null } ? new ErrorMessage(DisplayMessages.InvalidPassword) : null };
     }
 
     private async Task<UserAction?> RenewalMfaPromptAsync(RenewalMfaConsumable mfa)
@@ -242,12 +245,18 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         return await DoneAsync(action).ConfigureAwait(false);
     }
 
-    private async Task<UserAction> EnterPasswordPromptAsync(RemedyAction remedy)
+    private async Task<UserAction?> EnterPasswordPromptAsync(RemedyAction remedy)
     {
         var providerId = remedy.RemedyProperties?.ProviderId ?? Guid.Empty;
         var provider = providerId == Guid.Empty || providerId == Provider.Id
             ? Provider
-            : IdentityProvider.CreateDefaultProviderFromContract(await _remedyActionHandler.FetchIdentityProviderByIdAsync(providerId).ConfigureAwait(false));
+            : await _remedyActionHandler.FetchIdentityProviderByIdAsync(providerId).ConfigureAwait(false) is { } details ? IdentityProvider.CreateDefaultProviderFromContract(details) : null;
+        if (provider == null)
+        {
+            Log.Warn($"Identity provider '{providerId}' of the remedy could not be fetched.");
+            return null;
+        }
+
         var type = provider switch
         {
             CertificateIdentityProvider => "EnterPasswordCertificate",
@@ -309,7 +318,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
 
         if (certificate.PinRequired)
         {
-            action.Type = pinType;
+            action.Open(pinType);
             return null;
         }
 
@@ -320,7 +329,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         catch (CryptographicException)
         {
             certificate.RemoveCertificatePin();
-            action.Type = pinType;
+            action.Open(pinType);
             throw new ErrorMessageException(I18NHelper.Localize("InvalidPin"));
         }
     }

@@ -40,9 +40,18 @@ public class UserAction : IUserAction
     public bool Active { get; set; }
 
     /// <summary>
-    /// The prompt that back returns to.
+    /// The type of the prompt that back returns to.
     /// </summary>
-    public UserAction? Previous { get; set; }
+    public string? Previous { get; set; }
+
+    /// <summary>
+    /// Becomes the prompt of <paramref name="type"/>, opened from this one: back returns to this one.
+    /// </summary>
+    public void Open(string type)
+    {
+        Previous ??= Type;
+        Type = type;
+    }
 
     public async Task<bool> AnswerAsync(UserActionAnswer answer)
     {
