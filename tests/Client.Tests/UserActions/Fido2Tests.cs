@@ -4,8 +4,9 @@ using Shared.Client.Resources;
 using static UserActionJobTests;
 
 /// <summary>
-/// The security key as second factor at sign-in: its PIN is asked for, a wrong one keeps the PIN
-/// prompt with its error, and a key other than the user's registered one is refused.
+/// The security key as second factor at sign-in: its PIN is asked for, back leads to the key's
+/// prompt, a wrong PIN keeps the PIN prompt with its error, and a key other than the user's
+/// registered one is refused.
 /// </summary>
 public class Fido2Tests
 {
@@ -17,6 +18,13 @@ public class Fido2Tests
         UseKey(host, "1234");
 
         await host.InvokeAsync<string>("loginCredentialsAsync", "gina", "gina-password", false, false);
+        await WaitForStateAsync(host, s => Action(s, "LoginMfaFido2") != null);
+        await host.InvokeAsync<bool>("loginMfaFido2Async");
+        var pin = Action(await WaitForStateAsync(host, s => Action(s, "LoginMfaFido2Pin") != null), "LoginMfaFido2Pin")!.Value;
+
+        // Back from the PIN prompt leads to the prompt it was opened from.
+        host.ClearNotifications();
+        Assert.True(await host.InvokeAsync<bool>("triggerUserActionBackAsync", pin.GetProperty("id").GetString()));
         await WaitForStateAsync(host, s => Action(s, "LoginMfaFido2") != null);
         await host.InvokeAsync<bool>("loginMfaFido2Async");
         await WaitForStateAsync(host, s => Action(s, "LoginMfaFido2Pin") != null);

@@ -78,6 +78,19 @@ public class UserActionJobTests
         host.ClearNotifications();
         Assert.True(await host.InvokeAsync<bool>("respondMotdAsync", motd.GetProperty("id").GetString()));
         await WaitForStateAsync(host, s => Action(s, "MessageOfTheDay") == null);
+
+        // Confirmed, it is not shown again; a changed one is.
+        foreach (var (message, shown) in new[] { ("Welcome", false), ("Welcome back", true) })
+        {
+            collective.Server.Data.MessageOfTheDay = message;
+            host.ClearNotifications();
+            await host.InvokeAsync("logout");
+            await WaitForStateAsync(host, s => Action(s, "LoginCredentials") != null);
+            host.ClearNotifications();
+            await host.InvokeAsync<string>("loginCredentialsAsync", "alice", "alice-password", false, false);
+            await WaitForStateAsync(host, s => Status(s) == "Connected");
+            Assert.Equal(shown, host.Notifications.Any(n => n.Method == "currentState" && Action(n.Argument, "MessageOfTheDay") != null));
+        }
     }
 
     internal static Task<TestCollective> StartCollectiveAsync() => TestCollective.StartAsync(new CollectiveData

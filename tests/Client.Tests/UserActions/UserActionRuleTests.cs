@@ -109,7 +109,7 @@ public class UserActionRuleTests
     }
 
     [Fact]
-    public async Task APasswordWarningIsReplacedAndWithdrawnByItsActionType()
+    public async Task APasswordWarningOrProfileConfigurationIsReplacedAndWithdrawnByItsType()
     {
         var (actionCenter, logic) = Create(Fake<IRemedyActionHandler>.Create().Object);
         await logic.ConsumeAsync(new PasswordWarningConsumable("Expires in 3 days", null));
@@ -117,6 +117,20 @@ public class UserActionRuleTests
         Assert.Equal("Expires in 2 days", Assert.Single(actionCenter.GetPendingConsumerActions()).Text);
 
         await logic.RemoveRequestsAsync(typeof(PasswordExpirationAction));
+        Assert.Empty(actionCenter.GetPendingConsumerActions());
+
+        var applied = "";
+        await logic.ConsumeAsync(new ProfileConfigurationUpdateConsumable(() => Task.FromResult(applied += "older")));
+        await logic.ConsumeAsync(new ProfileConfigurationUpdateConsumable(() => Task.FromResult(applied += "newer")));
+        Assert.True(await ((UserAction)Assert.Single(actionCenter.GetPendingConsumerActions())).AnswerAsync(new UserActionAnswer(UserActionAnswerKind.Confirm, null)));
+        Assert.Equal("newer", applied);
+    }
+
+    [Fact]
+    public async Task APasswordRemedyOfAProviderThatCannotBeFetchedRaisesNoPrompt()
+    {
+        var (actionCenter, logic) = Create(Fake<IRemedyActionHandler>.Create().Object);
+        await logic.ConsumeAsync(new RemedyEnterPassword("Enter your password", new RemedyProperties("pw", Guid.NewGuid(), "Password"), "p1"), new ConsumableProperties());
         Assert.Empty(actionCenter.GetPendingConsumerActions());
     }
 
@@ -134,6 +148,10 @@ public class UserActionRuleTests
         Assert.True(renewed);
         Assert.Equal("new-password", ((CredentialProvider)_loginData.IdentityProvider).Credentials?.Password);
         Assert.Empty(actionCenter.GetPendingConsumerActions());
+
+        // Asked again, the controller refused that password.
+        await logic.ConsumeAsync(new TokenRenewalConsumable(() => { }));
+        Assert.Equal(DisplayMessages.InvalidPassword, ((UserAction)Assert.Single(actionCenter.GetPendingConsumerActions())).ErrorMessage?.Message);
     }
 
     private readonly LoginData _loginData = new()
