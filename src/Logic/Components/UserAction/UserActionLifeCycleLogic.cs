@@ -145,7 +145,8 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     }
 
     /// <summary>
-    /// Asked for while the provider still holds a password, the controller refused that password.
+    /// Asked for while the provider still holds a password, the controller refused that password:
+    /// the prompt says so.
     /// </summary>
     private UserAction RenewalPrompt(TokenRenewalConsumable renewal)
     {
