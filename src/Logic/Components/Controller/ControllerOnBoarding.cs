@@ -10,11 +10,11 @@ using Shared.Cryptography;
 public static class ControllerOnBoarding
 {
     /// <summary>
-    /// The key of the user that the provider signs in (only credential providers know it before
-    /// signing in); null when there is none.
+    /// The key of the user that a credential provider signs in, or of the provider for the others
+    /// (they know their user only once signed in); null when there is none.
     /// </summary>
     public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, IdentityProvider provider, DeviceInfo deviceInfo) =>
-        DistinguishedOnBoardingCookieKey(caCertificate, (provider as CredentialProvider)?.Credentials?.Username, deviceInfo);
+        DistinguishedOnBoardingCookieKey(caCertificate, provider is CredentialProvider credentials ? credentials.Credentials?.Username : provider.Name, deviceInfo);
 
     public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, string? username, DeviceInfo deviceInfo) =>
         string.IsNullOrEmpty(caCertificate) || string.IsNullOrEmpty(username) ? null : $"{GetOnBoardingPrefix(caCertificate)}{username.ToLowerInvariant()}@{deviceInfo?.DeviceId}";
