@@ -25,7 +25,11 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
     /// Raised when the device changed so that its claims, and the entitlements that rest on them,
     /// must be renewed.
     /// </summary>
-    public event Action? DeviceClaimsNeedUpdate;
+    public event Action? DeviceClaimsNeedUpdate
+    {
+        add => _systemInformationProvider?.DeviceInfoChanged += value;
+        remove => _systemInformationProvider?.DeviceInfoChanged -= value;
+    }
 
     public event Action<DeviceClaimsToken?>? DeviceClaimsUpdated;
 

@@ -24,6 +24,8 @@ public class SystemInformationProvider : ISystemInformationProvider
 
     public DeviceInfo DeviceInfo { get; }
 
+    public event Action? DeviceInfoChanged;
+
     public Task<IEnumerable<NetworkInterface>> GetFilteredNetworkInterfacesAsync() =>
         Task.FromResult<IEnumerable<NetworkInterface>>(NetworkInterface.GetAllNetworkInterfaces()
             .Where(networkInterface => networkInterface.OperationalStatus == OperationalStatus.Up
@@ -39,9 +41,14 @@ public class SystemInformationProvider : ISystemInformationProvider
 
     public void SetWebInformation(string locale, string os, string deviceId, object browser)
     {
+        var changed = (DeviceInfo.Locale, DeviceInfo.Os, DeviceInfo.DeviceId) != (locale, os, deviceId);
         DeviceInfo.Locale = locale;
         DeviceInfo.Os = os;
         DeviceInfo.DeviceId = deviceId;
         DeviceInfo.Browser = browser;
+        if (changed)
+        {
+            DeviceInfoChanged?.Invoke();
+        }
     }
 }

@@ -6,6 +6,11 @@ public interface ISystemInformationProvider
 {
     DeviceInfo DeviceInfo { get; }
 
+    /// <summary>
+    /// Raised when the UI gives another locale, OS or device id.
+    /// </summary>
+    event Action? DeviceInfoChanged;
+
     Task<IEnumerable<NetworkInterface>> GetFilteredNetworkInterfacesAsync();
 
     Task<IEnumerable<string>> GetFilteredDnsSuffixesAsync();
