@@ -23,10 +23,20 @@ public class CertificateIdentityProvider : IdentityProvider
 
     /// <summary>
     /// Signs the proof for the controller of <paramref name="controllerUrl"/> (its address and the
-    /// time, so a proof is not taken elsewhere or later) with the selected certificate.
+    /// time, so a proof is not taken elsewhere or later) with the selected certificate; its PIN is
+    /// forgotten afterwards unless <paramref name="keepPin"/>.
     /// </summary>
-    public string SignProof(Uri? controllerUrl) =>
-        (SecureCertificate ?? throw new InvalidOperationException("No certificate is selected.")).Sign($"{controllerUrl?.Host}:{controllerUrl?.Port}|{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
+    public string SignProof(Uri? controllerUrl, bool keepPin)
+    {
+        var certificate = SecureCertificate ?? throw new InvalidOperationException("No certificate is selected.");
+        var proof = certificate.Sign($"{controllerUrl?.Host}:{controllerUrl?.Port}|{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
+        if (!keepPin)
+        {
+            certificate.RemoveCertificatePin();
+        }
+
+        return proof;
+    }
 
     protected override void FillAuthenticationContract(LoginContract contract) => contract.SignedData = SignedData;
 }

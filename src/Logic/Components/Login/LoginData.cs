@@ -24,4 +24,9 @@ public class LoginData
     /// The controller's keep-me-signed-in policy; Disabled means no credentials are remembered.
     /// </summary>
     public Toggle? ForceKeepMeSignedIn { get; set; }
+
+    /// <summary>
+    /// Whether a certificate's PIN is kept for later proofs (the user's PIN caching setting).
+    /// </summary>
+    public Func<bool> PinCaching { get; set; } = () => true;
 }

@@ -315,7 +315,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
 
         try
         {
-            return provider.SignProof(_loginData.ControllerUrl.Url);
+            return provider.SignProof(_loginData.ControllerUrl.Url, _loginData.PinCaching());
         }
         catch (CryptographicException)
         {
