@@ -47,6 +47,11 @@ public class LoginLogic
     private UserAction? _pinAction;
     private UserActionAnswer? _mfaAnswer;
 
+    /// <summary>
+    /// A dropped sign-in ended signed in: its user and entitlements are forgotten.
+    /// </summary>
+    public event Action? OnAttemptDropped;
+
     /// <param name="credentialsKey">The key remembered credentials are stored under (the profile).</param>
     /// <param name="cryptoKey">The key that protects remembered credentials.</param>
     /// <param name="caFingerprint">The profile's CA fingerprint, checked when the CA certificate is fetched again.</param>
@@ -258,6 +263,7 @@ public class LoginLogic
             {
                 // Forget the tokens of the dropped sign-in; the next attempt starts afresh.
                 _controllerLoginApi.CleanUp();
+                OnAttemptDropped?.Invoke();
             }
 
             return false;
@@ -409,7 +415,7 @@ public class LoginLogic
     {
         try
         {
-            return provider.SignProof(_loginData.ControllerUrl.Url);
+            return provider.SignProof(_loginData.ControllerUrl.Url, _loginData.PinCaching());
         }
         catch (CryptographicException e)
         {

@@ -277,6 +277,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             ControllerUrl = profile.ControllerUrl,
             IdentityProvider = profile.IdentityProvider
         };
+        _loginData.PinCaching = () => _statusProvider.AppSettings.PinCaching;
 
         // Every subscription made here is removed again in DisposeAsync. Add and remove handlers
         // in pairs.
@@ -1080,6 +1081,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 () => _statusProvider.ShouldAutoLogin,
                 _clientType == ClientType.Sso
             );
+            _loginLogic.OnAttemptDropped += SessionDetailsHandler.CleanUp;
 
             return;
         }
