@@ -214,6 +214,19 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
             {
                 mfa.OnAuthenticationExpired();
             }
+            catch (IOException e)
+            {
+                // Without another collective to take over, the prompt stays to try again.
+                if (!await mfa.OnCollectiveFailoverAsync().ConfigureAwait(false))
+                {
+                    throw new ErrorMessageException(e.Message);
+                }
+            }
+            catch (Shared.Http.Exceptions.HttpException e)
+            {
+                Log.Warn($"The controller refused the second factor: {e.Message}");
+                mfa.OnLogout();
+            }
 
             return await DoneAsync(action).ConfigureAwait(false);
         }, mfa);
