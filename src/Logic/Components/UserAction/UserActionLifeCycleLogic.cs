@@ -214,7 +214,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
             {
                 mfa.OnAuthenticationExpired();
             }
-            catch (IOException e)
+            catch (Exception e) when (e is IOException or Shared.Ssl.Exceptions.CertificateInvalidException)
             {
                 // Without another collective to take over, the prompt stays to try again.
                 if (!await mfa.OnCollectiveFailoverAsync().ConfigureAwait(false))
@@ -222,7 +222,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
                     throw new ErrorMessageException(e.Message);
                 }
             }
-            catch (Shared.Http.Exceptions.HttpException e)
+            catch (Exception e) when (e is Shared.Http.Exceptions.HttpException or ApiVersionIncompatibleException)
             {
                 Log.Warn($"The controller refused the second factor: {e.Message}");
                 mfa.OnLogout();
