@@ -125,22 +125,65 @@ public class UpkeepJobTests
     public async Task TheDeviceClaimsTheControllerAsksForReachTheGateway()
     {
         await using var collective = await TestCollective.StartAsync();
-        collective.Server.Data.OnDemandClaims = ["hostname", "unknown"];
+        collective.Server.Data.OnDemandClaims = ["hostname", "locale", "unknown"];
         await using var host = await SignInAsync(collective);
 
-        JsonObject? login = null;
-        for (var tries = 0; login == null && tries < 100; tries++, await Task.Delay(100))
+        var claims = await DeviceClaimsAsync(collective, "login");
+        Assert.Equal(System.Net.Dns.GetHostName(), claims["hostname"]!.GetValue<string>());
+        Assert.False(claims.ContainsKey("unknown"));
+
+        // Another locale from the UI renews the claims the gateway holds.
+        await host.InvokeAsync<object?>("systemInformationAsync", "fr-FR", "Linux", "device-1", new { }, "portal.example");
+        Assert.Equal("fr-FR", (await DeviceClaimsAsync(collective, "update-tokens"))["locale"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task TheClientMovesToTheNextCaOfTheController()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        collective.Server.Data.NextCa = true;
+        collective.Server.Data.EntitlementTokenSeconds = 4;
+        await RestartAsync(collective);
+        await using var host = await SignInAsync(collective);
+
+        // The controller now shows a certificate of its next CA, which signs the tokens too: the
+        // client moves to it, and the user renews the claims the new CA did not sign.
+        collective.Server.Data.Sites[0].Entitlements = [new EntitlementEntry { Name = "Wiki" }];
+        await RestartAsync(collective, onNextCa: true);
+        var renewal = Action(await StateAsync(host, s => Action(s, "RenewCredentials") != null), "RenewCredentials")!.Value.GetProperty("id").GetString();
+        Assert.True(await host.InvokeAsync<bool>("respondRenewCredentialsAsync", renewal, "alice-password"));
+        await StateAsync(host, s => Entitlement(s) == "Wiki");
+    }
+
+    /// <summary>Starts the collective again on its port with its data as it is now.</summary>
+    private static async Task RestartAsync(TestCollective collective, bool onNextCa = false)
+    {
+        var server = collective.Server;
+        File.WriteAllText(Path.Combine(server.DataFolder, "collective.json"), JsonSerializer.Serialize(server.Data, CollectiveData.Json));
+        await server.DisposeAsync();
+        if (onNextCa)
+        {
+            File.Copy(Path.Combine(server.DataFolder, "next-ca.pem"), Path.Combine(server.DataFolder, "ca.pem"), true);
+            File.Copy(Path.Combine(server.DataFolder, "next-ca.key"), Path.Combine(server.DataFolder, "ca.key"), true);
+        }
+
+        await server.StartAsync(server.DataFolder, server.ControllerUrl.Port);
+    }
+
+    /// <summary>The device claims of the first request of this method the gateway got.</summary>
+    private static async Task<JsonObject> DeviceClaimsAsync(TestCollective collective, string method)
+    {
+        JsonObject? request = null;
+        for (var tries = 0; request == null && tries < 100; tries++, await Task.Delay(100))
         {
             lock (collective.Server.Gateways!.Requests)
             {
-                login = collective.Server.Gateways.Requests.FirstOrDefault(r => r.Method == "login").Params;
+                request = collective.Server.Gateways.Requests.FirstOrDefault(r => r.Method == method && r.Params["deviceClaimsToken"] != null).Params;
             }
         }
 
-        var payload = login!["deviceClaimsToken"]!.GetValue<string>().Split('.')[1].Replace('-', '+').Replace('_', '/');
-        var claims = JsonNode.Parse(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')))!.AsObject();
-        Assert.Equal(System.Net.Dns.GetHostName(), claims["hostname"]!.GetValue<string>());
-        Assert.False(claims.ContainsKey("unknown"));
+        var payload = request!["deviceClaimsToken"]!.GetValue<string>().Split('.')[1].Replace('-', '+').Replace('_', '/');
+        return JsonNode.Parse(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')))!.AsObject();
     }
 
     private static async Task<ServiceHost> SignInAsync(TestCollective collective, Func<JsonElement, bool>? untilState = null)
