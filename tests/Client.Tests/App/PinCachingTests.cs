@@ -1,5 +1,6 @@
 namespace Client.Tests.App;
 
+using System.Text.Json.Nodes;
 using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
@@ -14,6 +15,7 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.IdentityProviders;
+using static Client.Tests.UserActions.UserActionJobTests;
 
 public class PinCachingTests
 {
@@ -43,5 +45,23 @@ public class PinCachingTests
         {
             Directory.Delete(folder, true);
         }
+    }
+
+    [Fact]
+    public async Task WithPinCachingOffARenewalAsksForThePinAgain()
+    {
+        await using var collective = await StartCollectiveAsync();
+        await using var host = await StartAtPromptAsync(collective, "certs", "LoginCertificate");
+        await host.InvokeAsync<bool>("setPinCachingAsync", false);
+        await host.InvokeAsync<string>("loginCertificateAsync", AddCertificate(collective, host, "carol", "1234"));
+        await WaitForStateAsync(host, s => Action(s, "LoginCertificatePin") != null);
+        await host.InvokeAsync<bool>("loginCertificatePinAsync", "1234");
+        await WaitForStateAsync(host, s => Status(s) == "Connected");
+
+        // The gateway ends the session's claims: renewing them takes the PIN again.
+        await collective.Server.Gateways!.SendToClientsAsync("session-removed", new JsonObject { ["reason"] = "ended" });
+        var renewal = Action(await WaitForStateAsync(host, s => Action(s, "RenewCertificate") != null), "RenewCertificate")!.Value.GetProperty("id").GetString();
+        Assert.True(await host.InvokeAsync<bool>("respondRenewCertificateAsync", renewal));
+        await WaitForStateAsync(host, s => Action(s, "RenewCertificatePin") != null);
     }
 }

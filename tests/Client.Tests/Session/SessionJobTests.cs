@@ -77,13 +77,14 @@ public class SessionJobTests
         await using var host = await StartAtPromptAsync(collective);
         await AnswerAsync(host, "alice-password", s => Status(s) == "Connected", rememberMe: true);
 
-        // Auto login withdrawn: the prompt stays.
+        // Auto login withdrawn: the prompt stays, and the dropped sign-in leaves no user.
         await host.RestartAsync();
         await host.InvokeAsync("readyAsync", true);
-        Assert.False(await host.InvokeAsync<bool>("cancelAutoLoginAsync"));
         await WaitForStateAsync(host, s => LoginAction(s) != null);
+        Assert.False(await host.InvokeAsync<bool>("cancelAutoLoginAsync"));
         await Task.Delay(1000);
         Assert.DoesNotContain(host.Notifications, n => n.Method == "currentState" && Status(n.Argument) != "Idle");
+        Assert.Equal(JsonValueKind.Null, host.Notifications.Last(n => n.Method == "currentState").Argument.GetProperty("username").ValueKind);
 
         await host.RestartAsync();
         await host.InvokeAsync("readyAsync", true);

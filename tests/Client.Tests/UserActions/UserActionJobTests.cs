@@ -22,6 +22,7 @@ public class UserActionJobTests
     public async Task SignInThroughTheBrowser()
     {
         await using var collective = await StartCollectiveAsync();
+        collective.Server.Data.Users.Find(user => user.Name == "erin")!.OnBoardingOtp = "123456";
         await using var host = await StartAtPromptAsync(collective, "sso", "LoginSaml");
 
         await host.InvokeAsync<string>("loginSamlAsync");
@@ -29,9 +30,21 @@ public class UserActionJobTests
         using var browser = new SamlBrowser(collective.Server.Ca);
         Assert.Equal(HttpStatusCode.Unauthorized, await browser.SignInAsync(link, "erin", "wrong"));
         Assert.Equal(HttpStatusCode.OK, await browser.SignInAsync(link, "erin", "erin-password"));
+        await WaitForStateAsync(host, s => Action(s, "LoginMfaCode") != null);
+        await host.InvokeAsync<bool>("loginMfaCodeAsync", "123456");
 
         var state = await WaitForStateAsync(host, s => Status(s) == "Connected");
         Assert.Equal("erin", state.GetProperty("username").GetString());
+
+        // The device is on-boarded: signing in again asks for no code.
+        host.ClearNotifications();
+        await host.InvokeAsync("logout");
+        await WaitForStateAsync(host, s => Action(s, "LoginSaml") != null);
+        host.ClearNotifications();
+        await host.InvokeAsync<string>("loginSamlAsync");
+        Assert.Equal(HttpStatusCode.OK, await browser.SignInAsync((await host.WaitForNotificationAsync("samlLink")).Argument.GetString()!, "erin", "erin-password"));
+        await WaitForStateAsync(host, s => Status(s) == "Connected");
+        Assert.DoesNotContain(host.Notifications, n => n.Method == "currentState" && Action(n.Argument, "LoginMfaCode") != null);
     }
 
     [Fact]
@@ -63,6 +76,30 @@ public class UserActionJobTests
 
         var state = await WaitForStateAsync(host, s => Status(s) == "Connected");
         Assert.Equal("dave", state.GetProperty("username").GetString());
+    }
+
+    [Fact]
+    public async Task ASecondFactorAskedForInTheSessionRenewsItsClaimsOrSignsOutWhenRefused()
+    {
+        foreach (var refused in new[] { false, true })
+        {
+            await using var collective = await StartCollectiveAsync();
+            await using var host = await StartAtPromptAsync(collective, "local", "LoginCredentials");
+            await host.InvokeAsync<string>("loginCredentialsAsync", "alice", "alice-password", true, false);
+            await WaitForStateAsync(host, s => Status(s) == "Connected");
+            (collective.Server.Data.Users[0].Mfa, collective.Server.Data.Users[0].TotpSecret) = ("Totp", TotpSecret);
+
+            // The gateway ends the session's claims; the controller asks for a second factor to renew them.
+            await collective.Server.Gateways!.SendToClientsAsync("session-removed", new System.Text.Json.Nodes.JsonObject { ["reason"] = "ended" });
+            var id = Action(await WaitForStateAsync(host, s => Action(s, "Mfa") != null), "Mfa")!.Value.GetProperty("id").GetString();
+            Assert.False(await host.InvokeAsync<bool>("respondMfaCodeAsync", id, "000000"));
+            await WaitForStateAsync(host, s => Action(s, "Mfa")?.GetProperty("error").GetString() != null);
+
+            host.ClearNotifications();
+            collective.Server.Data.MaxApiVersion = refused ? 1 : 20;
+            Assert.True(await host.InvokeAsync<bool>("respondMfaCodeAsync", id, SignInRoutes.Totp(TotpSecret, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30)));
+            await WaitForStateAsync(host, s => refused ? Action(s, "LoginCredentials") != null : Status(s) == "Connected" && Action(s, "Mfa") == null);
+        }
     }
 
     [Fact]
