@@ -15,11 +15,11 @@ namespace Shared.Client.Logic.Components.Controller
     {
         /// <summary>
         /// One pass of controller upkeep for a signed-in session, in this order: initialize the
-        /// controller link, move to the next CA after a CA failure, turn expiring or expired tokens into the matching update, refresh or
-        /// update the claims token, update the entitlement tokens, the VPN certificate, look for a
-        /// next CA certificate, and update the device claims when their timer is due. Each step
-        /// runs only when its Should* check allows it; an exception ends the pass and ProcessAsync
-        /// retries later.
+        /// controller link, move to the next CA after a CA failure, turn expiring or expired tokens
+        /// into the matching update, refresh or update the claims token, update the entitlement
+        /// tokens, the VPN certificate, look for a next CA certificate, and update the device claims
+        /// when their timer is due. Each step runs only when its Should* check allows it; an
+        /// exception ends the pass and ProcessAsync retries later.
         /// </summary>
         private async Task InternalProcessAsync(Time currentTime)
         {
@@ -29,7 +29,8 @@ namespace Shared.Client.Logic.Components.Controller
                 await _controllerApi.InitializeAsync(_controllerUrl, _certificateProvider.CaCertificate).ConfigureAwait(false);
             }
 
-            // As a claims token refresh does.
+            // ProcessAsync asks for the next CA after a CA failure: move to it, as a claims token
+            // refresh does.
             if (_certificateProvider.CertificationForceUpdate == CertificationForceUpdate.NextCaCert)
             {
                 await _controllerApi.MigrateNextCaCertificateAsync().ConfigureAwait(false);
