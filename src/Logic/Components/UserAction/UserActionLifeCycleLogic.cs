@@ -218,6 +218,19 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
             {
                 mfa.OnAuthenticationExpired();
             }
+            catch (Exception e) when (e is IOException or Shared.Ssl.Exceptions.CertificateInvalidException)
+            {
+                // Without another collective to take over, the prompt stays to try again.
+                if (!await mfa.OnCollectiveFailoverAsync().ConfigureAwait(false))
+                {
+                    throw new ErrorMessageException(e.Message);
+                }
+            }
+            catch (Exception e) when (e is Shared.Http.Exceptions.HttpException or ApiVersionIncompatibleException)
+            {
+                Log.Warn($"The controller refused the second factor: {e.Message}");
+                mfa.OnLogout();
+            }
 
             return await DoneAsync(action).ConfigureAwait(false);
         }, mfa);
@@ -325,7 +338,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
 
         try
         {
-            return provider.SignProof(_loginData.ControllerUrl.Url);
+            return provider.SignProof(_loginData.ControllerUrl.Url, _loginData.PinCaching());
         }
         catch (CryptographicException)
         {
