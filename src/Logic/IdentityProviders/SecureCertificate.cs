@@ -14,11 +14,6 @@ public class SecureCertificate
 {
     private readonly string _keyPath;
 
-    public SecureCertificate()
-    {
-        Thumbprint = Subject = _keyPath = "";
-    }
-
     private SecureCertificate(X509Certificate2 certificate, string keyPath)
     {
         Thumbprint = certificate.Thumbprint;
