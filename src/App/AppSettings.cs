@@ -15,7 +15,7 @@ public class AppSettings
     /// <summary>
     /// The key that protects stored credentials.
     /// </summary>
-    public string CryptoKey { get; init; }
+    public string CryptoKey { get; set; }
 
     public UpdateClientData UpdateClientData { get; } = new();
 

@@ -85,6 +85,7 @@ public static class Program
         statusProvider.SessionCollectionLogic = sessionCollectionLogic;
         var businessLogic = new BusinessLogic(setupLogic, sessionCollectionLogic);
         var incomingContractLogic = new EmpowerIncomingContractLogic(statusProvider);
+        secureStorage.OnReload += () => appSettings.CryptoKey = settingsManager.CryptoKey;
         if (settingsManager.IsWeb)
         {
             // The UI of a web client keeps the settings and secrets, and hands them back on ready.

@@ -91,7 +91,8 @@ public class SecureStorage : ISecureStorage
     /// <summary>
     /// Replaces the stored settings and secrets with those of a blob made by
     /// <see cref="CreateBlob"/> (the UI of a web client keeps it), then raises
-    /// <see cref="OnReload"/>. A blob that cannot be read is logged and ignored.
+    /// <see cref="OnReload"/>; the client's own keys stay when the blob lacks them. A blob that
+    /// cannot be read is logged and ignored.
     /// </summary>
     public Task SaveFromBlobAsync(string storedSettingsBlob)
     {
@@ -108,7 +109,10 @@ public class SecureStorage : ISecureStorage
             return Task.CompletedTask;
         }
 
-        _settingsManager.Store.Replace(settings ?? new());
+        settings ??= new();
+        settings["cryptoKey"] ??= _settingsManager.CryptoKey;
+        settings["deviceId"] ??= _settingsManager.DeviceId;
+        _settingsManager.Store.Replace(settings);
         _store.Replace(secrets ?? new());
         OnReload?.Invoke();
         return Task.CompletedTask;

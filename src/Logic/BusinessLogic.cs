@@ -6,23 +6,21 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Debug;
 
 /// <summary>
-/// The business loop: idle, then setup until the setup is created, then profile (the sessions of
-/// the selected profile). Work queued on the setup takes the loop back to setup, which hands over
-/// to profile again once that work is done.
+/// The business loop: idle, then setup until the setup is created, then profile: on each tick the
+/// work queued on the setup, then the sessions of the selected profile (none once no profile is
+/// selected).
 /// </summary>
 public class BusinessLogic : IStateLogic
 {
     private readonly SetupLogic _setupLogic;
     private readonly SessionCollectionLogic _sessionCollectionLogic;
     private BusinessLogicState _state;
-    private volatile bool _setupPending;
 
     public BusinessLogic(SetupLogic setupLogic, SessionCollectionLogic sessionCollectionLogic)
     {
         _setupLogic = setupLogic;
         _sessionCollectionLogic = sessionCollectionLogic;
         _state = new BusinessIdleState(this);
-        _setupLogic.OnSetupWillBeUpdated += () => _setupPending = true;
     }
 
     /// <summary>
@@ -55,13 +53,7 @@ public class BusinessLogic : IStateLogic
 
     public async Task ProcessProfileAsync(Time currentTime)
     {
-        if (_setupPending)
-        {
-            _setupPending = false;
-            await _state.DoTransitionAsync(new SetupState(this)).ConfigureAwait(false);
-            return;
-        }
-
+        await _setupLogic.ProcessAsync(currentTime).ConfigureAwait(false);
         await _sessionCollectionLogic.ProcessAsync(currentTime).ConfigureAwait(false);
     }
 

@@ -99,6 +99,32 @@ public class ProfileTests
         Directory.Delete(dataFolder, true);
     }
 
+    [Fact]
+    public async Task AProfileLinkThatSignsInByItselfIsApprovedOnce()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        await using var host = await ServiceHost.StartAsync();
+        await host.InvokeAsync<string>("setMimeUrlAsync", collective.ProfileUrl, true);
+
+        Assert.True(await host.InvokeAsync<bool>("verifyUserApprovalAsync"));
+        Assert.False(await host.InvokeAsync<bool>("verifyUserApprovalAsync"));
+    }
+
+    [Fact]
+    public async Task RemovingTheLastProfileEndsItsSessionAndPrompt()
+    {
+        await using var collective = await TestCollective.StartAsync();
+        await using var host = await ServiceHost.StartAsync();
+        await host.InvokeAsync("readyAsync", false);
+        var id = await host.InvokeAsync<string>("setProvidedUrlAsync", collective.ProfileUrl);
+        await host.WaitForNotificationAsync("currentState", n => n.Argument.GetProperty("pendingActions").GetArrayLength() > 0);
+
+        host.ClearNotifications();
+        Assert.True(await host.InvokeAsync<bool>("removeProfileAsync", id));
+        await host.WaitForNotificationAsync("currentState", n => n.Argument.GetProperty("profiles").GetArrayLength() + n.Argument.GetProperty("pendingActions").GetArrayLength() == 0);
+        await Assert.ThrowsAsync<RemoteInvocationException>(() => host.InvokeAsync("loginCredentialsAsync", "alice", "alice-password", false, false));
+    }
+
     private static async Task<JsonElement> WaitForSelectedAsync(ServiceHost host, string id) =>
         (await host.WaitForNotificationAsync("currentState", n => n.Argument.GetProperty("selectedProfile").GetString() == id)).Argument;
 
