@@ -460,7 +460,7 @@ namespace Shared.Client.Logic.Components.Setup {
 					await processSetupTask().ConfigureAwait(false);
 					OnSetupUpdated?.Invoke();
 				}
-			} else if (_settingsManager.IsService || _settingsManager.IsWeb) {
+			} else if ((_settingsManager.IsService || _settingsManager.IsWeb) && !_currentSetup.Created) {
 				if (!_headlessRetryRetryTimer.IsDue(currentTime)) {
 					return false;
 				}
