@@ -41,7 +41,7 @@ public class Profile
     /// <summary>
     /// Profiles of one group are alternatives for each other (failover between collectives).
     /// </summary>
-    public string? Grouping { get; init; }
+    public string? Grouping { get; set; }
 
     public string? CaFingerprint { get; set; }
 

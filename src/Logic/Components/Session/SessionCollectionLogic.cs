@@ -35,6 +35,8 @@ public class SessionCollectionLogic
     private readonly ISystemInformationProvider _systemInformationProvider;
     private bool _failoverPending;
     private SessionLogic? _failoverSession;
+    private readonly HashSet<string?> _selectionTried = new();
+    private CancellationTokenSource _selection = new();
 
     public SessionCollectionLogic(SessionCollection sessionCollection, Setup.Setup setup, StatusProvider statusProvider, AppConfiguration appConfiguration, AppSettings appSettings, IVersionUpdateLogic versionUpdateLogic, ISystemInformationProvider systemInformationProvider, LogPackageHandler logPackageHandler)
     {
@@ -84,12 +86,19 @@ public class SessionCollectionLogic
         if (session == null && selectedProfile is { ControllerUrl: not null, IdentityProvider: not null })
         {
             session = await StartSessionAsync(selectedProfile).ConfigureAwait(false);
+            if (selectedProfile.Grouping != null && !await SettlesOnAsync(session).ConfigureAwait(false))
+            {
+                return;
+            }
         }
 
         if (session == null)
         {
             return;
         }
+
+        // The session sees its profile's group as it is now.
+        session.Profile.Grouping = selectedProfile!.Grouping;
 
         await session.ProcessAsync(currentTime).ConfigureAwait(false);
         await session.EvaluateIdleTimeoutAsync((int)(currentTime - _appSettings.LastUiCall).Seconds, currentTime).ConfigureAwait(false);
@@ -108,7 +117,7 @@ public class SessionCollectionLogic
     public bool IsFallbackSession()
     {
         var profile = CurrentSession?.Profile;
-        if (profile?.Grouping == null)
+        if (profile?.Grouping == null || IsManuallyTriggeredFallback)
         {
             return false;
         }
@@ -117,10 +126,17 @@ public class SessionCollectionLogic
         return firstOfGroup != null && firstOfGroup.ExtractedId != profile.ExtractedId;
     }
 
+    /// <summary>
+    /// The first failure of the current session starts the group's wait.
+    /// </summary>
     public DateTimeOffset? GetFirstUnavailableAtAtInGroup()
     {
-        var unavailableAt = CurrentSession?.UnavailableAt;
-        return unavailableAt == default(DateTimeOffset) ? null : unavailableAt;
+        if (CurrentSession is { } session && session.UnavailableAt == default)
+        {
+            session.UnavailableAt = DateTimeOffset.UtcNow;
+        }
+
+        return CurrentSession?.UnavailableAt;
     }
 
     public void Logout(bool clearCredentials) => CurrentSession?.Logout(clearCredentials);
@@ -131,6 +147,7 @@ public class SessionCollectionLogic
 
     public void AbortProfileSelection()
     {
+        _selection.Cancel();
         ProfileSelectionOngoing = false;
         OnSendCurrentState?.Invoke();
     }
@@ -183,6 +200,7 @@ public class SessionCollectionLogic
             controllerApi, controllerLoginApi, sessionTelemetry).ConfigureAwait(false);
 
         _sessionCollection.SetCurrentSession(session);
+        IsManuallyTriggeredFallback = false;
         if (_failoverPending)
         {
             _failoverPending = false;
@@ -197,5 +215,27 @@ public class SessionCollectionLogic
         OnFinishProfileSwitch?.Invoke();
         OnSendCurrentState?.Invoke();
         return session;
+    }
+
+    /// <summary>
+    /// Selecting a profile of a group goes through the group's profiles in order (the next one is
+    /// selected while the controller is unreachable) and settles on the first reachable one, on a
+    /// profile tried before, when DNS is silent, or when the user aborts.
+    /// </summary>
+    private async Task<bool> SettlesOnAsync(SessionLogic session)
+    {
+        ProfileSelectionOngoing = _selectionTried.Add(session.Profile.ExtractedId) && !_selection.IsCancellationRequested;
+        OnSendCurrentState?.Invoke();
+        if (ProfileSelectionOngoing && await session.IsControllerReachable(_selection.Token).ConfigureAwait(false) == false && !_selection.IsCancellationRequested)
+        {
+            _statusProvider.SetupLogic.RefreshSelectedProfile();
+            return false;
+        }
+
+        ProfileSelectionOngoing = false;
+        _selectionTried.Clear();
+        _selection = new();
+        OnSendCurrentState?.Invoke();
+        return true;
     }
 }

@@ -71,7 +71,8 @@ public class Setup
 
     /// <summary>
     /// Selects the profile. In a profile group the members never found unavailable come first (the
-    /// asked one before the others), then the one found unavailable longest ago.
+    /// asked one before the others, the group's order on a refresh of the selected one), then the
+    /// one found unavailable longest ago.
     /// </summary>
     public Task SetProfileAsync(string profileId)
     {
@@ -91,7 +92,7 @@ public class Setup
 
             profile = Profiles.Where(candidate => candidate.Grouping == profile.Grouping)
                 .OrderBy(candidate => _unavailableSince.GetValueOrDefault(candidate.ExtractedId ?? "", DateTimeOffset.MinValue))
-                .ThenBy(candidate => candidate != profile)
+                .ThenBy(candidate => candidate != profile && profile.ExtractedId != SelectedProfile?.ExtractedId)
                 .First();
         }
 

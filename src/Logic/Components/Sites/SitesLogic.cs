@@ -16,8 +16,9 @@ using Shared.Vpn;
 /// <summary>
 /// The sites of a signed-in session: one gateway logic (control channel to the gateway the site's
 /// tunnel runs through) for each site of the entitlement tokens, none while suspended. A site counts
-/// as connected once its gateway logic has logged in. When no site has been connected for a while,
-/// the session hears that all sites are unavailable (once, until reset).
+/// as connected once its gateway logic has logged in, while its tunnel is not down. When no site has
+/// been connected for a while, the session hears that all sites are unavailable (again a while later
+/// each time it declines).
 /// </summary>
 public class SitesLogic
 {
@@ -98,7 +99,7 @@ public class SitesLogic
     public SessionLogic.ConnectedSitesStatus GetConnectedSites()
     {
         var sites = _siteStatusProvider.Suspended ? 0 : WantedGateways().Count;
-        var connected = _gatewayLogics.Values.Count(logic => logic.IsConnected);
+        var connected = _gatewayLogics.Keys.Count(IsConnected);
         return connected >= sites ? SessionLogic.ConnectedSitesStatus.All
             : connected > 0 ? SessionLogic.ConnectedSitesStatus.Partially
             : SessionLogic.ConnectedSitesStatus.None;
@@ -112,7 +113,7 @@ public class SitesLogic
     {
         var site = SiteParser.CreateSite(token, null);
         var status = _statuses.GetValueOrDefault(site.Name);
-        site.Status = _gatewayLogics.GetValueOrDefault(site.Name)?.IsConnected == true ? "Connected"
+        site.Status = IsConnected(site.Name) ? "Connected"
             : _siteStatusProvider.Suspended || status is { SiteState: SiteState.Disconnected, VpnErrorCode: not VpnErrorCode.None } ? "Disconnected"
             : "Connecting";
         return site;
@@ -153,7 +154,7 @@ public class SitesLogic
 
     private async Task CheckAllSitesUnavailableAsync(bool hasSites, Time currentTime)
     {
-        if (!hasSites || _gatewayLogics.Values.Any(logic => logic.IsConnected))
+        if (!hasSites || _gatewayLogics.Keys.Any(IsConnected))
         {
             ResetAllSitesDownTimeStamp();
             return;
@@ -165,8 +166,11 @@ public class SitesLogic
             return;
         }
 
-        _allSitesUnavailableRaised = true;
         Log.Warn("No site has been reachable for a while.");
-        await AsyncEvent.InvokeAsync(OnAllSitesUnavailableAsync).ConfigureAwait(false);
+        _allSitesUnavailableRaised = await AsyncEvent.InvokeAsync(OnAllSitesUnavailableAsync).ConfigureAwait(false);
+        _allSitesDownSince = currentTime;
     }
+
+    private bool IsConnected(string site) =>
+        _gatewayLogics.GetValueOrDefault(site)?.IsConnected == true && _statuses.GetValueOrDefault(site)?.SiteState != SiteState.Disconnected;
 }

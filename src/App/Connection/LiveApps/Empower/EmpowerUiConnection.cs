@@ -84,6 +84,7 @@ public sealed class EmpowerUiConnection
         try
         {
             state = CurrentStateContract.FromStatusProvider(_statusProvider);
+            _statusProvider.ClearCollectiveFailoverJustCompleted();
         }
         catch (Exception e)
         {

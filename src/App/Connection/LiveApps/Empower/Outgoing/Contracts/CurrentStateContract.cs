@@ -39,6 +39,12 @@ public class CurrentStateContract
     [JsonPropertyName("profileSelectionOngoing")]
     public bool ProfileSelectionOngoing { get; set; }
 
+    /// <summary>
+    /// Once, in the first state after a collective failover completed.
+    /// </summary>
+    [JsonPropertyName("collectiveFailoverJustCompleted")]
+    public bool CollectiveFailoverJustCompleted { get; set; }
+
     [JsonPropertyName("pendingActions")]
     public List<UiActionContract> PendingActions { get; set; }
 
@@ -81,6 +87,7 @@ public class CurrentStateContract
             SetupError = setup.ErrorMessage,
             UserApprovalPending = setup.UserApprovalPending,
             ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
+            CollectiveFailoverJustCompleted = statusProvider.CollectiveFailoverJustCompleted,
             PendingActions = statusProvider.GetPendingConsumerActions().Select(UiActionContract.FromAction).ToList(),
             Settings = new UiSettingsContract
             {
