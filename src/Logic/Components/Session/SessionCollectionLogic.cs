@@ -147,7 +147,11 @@ public class SessionCollectionLogic
 
     public void AbortProfileSelection()
     {
-        _selection.Cancel();
+        if (ProfileSelectionOngoing)
+        {
+            _selection.Cancel();
+        }
+
         ProfileSelectionOngoing = false;
         OnSendCurrentState?.Invoke();
     }
