@@ -1,8 +1,10 @@
 namespace Client.Tests.Profiles;
 
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Client.Tests.Controller;
 using Client.Tests.Support;
+using Collective;
 using Shared.Client.Resources;
 using StreamJsonRpc;
 
@@ -98,6 +100,54 @@ public class ProfileTests
         await AssertErrorAsync(DisplayMessages.ProfilesControlledByAdmin, host.InvokeAsync("setProvidedUrlAsync", collective.ProfileUrl));
         Directory.Delete(dataFolder, true);
     }
+
+    [Fact]
+    public async Task LosingTheCollectiveMovesTheSessionToTheNextProfileOfItsGroupAndTheUserBack()
+    {
+        await using var a = await TestCollective.StartAsync();
+        await using var b = await TestCollective.StartAsync();
+        b.Server.Data.Sites[0].Name = "Site B";
+        b.Server.Data.Users[0].Sites = ["Site B"];
+        var profiles = $$"""[{"name": "Corp A", "url": "{{a.ProfileUrl}}", "grouping": "corp"}, {"name": "Corp B", "url": "{{b.ProfileUrl.Replace("127.0.0.1", "localhost")}}", "grouping": "corp"}]""";
+        a.Server.Data.ProfileSettings = JsonNode.Parse($$"""{"controlledByAdmin": true, "force": true, "profiles": {{profiles}}}""")!.AsObject();
+        await using var host = await ServiceHost.StartAsync();
+        await host.InvokeAsync("readyAsync", false);
+        var idA = await host.InvokeAsync<string>("setProvidedUrlAsync", a.ProfileUrl);
+        await SignInAsync(host, s => s.GetProperty("profiles").GetArrayLength() == 2 && Connected(s, "Site A"));
+
+        // A's controller and gateway go away: once its site was missed for a minute and the group
+        // waited a minute more, the session moves on to B.
+        host.ClearNotifications();
+        await a.Server.DisposeAsync();
+        await SignInAsync(host, s => s.GetProperty("selectedProfile").GetString() != idA, 180);
+        await UntilAsync(host, s => Connected(s, "Site B"));
+        Assert.Single(host.Notifications, n => n.Method == "currentState" && n.Argument.GetProperty("collectiveFailoverJustCompleted").GetBoolean());
+
+        // A is back and the user goes back to it (its credentials were remembered).
+        await using var again = new CollectiveServer();
+        await again.StartAsync(a.Server.DataFolder, a.Server.ControllerUrl.Port);
+        Assert.True(await host.InvokeAsync<bool>("respondReconnectFallbackProfileAsync"));
+        await UntilAsync(host, s => s.GetProperty("selectedProfile").GetString() == idA && Connected(s, "Site A"));
+    }
+
+    private static async Task SignInAsync(ServiceHost host, Func<JsonElement, bool> until, int seconds = 10)
+    {
+        await UntilAsync(host, s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "LoginCredentials"), seconds);
+        host.ClearNotifications();
+        await host.InvokeAsync<string>("loginCredentialsAsync", "alice", "alice-password", true, false);
+        await UntilAsync(host, until);
+    }
+
+    private static async Task UntilAsync(ServiceHost host, Func<JsonElement, bool> match, int seconds = 10)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); !host.Notifications.Any(n => n.Method == "currentState" && match(n.Argument)); await Task.Delay(200))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The state did not come.");
+        }
+    }
+
+    private static bool Connected(JsonElement state, string site) => state.GetProperty("connectionStatus").GetString() == "Connected"
+        && state.GetProperty("sites").EnumerateArray().Any(s => s.GetProperty("name").GetString() == site && s.GetProperty("status").GetString() == "Connected");
 
     private static async Task<JsonElement> WaitForSelectedAsync(ServiceHost host, string id) =>
         (await host.WaitForNotificationAsync("currentState", n => n.Argument.GetProperty("selectedProfile").GetString() == id)).Argument;
