@@ -115,8 +115,10 @@ public class ProfileTests
         var idA = await host.InvokeAsync<string>("setProvidedUrlAsync", a.ProfileUrl);
         await SignInAsync(host, s => s.GetProperty("profiles").GetArrayLength() == 2 && Connected(s, "Site A"));
 
-        // A's controller and gateway go away: once its site was missed for a minute and the group
+        // After the tunnel's first deployment (a tunnel closing during one is not heard), A's
+        // controller and gateway go away: once its site was missed for a minute and the group
         // waited a minute more, the session moves on to B.
+        await Task.Delay(5000);
         host.ClearNotifications();
         await a.Server.DisposeAsync();
         await SignInAsync(host, s => s.GetProperty("selectedProfile").GetString() != idA, 180);
