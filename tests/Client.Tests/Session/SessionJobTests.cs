@@ -10,6 +10,8 @@ using Shared.Client.Resources;
 /// Sign-in, cancel, sign-out, suspend and resume through the UI link, against the collective
 /// stand-in (alice may reach a site).
 /// </summary>
+using static Client.Tests.Support.ServiceHost;
+
 public class SessionJobTests
 {
     private static readonly string AuthenticationFailed = new AuthenticationDisplayMessages().AuthenticationFailed;
@@ -113,9 +115,6 @@ public class SessionJobTests
         await host.InvokeAsync<string>("loginCredentialsAsync", "alice", password, rememberMe, useStoredCredentials);
         return await WaitForStateAsync(host, until);
     }
-
-    private static async Task<JsonElement> WaitForStateAsync(ServiceHost host, Func<JsonElement, bool> match) =>
-        (await host.WaitForNotificationAsync("currentState", n => match(n.Argument))).Argument;
 
     private static string? Status(JsonElement state) => state.GetProperty("connectionStatus").GetString();
 

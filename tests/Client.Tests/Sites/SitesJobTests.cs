@@ -1,6 +1,5 @@
 namespace Client.Tests.Sites;
 
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Client.Tests.Controller;
@@ -10,6 +9,8 @@ using Client.Tests.Support;
 /// Sites connect through the stand-in gateways once alice signed in, and what a gateway sends
 /// reaches the client, through the UI link and the real tunnel.
 /// </summary>
+using static Client.Tests.Support.ServiceHost;
+
 public class SitesJobTests
 {
     [Fact]
@@ -21,7 +22,7 @@ public class SitesJobTests
         await WaitForStateAsync(host, s => Site(s)?.GetProperty("status").GetString() == "Connected" && s.GetProperty("connectionStatus").GetString() == "Connected");
         var login = Assert.Single(Requests(collective), r => r.Method == "login");
         Assert.Equal("Site A", login.Site);
-        Assert.Equal("Site A", Payload(login.Params["entitlementToken"])["siteInfo"]!["name"]!.GetValue<string>());
+        Assert.Equal("Site A", JwtPayload(login.Params["entitlementToken"])["siteInfo"]!["name"]!.GetValue<string>());
     }
 
     [Fact]
@@ -30,13 +31,13 @@ public class SitesJobTests
         await using var collective = await TestCollective.StartAsync();
         await using var host = await SignInAsync(collective);
         await WaitForStateAsync(host, s => Site(s)?.GetProperty("status").GetString() == "Connected");
-        var tokenId = Payload(Requests(collective).Single(r => r.Method == "login").Params["claimsToken"])["tokenId"]!.GetValue<string>();
+        var tokenId = JwtPayload(Requests(collective).Single(r => r.Method == "login").Params["claimsToken"])["tokenId"]!.GetValue<string>();
 
         var response = Assert.Single(await collective.Server.Gateways!.SendToClientsAsync("token-renewal-notification", new JsonObject { ["id"] = tokenId, ["timeLeft"] = 60 }));
         Assert.Null(response["error"]);
 
         var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!Requests(collective).Any(r => r.Method == "update-tokens" && r.Params["claimsToken"] is { } jwt && Payload(jwt)["tokenId"]!.GetValue<string>() != tokenId))
+        while (!Requests(collective).Any(r => r.Method == "update-tokens" && r.Params["claimsToken"] is { } jwt && JwtPayload(jwt)["tokenId"]!.GetValue<string>() != tokenId))
         {
             Assert.True(DateTime.UtcNow < deadline, "No update with a new claims token reached the gateway.");
             await Task.Delay(100);
@@ -91,15 +92,6 @@ public class SitesJobTests
             return collective.Server.Gateways.Requests.ToList();
         }
     }
-
-    private static JsonNode Payload(JsonNode? jwt)
-    {
-        var part = jwt!.GetValue<string>().Split('.')[1].Replace('-', '+').Replace('_', '/');
-        return JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(part.PadRight(part.Length + (4 - part.Length % 4) % 4, '='))))!;
-    }
-
-    private static async Task<JsonElement> WaitForStateAsync(ServiceHost host, Func<JsonElement, bool> match) =>
-        (await host.WaitForNotificationAsync("currentState", n => match(n.Argument))).Argument;
 
     private static JsonElement? Site(JsonElement state) =>
         state.GetProperty("sites").EnumerateArray().Cast<JsonElement?>().FirstOrDefault(site => site!.Value.GetProperty("name").GetString() == "Site A");

@@ -3,6 +3,7 @@ namespace Client.Tests.Support;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Shared.Client.App;
 using StreamJsonRpc;
 using StreamJsonRpc.Protocol;
@@ -79,11 +80,11 @@ public sealed class ServiceHost : IAsyncDisposable
 
     /// <summary>
     /// The first notification of <paramref name="method"/> (recorded already or still to come) that
-    /// <paramref name="match"/> accepts.
+    /// <paramref name="match"/> accepts, within <paramref name="seconds"/> (else <see cref="Timeout"/>).
     /// </summary>
-    public async Task<Notification> WaitForNotificationAsync(string method, Func<Notification, bool>? match = null)
+    public async Task<Notification> WaitForNotificationAsync(string method, Func<Notification, bool>? match = null, int? seconds = null)
     {
-        var deadline = DateTime.UtcNow + Timeout;
+        var deadline = DateTime.UtcNow + (seconds is { } limit ? TimeSpan.FromSeconds(limit) : Timeout);
         while (true)
         {
             Task notified;
@@ -103,6 +104,21 @@ public sealed class ServiceHost : IAsyncDisposable
                 throw new TimeoutException($"No '{method}' notification matched; got: {string.Join(", ", Notifications.Select(n => n.Method))}");
             }
         }
+    }
+
+    /// <summary>
+    /// The first current state of <paramref name="host"/> that <paramref name="match"/> accepts.
+    /// </summary>
+    public static async Task<JsonElement> WaitForStateAsync(ServiceHost host, Func<JsonElement, bool> match, int? seconds = null) =>
+        (await host.WaitForNotificationAsync("currentState", n => match(n.Argument), seconds)).Argument;
+
+    /// <summary>
+    /// The claims of a JWT.
+    /// </summary>
+    public static JsonObject JwtPayload(JsonNode? jwt)
+    {
+        var part = jwt!.GetValue<string>().Split('.')[1].Replace('-', '+').Replace('_', '/');
+        return JsonNode.Parse(Convert.FromBase64String(part.PadRight(part.Length + (4 - part.Length % 4) % 4, '=')))!.AsObject();
     }
 
     public void ClearNotifications()

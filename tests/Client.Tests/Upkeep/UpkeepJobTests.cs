@@ -182,8 +182,7 @@ public class UpkeepJobTests
             }
         }
 
-        var payload = request!["deviceClaimsToken"]!.GetValue<string>().Split('.')[1].Replace('-', '+').Replace('_', '/');
-        return JsonNode.Parse(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')))!.AsObject();
+        return ServiceHost.JwtPayload(request!["deviceClaimsToken"]);
     }
 
     private static async Task<ServiceHost> SignInAsync(TestCollective collective, Func<JsonElement, bool>? untilState = null)

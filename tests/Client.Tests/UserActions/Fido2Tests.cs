@@ -2,6 +2,7 @@ namespace Client.Tests.UserActions;
 
 using Shared.Client.Resources;
 using static UserActionJobTests;
+using static Client.Tests.Support.ServiceHost;
 
 /// <summary>
 /// The security key as second factor at sign-in: its PIN is asked for, back leads to the key's

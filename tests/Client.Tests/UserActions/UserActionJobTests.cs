@@ -14,6 +14,8 @@ using Collective.Controller;
 /// Sign-in through the browser (SAML), with a certificate and with a second factor, and answering a
 /// prompt of the session, through the UI link against the collective stand-in.
 /// </summary>
+using static Client.Tests.Support.ServiceHost;
+
 public class UserActionJobTests
 {
     internal const string TotpSecret = "JBSWY3DPEHPK3PXP";
@@ -168,9 +170,6 @@ public class UserActionJobTests
         File.WriteAllBytes(Path.Combine(folder, $"{user}.p12"), certificate.Export(X509ContentType.Pkcs12, pin));
         return certificate.Thumbprint;
     }
-
-    internal static async Task<JsonElement> WaitForStateAsync(ServiceHost host, Func<JsonElement, bool> match) =>
-        (await host.WaitForNotificationAsync("currentState", n => match(n.Argument))).Argument;
 
     internal static string? Status(JsonElement state) => state.GetProperty("connectionStatus").GetString();
 

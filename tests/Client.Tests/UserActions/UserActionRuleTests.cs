@@ -18,6 +18,7 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using static UserActionJobTests;
+using static Client.Tests.Support.ServiceHost;
 
 /// <summary>
 /// The rules the prompts rest on: wrong answers keep the prompt with their error, cancel and back
