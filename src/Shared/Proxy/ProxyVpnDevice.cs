@@ -91,6 +91,9 @@ namespace Shared.Proxy
         // Key: Site Name
         private readonly Dictionary<string, VpnProxySite> _vpnProxySites = new Dictionary<string, VpnProxySite>();
 
+        // Site connect threads still running
+        private int _connectingSites = 0;
+
         private readonly IntPtr _proxyPtr = IntPtr.Zero;
 
         // proxy loop thread
@@ -490,11 +493,14 @@ namespace Shared.Proxy
             }
             else
             {
-                lock (_vpnDeployment.Sites)
+                lock (_vpnProxySites)
                 {
-                    var site = _vpnProxySites[contract.SiteId];
-                    Log.Debug($"SendToServer / {site.Name} : {clonedJson}");
-                    sendWasSuccessful = site.SendTo(Serializer.ToJson(contract.Message));
+                    // A site that has not connected yet is not registered; the error event follows.
+                    if (_vpnProxySites.TryGetValue(contract.SiteId, out var site))
+                    {
+                        Log.Debug($"SendToServer / {site.Name} : {clonedJson}");
+                        sendWasSuccessful = site.SendTo(Serializer.ToJson(contract.Message));
+                    }
                 }
             }
 
@@ -741,9 +747,9 @@ namespace Shared.Proxy
 
             // wait until proxy has added gateway
             bool isEmpty = true;
-            // Polls every 500 ms until ConnectSiteAsync has registered at least one site, so the
-            // DNS and PAC steps below always run against a proxy that has a gateway. PAC URL
-            // updates to the OS stay blocked until after the DNS policy is set.
+            // Polls every 500 ms until ConnectSiteAsync has registered at least one site, or no
+            // site is still connecting (none deployed, all gave up, or Logout stopped them). PAC
+            // URL updates to the OS stay blocked until after the DNS policy is set.
             do
             {
                 lock (_vpnProxySites)
@@ -751,7 +757,7 @@ namespace Shared.Proxy
 
                 Thread.Sleep(500);
             }
-            while (isEmpty);
+            while (isEmpty && Volatile.Read(ref _connectingSites) > 0);
 
             // attempt to enforce the dns restrictions for all clients in the default network namespace
             bool foundDomain = false;
@@ -929,9 +935,11 @@ namespace Shared.Proxy
 
             // Each site connects on its own background thread, and the caller returns after the 50
             // ms delay below.
+            Interlocked.Increment(ref _connectingSites);
             new Thread(() =>
             {
                 ConnectSiteAsync(site).ConfigureAwait(false).GetAwaiter().GetResult();
+                Interlocked.Decrement(ref _connectingSites);
             })
             { IsBackground = true }.Start();
 
@@ -1121,7 +1129,7 @@ namespace Shared.Proxy
         private void SdpProxyLoop()
         {
             // Set on the proxy thread. It stays true while sdp_proxy_run blocks, and the finalizer
-            // checks it. A nonzero result throws on this background thread and leaves it true.
+            // checks it. A nonzero result is logged as an error.
             _proxyRunning = true;
             // Blocking method to run proxyloop
             if (_proxyPtr != IntPtr.Zero)
@@ -1130,7 +1138,7 @@ namespace Shared.Proxy
 
                 if (result != 0)
                 {
-                    throw new ApplicationException("SdpProxy Aborted!");
+                    Log.Error("SdpProxy Aborted!");
                 }
             }
 

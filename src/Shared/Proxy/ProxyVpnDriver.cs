@@ -92,8 +92,8 @@ public class ProxyVpnDriver : IVpnDriver, IAsyncDisposable, IVpnDriverControlCha
 
     public async Task SynchronizeSiteConfigAsync(SiteConfig siteConfig)
     {
-        // Ignored while disconnected and when the config equals the one last stored.
-        if (!Connected || _siteConfig == siteConfig)
+        // Ignored while disconnected and when the config equals the one last deployed.
+        if (!Connected || (_siteConfig == siteConfig && !OutOfSync))
         {
             return;
         }

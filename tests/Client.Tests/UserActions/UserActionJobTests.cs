@@ -50,6 +50,22 @@ public class UserActionJobTests
     }
 
     [Fact]
+    public async Task ABrowserUserWithoutEntitlementsIsSignedInByTheOnBoardingCode()
+    {
+        await using var collective = await StartCollectiveAsync();
+        var erin = collective.Server.Data.Users.Find(user => user.Name == "erin")!;
+        (erin.OnBoardingOtp, erin.Sites) = ("123456", []);
+        await using var host = await StartAtPromptAsync(collective, "sso", "LoginSaml");
+
+        await host.InvokeAsync<string>("loginSamlAsync");
+        using var browser = new SamlBrowser(collective.Server.Ca);
+        Assert.Equal(HttpStatusCode.OK, await browser.SignInAsync((await host.WaitForNotificationAsync("samlLink")).Argument.GetString()!, "erin", "erin-password"));
+        await WaitForStateAsync(host, s => Action(s, "LoginMfaCode") != null);
+        await host.InvokeAsync<bool>("loginMfaCodeAsync", "123456");
+        await WaitForStateAsync(host, s => Status(s) == "Connected");
+    }
+
+    [Fact]
     public async Task SignInWithACertificateAndItsPin()
     {
         await using var collective = await StartCollectiveAsync();

@@ -371,7 +371,8 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
             // Entitlement token is only fetch the first time with SAML providers, so we can ignore this.
             if (loginData.IdentityProvider is IdentityProviders.SamlProvider)
             {
-                throw;
+                await UpdateVpnTokenAsync().ConfigureAwait(false);
+                return;
             }
 
             throw new ErrorMessageException(DisplayMessages.NoEntitlementToken);
@@ -495,7 +496,8 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
             }
 
             // Retry with next CA
-            response = await _controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider).ConfigureAwait(false);
+            response = await _controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider).ConfigureAwait(false)
+                ?? throw new ErrorMessageException(DisplayMessages.PleaseContactYourAdministrator);
             AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
         }
         catch (HttpSeeOtherException)

@@ -132,6 +132,8 @@ public class DeviceNetworkLogic(
             return;
         }
 
+        // Started before the scan, so a network change during it still brings the next check forward.
+        _checkDeviceNetworkRetryTimer.Start(currentTime);
         var validAdapterIps = await GetValidAdapterIpsAsync().ConfigureAwait(false);
         // An empty result, from failure or no usable adapter, is never reported as a change.
         if (validAdapterIps.Any() && _adapterIps != null && !_adapterIps.SetEquals(validAdapterIps))
@@ -141,7 +143,6 @@ public class DeviceNetworkLogic(
             _adapterIps = validAdapterIps;
             OnIpAddressChange?.Invoke();
         }
-        _checkDeviceNetworkRetryTimer.Start(currentTime);
 
         // Verify suspend state.
         string? trustedDns = _tokenProvider.AuthorizationData?.TrustedNetworkCheckDnsSuffix;

@@ -491,10 +491,10 @@ namespace Shared.Client.Logic.Components.Gateway
                 _loginRequestHandler = CreateLoginRequest(controlChannelClient);
             }
 
-            // A request that could not be built counts as Success, with nothing sent.
+            // A request that could not be built yet (a token is missing) is tried again next cycle.
             if (_loginRequestHandler == null)
             {
-                return ProcessResult.Success;
+                return ProcessResult.Continue;
             }
 
             // The handler is kept across cycles until its result is collected.

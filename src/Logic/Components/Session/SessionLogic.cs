@@ -339,6 +339,14 @@ public class SessionLogic : IStateLogic, ISessionLogic
             await _sitesLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        // Still held when the session ends while logged in.
+        if (_userActionLifeCycleLogic != null)
+        {
+            await _userActionLifeCycleLogic.DisposeAsync().ConfigureAwait(false);
+        }
+
+        _deviceNetworkLogic?.Dispose();
+        _clientAppLogic?.Dispose();
         _siteStatusProvider?.Dispose();
 
         if (_vpnDriverLogic != null)
