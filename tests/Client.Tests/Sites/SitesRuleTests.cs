@@ -22,13 +22,7 @@ public class SitesRuleTests
         var client = Fake<IControlChannelClient>.Create()
             .On(nameof(IControlChannelClient.BeginLogin), _ => Collected(true))
             .On(nameof(IControlChannelClient.BeginSendUnreachableSites), args => { reports.Add((List<SiteIdentifier>)args[0]!); return null; });
-        var factory = Fake<IControlChannelFactory>.Create().On(nameof(IControlChannelFactory.CreateControlChannelClient), _ => client.Object);
-        var tokens = Fake<ITokenProvider>.Create()
-            .On("get_" + nameof(ITokenProvider.ClaimsToken), _ => new ClaimsToken())
-            .On(nameof(ITokenProvider.GetEntitlementToken), _ => new EntitlementToken { TokenInfo = new EntitlementTokenInfo { ExpirationTime = DateTime.Now.AddHours(1) } });
-        var device = Fake<IDeviceClaimsTokenConsumer>.Create().On("get_" + nameof(IDeviceClaimsTokenConsumer.DeviceClaimsToken), _ => new DeviceClaimsToken());
-        using var logic = new GatewayLogic("Site A", "gw", "test", factory.Object, tokens.Object, device.Object,
-            new RetryTimerIncreasing(1.0, 30.0, RetryTimer.TimerState.Due), new RetryTimerIncreasing(3.0, 10.0, RetryTimer.TimerState.Due));
+        using var logic = Gateway(client.Object, () => new DeviceClaimsToken());
 
         logic.Process(new Time(0));
         logic.Process(new Time(0.1));
@@ -54,13 +48,7 @@ public class SitesRuleTests
         DeviceClaimsToken? deviceClaims = null;
         var logins = 0;
         var client = Fake<IControlChannelClient>.Create().On(nameof(IControlChannelClient.BeginLogin), _ => { logins++; return Collected(true); });
-        var factory = Fake<IControlChannelFactory>.Create().On(nameof(IControlChannelFactory.CreateControlChannelClient), _ => client.Object);
-        var tokens = Fake<ITokenProvider>.Create()
-            .On("get_" + nameof(ITokenProvider.ClaimsToken), _ => new ClaimsToken())
-            .On(nameof(ITokenProvider.GetEntitlementToken), _ => new EntitlementToken { TokenInfo = new EntitlementTokenInfo { ExpirationTime = DateTime.Now.AddHours(1) } });
-        var device = Fake<IDeviceClaimsTokenConsumer>.Create().On("get_" + nameof(IDeviceClaimsTokenConsumer.DeviceClaimsToken), _ => deviceClaims);
-        using var logic = new GatewayLogic("Site A", "gw", "test", factory.Object, tokens.Object, device.Object,
-            new RetryTimerIncreasing(1.0, 30.0, RetryTimer.TimerState.Due), new RetryTimerIncreasing(3.0, 10.0, RetryTimer.TimerState.Due));
+        using var logic = Gateway(client.Object, () => deviceClaims);
 
         logic.Process(new Time(0));
         logic.Process(new Time(0.1));
@@ -90,6 +78,17 @@ public class SitesRuleTests
 
         await driver.UnDeployAsync();
         await deploying.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    private static GatewayLogic Gateway(IControlChannelClient client, Func<DeviceClaimsToken?> deviceClaims)
+    {
+        var factory = Fake<IControlChannelFactory>.Create().On(nameof(IControlChannelFactory.CreateControlChannelClient), _ => client);
+        var tokens = Fake<ITokenProvider>.Create()
+            .On("get_" + nameof(ITokenProvider.ClaimsToken), _ => new ClaimsToken())
+            .On(nameof(ITokenProvider.GetEntitlementToken), _ => new EntitlementToken { TokenInfo = new EntitlementTokenInfo { ExpirationTime = DateTime.Now.AddHours(1) } });
+        var device = Fake<IDeviceClaimsTokenConsumer>.Create().On("get_" + nameof(IDeviceClaimsTokenConsumer.DeviceClaimsToken), _ => deviceClaims());
+        return new GatewayLogic("Site A", "gw", "test", factory.Object, tokens.Object, device.Object,
+            new RetryTimerIncreasing(1.0, 30.0, RetryTimer.TimerState.Due), new RetryTimerIncreasing(3.0, 10.0, RetryTimer.TimerState.Due));
     }
 
     private static ControlChannelRequestHandler Collected(bool result)
