@@ -145,11 +145,12 @@ public class ProfileTests
 
         // After the tunnel's first deployment (a tunnel closing during one is not heard), A's
         // controller and gateway go away: once its site was missed for a minute and the group
-        // waited a minute more, the session moves on to B.
+        // waited a minute more, the session moves on to B (a minute later again when the DNS
+        // check that guards the failover gets no answer in time).
         await Task.Delay(5000);
         host.ClearNotifications();
         await a.Server.DisposeAsync();
-        await SignInAsync(host, s => s.GetProperty("selectedProfile").GetString() != idA, 180);
+        await SignInAsync(host, s => s.GetProperty("selectedProfile").GetString() != idA, 300);
         await WaitForStateAsync(host, s => Connected(s, "Site B"));
         Assert.Single(host.Notifications, n => n.Method == "currentState" && n.Argument.GetProperty("collectiveFailoverJustCompleted").GetBoolean());
 
