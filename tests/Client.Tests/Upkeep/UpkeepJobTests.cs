@@ -18,9 +18,15 @@ public class UpkeepJobTests
     public async Task TokensAreRenewedBeforeTheyExpire()
     {
         await using var collective = await TestCollective.StartAsync();
+        await using var host = await SignInAsync(collective, rememberMe: true);
+
+        // Signed in again after a restart, with short-lived tokens: the first sign-in made and
+        // stored the VPN key pair, which can take longer to make than such a claims token lives.
         collective.Server.Data.ClaimsTokenSeconds = 4;
         collective.Server.Data.EntitlementTokenSeconds = 4;
-        await using var host = await SignInAsync(collective);
+        await host.RestartAsync();
+        await host.InvokeAsync("readyAsync", true);
+        await StateAsync(host, s => Status(s) == "Connected");
 
         // New entitlements only reach the client with new entitlement tokens; the second ones are
         // given after the first claims token expired, so only for a refreshed one.
@@ -185,14 +191,14 @@ public class UpkeepJobTests
         return ServiceHost.JwtPayload(request!["deviceClaimsToken"]);
     }
 
-    private static async Task<ServiceHost> SignInAsync(TestCollective collective, Func<JsonElement, bool>? untilState = null)
+    private static async Task<ServiceHost> SignInAsync(TestCollective collective, Func<JsonElement, bool>? untilState = null, bool rememberMe = false)
     {
         var host = await ServiceHost.StartAsync();
         await host.InvokeAsync("readyAsync", false);
         await host.InvokeAsync<string>("setProvidedUrlAsync", collective.ProfileUrl);
         await StateAsync(host, s => Action(s, "LoginCredentials") != null);
         host.ClearNotifications();
-        await host.InvokeAsync<string>("loginCredentialsAsync", "alice", "alice-password", false, false);
+        await host.InvokeAsync<string>("loginCredentialsAsync", "alice", "alice-password", rememberMe, false);
         await StateAsync(host, s => Status(s) == "Connected" && (untilState == null || untilState(s)));
         return host;
     }
