@@ -72,7 +72,7 @@ public class CertificateProvider : ICertificateProvider
     public async Task<String> RetrieveCaCertificateAsync(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher, ISecureStorage storage, Boolean throwIfNotStoredInSystem)
     {
         String caCertificate = await storage.FetchCaCertificateAsync(controllerUrl.Url?.Host, throwIfNotStoredInSystem)
-            .ConfigureAwait(continueOnCapturedContext: false);
+            .ConfigureAwait(false);
 
         if (!String.IsNullOrEmpty(caCertificate))
         {
@@ -93,7 +93,7 @@ public class CertificateProvider : ICertificateProvider
 
         Log.Info("No CA certificate found in storage. Retrieving from controller.");
         String controllerReturnedCaCertificate = await fetcher.GetCaCertificateAsync(controllerUrl)
-            .ConfigureAwait(continueOnCapturedContext: false);
+            .ConfigureAwait(false);
 
         this.CaCertificate = controllerReturnedCaCertificate;
 
@@ -142,7 +142,7 @@ public class CertificateProvider : ICertificateProvider
 
         // Reload certificate from storage to make sure we have latest
         String certificate = await storage.FetchClientCertificateAsync(storageName)
-                                            .ConfigureAwait(continueOnCapturedContext: false);
+                                            .ConfigureAwait(false);
 
         // A stored certificate is reused unless a forced VPN certificate update is pending. An
         // empty stored value counts as missing.
@@ -164,7 +164,7 @@ public class CertificateProvider : ICertificateProvider
         Log.Info("A new key pair for VPN certificate was generated. Asking controller to create a certificate out of it.");
 
         (Boolean gotVpnCertificateSignedRequest, String vpnCertificateSignRequest) = await SignVpnCertificateAsync(rsaKeyPair.PublicKey, fetcher)
-            .ConfigureAwait(continueOnCapturedContext: false);
+            .ConfigureAwait(false);
 
         if (!gotVpnCertificateSignedRequest || vpnCertificateSignRequest == null)
         {
@@ -187,14 +187,14 @@ public class CertificateProvider : ICertificateProvider
         // Listeners are notified before the certificate is written to secure storage.
         this.VpnCertificate = this.sslProvider.CreateCertificate(rsaKeyPair, vpnCertificateSignRequest);
 
-        await this.secureStorage.StoreClientCertificateAsync(storageName, this.VpnCertificate).ConfigureAwait(continueOnCapturedContext: false);
+        await this.secureStorage.StoreClientCertificateAsync(storageName, this.VpnCertificate).ConfigureAwait(false);
 
         return true;
     }
 
     private static async Task<(Boolean success, String vpnCertificateSignRequest)> SignVpnCertificateAsync(String rsaPublicKey, IVpnCertificateFetcher fetcher)
     {
-        String result = await fetcher.SignVpnCertificateAsync(rsaPublicKey).ConfigureAwait(continueOnCapturedContext: false);
+        String result = await fetcher.SignVpnCertificateAsync(rsaPublicKey).ConfigureAwait(false);
 
         // A null reply from the controller is the only failure signal.
         return (result != null, result);
@@ -210,7 +210,7 @@ public class CertificateProvider : ICertificateProvider
         }
 
         String storageName = ControllerCertificate.CreateCertificateStorageName(controllerUrl, this.tokenProvider.ClaimsToken.Info.DistinguishedName);
-        await this.secureStorage.RemoveClientCertificateAsync(storageName).ConfigureAwait(continueOnCapturedContext: false);
+        await this.secureStorage.RemoveClientCertificateAsync(storageName).ConfigureAwait(false);
     }
 
     public void CleanLoginTokens()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -129,13 +130,12 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 	public async Task<PostAuthenticationResponse> UpdateClaimsTokenAsync(IdentityProvider provider)
 	{
 		Log.Info("Retrieving claims token.");
-		string text = _certificateProvider.CaCertificate;
-		string onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(text, provider, _systemInformationProvider.DeviceInfo);
+		string onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate, provider, _systemInformationProvider.DeviceInfo);
 		string onBoardingCookie = null;
 		if (onBoardingKey != null)
 		{
 			Log.Info("Fetching on-boarding cookie for '" + onBoardingKey + "' from secure storage.");
-			onBoardingCookie = await _secureStorage.FetchOnBoardingCookieAsync(onBoardingKey).ConfigureAwait(continueOnCapturedContext: false);
+			onBoardingCookie = await _secureStorage.FetchOnBoardingCookieAsync(onBoardingKey).ConfigureAwait(false);
 			// An empty stored cookie is treated like no cookie, so null is always sent when none
 			// is usable.
 			if (string.IsNullOrEmpty(onBoardingCookie))
@@ -148,7 +148,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 				Log.Info("On-boarding cookie available for '" + onBoardingKey + "'.");
 			}
 		}
-		AuthenticationData authenticationData = await _coreApi.GetClaimsTokenAsync(provider, _systemInformationProvider.DeviceInfo, _tokenProvider.ClaimsToken, onBoardingCookie).ConfigureAwait(continueOnCapturedContext: false);
+		AuthenticationData authenticationData = await _coreApi.GetClaimsTokenAsync(provider, _systemInformationProvider.DeviceInfo, _tokenProvider.ClaimsToken, onBoardingCookie).ConfigureAwait(false);
 		if (authenticationData == null)
 		{
 			throw new ErrorMessageException(DisplayMessages.InternalError);
@@ -163,7 +163,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 	public async Task<AuthorizationData> UpdateEntitlementTokensAsync()
 	{
 		Log.Info("Retrieving entitlement tokens.");
-		AuthorizationData authorizationData = await _coreApi.AuthorizeAsync(_tokenProvider.ClaimsToken, _deviceClaimsHandler.DeviceClaimsToken).ConfigureAwait(continueOnCapturedContext: false);
+		AuthorizationData authorizationData = await _coreApi.AuthorizeAsync(_tokenProvider.ClaimsToken, _deviceClaimsHandler.DeviceClaimsToken).ConfigureAwait(false);
 		// Authorization data is stored only when at least one entitlement token came back.
 		// Otherwise only a forced, admin-controlled profile setting is acted on.
 		if (authorizationData != null && authorizationData.Tokens is { Count: var count } && count > 0)
@@ -171,7 +171,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			Log.Info($"{authorizationData.Tokens.Count} new entitlement token(s) retrieved.");
 			// SortedSet deduplicates policy names across sites and keeps the log line in a stable
 			// order. For example, sites with {b,a} and {a} log "a, b".
-			SortedSet<string> value = new SortedSet<string>();
+			SortedSet<string> policyNames = new SortedSet<string>();
 			foreach (SiteEntitlements siteEntitlement in authorizationData.SiteEntitlements)
 			{
 				if (siteEntitlement == null)
@@ -187,11 +187,11 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 					continue;
 				}
 				Log.Info(siteEntitlement.ToEntitlementLogString());
-				value.UnionWith(siteEntitlement.Entitlements.SelectMany((Entitlement entitlement) => entitlement.PolicyNames)
+				policyNames.UnionWith(siteEntitlement.Entitlements.SelectMany((Entitlement entitlement) => entitlement.PolicyNames)
 					.Concat(siteEntitlement.BrokeredEntitlements.SelectMany((BrokeredEntitlementContract entitlement) => entitlement.PolicyNames))
 					.ToHashSet());
 			}
-			Log.Info("Policies: " + string.Join(", ", value));
+			Log.Info("Policies: " + string.Join(", ", policyNames));
 			if (authorizationData.RingfenceRules is { Count: > 0 } rules)
 			{
 				Log.Info($"{rules.Count} Ringfence Rules are received.");
@@ -199,8 +199,8 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			string proxyAutoConfigUrl = authorizationData.ProxyAutoConfigUrl;
 			if (!string.IsNullOrEmpty(proxyAutoConfigUrl))
 			{
-				string text = (authorizationData.ProxyAutoConfigPersist ? "" : "not");
-				Log.Info($"Proxy Auto Config '{proxyAutoConfigUrl}' is received." + $" It will {text} persist.");
+				string negation = (authorizationData.ProxyAutoConfigPersist ? "" : "not");
+				Log.Info($"Proxy Auto Config '{proxyAutoConfigUrl}' is received." + $" It will {negation} persist.");
 			}
 			string trustedNetworkCheckDnsSuffix = authorizationData.TrustedNetworkCheckDnsSuffix;
 			if (!string.IsNullOrEmpty(trustedNetworkCheckDnsSuffix))
@@ -227,7 +227,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			if (profileSettings != null && profileSettings.ControlledByAdmin && profileSettings.Force)
 			{
 				Log.Info($"Received profile configuration with authorization failure, usually triggered by a Stop Policy: {authorizationData.ProfileSettings}");
-				await AsyncEvent.InvokeAsync(this.OnForceProfileSettingsAsync, authorizationData.ProfileSettings).ConfigureAwait(continueOnCapturedContext: false);
+				await AsyncEvent.InvokeAsync(this.OnForceProfileSettingsAsync, authorizationData.ProfileSettings).ConfigureAwait(false);
 			}
 		}
 		// A claims token in the response replaces the current one whether or not entitlements were
@@ -249,7 +249,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			_tokenProvider.ClaimsTokenValidity = TokenValidity.Expired;
 			return false;
 		}
-		if (!(await RetrieveVpnCertificateAsync().ConfigureAwait(continueOnCapturedContext: false)))
+		if (!(await RetrieveVpnCertificateAsync().ConfigureAwait(false)))
 		{
 			Log.Warn("RetrieveVpnCertificate failed");
 			return false;
@@ -259,8 +259,8 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 
 	private async Task<bool> RetrieveVpnCertificateAsync()
 	{
-		string controllerUrl = ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, _tokenProvider.ClaimsToken?.Info.DistinguishedName);
-		return await _certificateProvider.RetrieveVpnCertificateAsync(this, _secureStorage, controllerUrl).ConfigureAwait(continueOnCapturedContext: false);
+		string certificateStorageName = ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, _tokenProvider.ClaimsToken?.Info.DistinguishedName);
+		return await _certificateProvider.RetrieveVpnCertificateAsync(this, _secureStorage, certificateStorageName).ConfigureAwait(false);
 	}
 
 	private async Task<PostAuthenticationResponse> HandlePostAuthenticationAsync(AuthenticationData authenticationData, string onBoardingKey)
@@ -276,7 +276,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 		if (authenticationData.OnBoardingCookie != null && onBoardingKey != null)
 		{
 			Log.Info("A new on-boarding cookie received, storing");
-			await _secureStorage.StoreOnBoardingCookieAsync(onBoardingKey, authenticationData.OnBoardingCookie).ConfigureAwait(continueOnCapturedContext: false);
+			await _secureStorage.StoreOnBoardingCookieAsync(onBoardingKey, authenticationData.OnBoardingCookie).ConfigureAwait(false);
 		}
 		if (authenticationData.PasswordWarning != null)
 		{
@@ -296,18 +296,18 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 	{
 		try
 		{
-			return await _coreApi.RefreshClaimsTokenAsync(_tokenProvider.ClaimsToken).ConfigureAwait(continueOnCapturedContext: false);
+			return await _coreApi.RefreshClaimsTokenAsync(_tokenProvider.ClaimsToken).ConfigureAwait(false);
 		}
 		catch (CertificateInvalidException ex)
 		{
 			// The call is retried once, and only when the rejection is an invalid CA and a next CA
 			// was switched to. If the retry fails again, that exception propagates and no further
 			// migration is attempted.
-			if (!ex.InvalidCa || !await MigrateNextCaCertificateAsync().ConfigureAwait(continueOnCapturedContext: false))
+			if (!ex.InvalidCa || !await MigrateNextCaCertificateAsync().ConfigureAwait(false))
 			{
 				throw;
 			}
-			return await _coreApi.RefreshClaimsTokenAsync(_tokenProvider.ClaimsToken).ConfigureAwait(continueOnCapturedContext: false);
+			return await _coreApi.RefreshClaimsTokenAsync(_tokenProvider.ClaimsToken).ConfigureAwait(false);
 		}
 	}
 
@@ -321,7 +321,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			return false;
 		}
 		Log.Info("SSL certificate of controller '" + host + "' was not accepted. Trying the next CA certificate stored in the system.");
-		string nextCaCertificate = await _secureStorage.FetchNextCaCertificateAsync(host).ConfigureAwait(continueOnCapturedContext: false);
+		string nextCaCertificate = await _secureStorage.FetchNextCaCertificateAsync(host).ConfigureAwait(false);
 		if (string.IsNullOrEmpty(nextCaCertificate))
 		{
 			// With no next CA available, the provider is told not to force a certificate update.
@@ -329,17 +329,17 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			Log.Info("No next CA certificate found.");
 			return false;
 		}
-		await _coreApi.InitializeAsync(controllerUrl, nextCaCertificate).ConfigureAwait(continueOnCapturedContext: false);
+		await _coreApi.InitializeAsync(controllerUrl, nextCaCertificate).ConfigureAwait(false);
 		Log.Info("Next CA certificate is in use. Migrating storage.");
-		await MigrateProfilesCaFingerprintsAsync(nextCaCertificate).ConfigureAwait(continueOnCapturedContext: false);
+		await MigrateProfilesCaFingerprintsAsync(nextCaCertificate).ConfigureAwait(false);
 		if (_certificateProvider.CaCertificate == null)
 		{
 			Log.Info("No CA certificate from provider.");
 			return false;
 		}
 		string onBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(_certificateProvider.CaCertificate);
-		string onBoardingPrefix2 = ControllerOnBoarding.GetOnBoardingPrefix(nextCaCertificate);
-		await _secureStorage.MigrateNextCaCertificateAsync(host, onBoardingPrefix, onBoardingPrefix2).ConfigureAwait(continueOnCapturedContext: false);
+		string nextOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(nextCaCertificate);
+		await _secureStorage.MigrateNextCaCertificateAsync(host, onBoardingPrefix, nextOnBoardingPrefix).ConfigureAwait(false);
 		_certificateProvider.CaCertificate = nextCaCertificate;
 		// A VPN certificate update is forced after the switch.
 		_certificateProvider.CertificationForceUpdate = CertificationForceUpdate.VpnCert;
@@ -352,7 +352,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 		IOtpSeed seed = null;
 		try
 		{
-			seed = await _coreApi.InitializeOtpSeedAsync(_tokenProvider.ClaimsToken, providerId, (identityProvider as CredentialProvider)?.Credentials?.Password).ConfigureAwait(continueOnCapturedContext: false);
+			seed = await _coreApi.InitializeOtpSeedAsync(_tokenProvider.ClaimsToken, providerId, (identityProvider as CredentialProvider)?.Credentials?.Password).ConfigureAwait(false);
 			if (seed != null)
 			{
 				return (Succeed: true, Seed: seed);
@@ -362,9 +362,9 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 		{
 			Log.Error("Connection to controller during OTP seed initialization has failed. Reason: " + ex.Message);
 		}
-		catch (HttpException ex2)
+		catch (HttpException ex)
 		{
-			Log.Error("Request to controller during OTP initialization has been rejected." + $" Reason: (HTTP {ex2.StatusCode}) {ex2.Message}");
+			Log.Error("Request to controller during OTP initialization has been rejected." + $" Reason: (HTTP {ex.StatusCode}) {ex.Message}");
 		}
 		// Seed is null on every failure path. Exceptions other than IOException and HttpException
 		// propagate.
@@ -383,22 +383,22 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			// This uses the same single retry after a CA switch as RefreshClaimsTokenAsync. A
 			// failure on the retry is not caught by the IOException or HttpException handlers
 			// below, because those only cover the try block.
-			if (!ex.InvalidCa || !await MigrateNextCaCertificateAsync().ConfigureAwait(continueOnCapturedContext: false))
+			if (!ex.InvalidCa || !await MigrateNextCaCertificateAsync().ConfigureAwait(false))
 			{
 				throw;
 			}
-			return await _coreApi.InitializeOnBoardingOtpSeedAsync(provider, _systemInformationProvider.DeviceInfo).ConfigureAwait(continueOnCapturedContext: false);
+			return await _coreApi.InitializeOnBoardingOtpSeedAsync(provider, _systemInformationProvider.DeviceInfo).ConfigureAwait(false);
 		}
-		catch (IOException ex2)
+		catch (IOException ex)
 		{
-			Log.Error("Connection to controller during on-boarding OTP seed initialization has failed. Reason: " + ex2.Message);
+			Log.Error("Connection to controller during on-boarding OTP seed initialization has failed. Reason: " + ex.Message);
 			// Connection failures show their own message to the user. HTTP rejections show the
 			// generic internal error.
-			throw new ErrorMessageException(ex2.Message);
+			throw new ErrorMessageException(ex.Message);
 		}
-		catch (HttpException ex3)
+		catch (HttpException ex)
 		{
-			Log.Error("Request to controller during on-boarding OTP initialization has been rejected. " + $"Reason: (HTTP {ex3.StatusCode}) {ex3.Message}");
+			Log.Error("Request to controller during on-boarding OTP initialization has been rejected. " + $"Reason: (HTTP {ex.StatusCode}) {ex.Message}");
 			throw new ErrorMessageException(DisplayMessages.InternalError);
 		}
 	}
@@ -414,31 +414,31 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			{
 				otp = credentials?.Password;
 			}
-			string text = RadiusChallenge.OnBoardingState(seed);
+			string onBoardingRadiusState = RadiusChallenge.OnBoardingState(seed);
 			AuthenticationData authenticationData;
 			try
 			{
-				authenticationData = await _coreApi.OnBoardWithOtpAsync(identityProvider, _tokenProvider.ClaimsToken, _systemInformationProvider.DeviceInfo, otp, text, (seed as OtpSeedWithTimeout)?.Timeout ?? 0).ConfigureAwait(continueOnCapturedContext: false);
+				authenticationData = await _coreApi.OnBoardWithOtpAsync(identityProvider, _tokenProvider.ClaimsToken, _systemInformationProvider.DeviceInfo, otp, onBoardingRadiusState, (seed as OtpSeedWithTimeout)?.Timeout ?? 0).ConfigureAwait(false);
 			}
 			catch (CertificateInvalidException ex)
 			{
 				// This retries the OTP submission once with the next CA, reusing the same otp and
 				// radius state.
-				if (!ex.InvalidCa || !await MigrateNextCaCertificateAsync().ConfigureAwait(continueOnCapturedContext: false))
+				if (!ex.InvalidCa || !await MigrateNextCaCertificateAsync().ConfigureAwait(false))
 				{
 					throw;
 				}
-				authenticationData = await _coreApi.OnBoardWithOtpAsync(identityProvider, _tokenProvider.ClaimsToken, _systemInformationProvider.DeviceInfo, otp, text, (seed as OtpSeedWithTimeout)?.Timeout ?? 0).ConfigureAwait(continueOnCapturedContext: false);
+				authenticationData = await _coreApi.OnBoardWithOtpAsync(identityProvider, _tokenProvider.ClaimsToken, _systemInformationProvider.DeviceInfo, otp, onBoardingRadiusState, (seed as OtpSeedWithTimeout)?.Timeout ?? 0).ConfigureAwait(false);
 			}
 			// The key is computed after the call, so it reflects the CA that was switched to if a
 			// migration happened. A null key here skips the cancel branch, so a canceled OTP is
 			// then handled as a normal success.
-			string text3 = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate, identityProvider, _systemInformationProvider.DeviceInfo);
-			if (isCanceled() && text3 != null)
+			string onBoardingCookieKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate, identityProvider, _systemInformationProvider.DeviceInfo);
+			if (isCanceled() && onBoardingCookieKey != null)
 			{
 				Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the authentication response but storing the on-boarding cookie.");
 				// If the controller returned no data, the cookie passed to storage is null.
-				await _secureStorage.StoreOnBoardingCookieAsync(text3, authenticationData?.OnBoardingCookie).ConfigureAwait(continueOnCapturedContext: false);
+				await _secureStorage.StoreOnBoardingCookieAsync(onBoardingCookieKey, authenticationData?.OnBoardingCookie).ConfigureAwait(false);
 				return null;
 			}
 			if (authenticationData == null)
@@ -446,16 +446,16 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 				throw new ErrorMessageException(DisplayMessages.InternalError);
 			}
 			Log.Info("Successfully on-boarded with OTP.");
-			PostAuthenticationResponse result = await HandlePostAuthenticationAsync(authenticationData, text3);
+			PostAuthenticationResponse result = await HandlePostAuthenticationAsync(authenticationData, onBoardingCookieKey);
 			identityProvider.DiscardToken();
 			return result;
 		}
-		catch (HttpException ex3) when (!(ex3 is HttpPreconditionFailedException))
+		catch (HttpException ex) when (!(ex is HttpPreconditionFailedException))
 		{
-			string text2 = null;
-			if (ex3.StatusCode == 401)
+			string errorMessage = null;
+			if (ex.StatusCode == (int)HttpStatusCode.Unauthorized)
 			{
-				AuthenticationErrorContract authenticationError = Serializer.ToObject<AuthenticationErrorContract>(ex3.Body);
+				AuthenticationErrorContract authenticationError = Serializer.ToObject<AuthenticationErrorContract>(ex.Body);
 				// A FailureType of "Login" means the first-factor authentication has expired. The
 				// token is discarded so the caller has to sign in again.
 				if (authenticationError?.FailureType == "Login")
@@ -464,19 +464,18 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 					identityProvider.DiscardToken();
 					throw new OnBoardingLoginException();
 				}
-				text2 = authenticationError?.Message;
+				errorMessage = authenticationError?.Message;
 			}
 			// A radius challenge answered with 401 or 500 asks the caller to restart the
-			// challenge. text2 holds the controller's message only for 401.
-			if (seed is RadiusChallenge && ex3.StatusCode is 401 or 500)
+			// challenge. errorMessage holds the controller's message only for 401.
+			if (seed is RadiusChallenge && ex.StatusCode is (int)HttpStatusCode.Unauthorized or (int)HttpStatusCode.InternalServerError)
 			{
-				throw new RadiusReinitializeException(ex3, text2);
+				throw new RadiusReinitializeException(ex, errorMessage);
 			}
-			Log.Warn("Request to controller during on-boarding OTP authentication has been rejected." + $" Reason: (HTTP {ex3.StatusCode}) {ex3.Message}");
-			int statusCode = ex3.StatusCode;
-			if (HttpResponseCode.IsHttpErrorInvalidInput(statusCode))
+			Log.Warn("Request to controller during on-boarding OTP authentication has been rejected." + $" Reason: (HTTP {ex.StatusCode}) {ex.Message}");
+			if (HttpResponseCode.IsHttpErrorInvalidInput(ex.StatusCode))
 			{
-				throw new ErrorMessageException(ControllerOtp.GetOtpErrorMessage(seed is PushOtp, seed is FIDO2Otp, showInvalidOtp: true), text2);
+				throw new ErrorMessageException(ControllerOtp.GetOtpErrorMessage(seed is PushOtp, seed is FIDO2Otp, showInvalidOtp: true), errorMessage);
 			}
 			throw;
 		}
@@ -503,7 +502,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 		}
 		try
 		{
-			ClaimsToken claimsToken = await _coreApi.GetOtpAuthenticationClaimsTokenAsync(_tokenProvider.ClaimsToken, info).ConfigureAwait(continueOnCapturedContext: false);
+			ClaimsToken claimsToken = await _coreApi.GetOtpAuthenticationClaimsTokenAsync(_tokenProvider.ClaimsToken, info).ConfigureAwait(false);
 			// Cancellation is checked before the null check. A canceled request therefore never
 			// throws InternalError and never stores the token.
 			if (isCanceled())
@@ -525,26 +524,26 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			Log.Error("Connection to controller during OTP authentication has failed. Reason: " + ex.Message);
 			throw new ErrorMessageException(ex.Message);
 		}
-		catch (HttpException ex2)
+		catch (HttpException ex)
 		{
 			string errorMessage = null;
-			if (ex2.StatusCode == 401)
+			if (ex.StatusCode == (int)HttpStatusCode.Unauthorized)
 			{
-				errorMessage = Serializer.ToObject<RestErrorContract>(ex2.Body)?.Message;
+				errorMessage = Serializer.ToObject<RestErrorContract>(ex.Body)?.Message;
 			}
 			// A non-null State marks a radius exchange. For 401 or 500 the challenge is restarted
 			// instead of showing an OTP error.
-			if (info.State != null && ex2.StatusCode is 401 or 500)
+			if (info.State != null && ex.StatusCode is (int)HttpStatusCode.Unauthorized or (int)HttpStatusCode.InternalServerError)
 			{
-				throw new RadiusReinitializeException(ex2, errorMessage);
+				throw new RadiusReinitializeException(ex, errorMessage);
 			}
-			Log.Error($"Request to controller during OTP authentication has been rejected. Reason: (HTTP {ex2.StatusCode}) {ex2.Message}");
-			bool showInvalidOtp = HttpResponseCode.IsHttpErrorInvalidInput(ex2.StatusCode);
+			Log.Error($"Request to controller during OTP authentication has been rejected. Reason: (HTTP {ex.StatusCode}) {ex.Message}");
+			bool showInvalidOtp = HttpResponseCode.IsHttpErrorInvalidInput(ex.StatusCode);
 			throw new ErrorMessageException(ControllerOtp.GetOtpErrorMessage(info.Push, info.FIDO2, showInvalidOtp), errorMessage);
 		}
-		catch (InvalidClaimsTokenException ex3)
+		catch (InvalidClaimsTokenException ex)
 		{
-			Log.Warn("Claims token update failed: " + ex3.Message);
+			Log.Warn("Claims token update failed: " + ex.Message);
 			throw new ErrorMessageException(DisplayMessages.InvalidClaimsToken);
 		}
 	}
@@ -563,7 +562,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 		}
 		try
 		{
-			ClaimsToken claimsToken = await _coreApi.GetEnterPasswordClaimsTokenAsync(_tokenProvider.ClaimsToken, info).ConfigureAwait(continueOnCapturedContext: false);
+			ClaimsToken claimsToken = await _coreApi.GetEnterPasswordClaimsTokenAsync(_tokenProvider.ClaimsToken, info).ConfigureAwait(false);
 			if (claimsToken != null)
 			{
 				Log.Info("Successfully got a new claims token with Password for " + info.RemedyProperties?.ClaimSuffix + ".");
@@ -595,14 +594,14 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 			}
 			error = new ErrorMessage(title);
 		}
-		catch (IOException ex2)
+		catch (IOException ex)
 		{
-			Log.Error("Connection to controller during Password authentication has failed. Reason: " + ex2.Message);
-			error = new ErrorMessage(ex2.Message);
+			Log.Error("Connection to controller during Password authentication has failed. Reason: " + ex.Message);
+			error = new ErrorMessage(ex.Message);
 		}
-		catch (InvalidClaimsTokenException ex3)
+		catch (InvalidClaimsTokenException ex)
 		{
-			Log.Warn("Claims token update failed: " + ex3.Message);
+			Log.Warn("Claims token update failed: " + ex.Message);
 			error = new ErrorMessage(DisplayMessages.InvalidClaimsToken);
 		}
 		return (Succeed: false, Error: error);
@@ -612,7 +611,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 	{
 		try
 		{
-			await _coreApi.UploadLogsAsync(_tokenProvider.ClaimsToken, zipPath, id, hostname).ConfigureAwait(continueOnCapturedContext: false);
+			await _coreApi.UploadLogsAsync(_tokenProvider.ClaimsToken, zipPath, id, hostname).ConfigureAwait(false);
 		}
 		finally
 		{
@@ -624,14 +623,14 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertifica
 
 	private async Task MigrateProfilesCaFingerprintsAsync(string nextCaCertificate)
 	{
-		string nextController = nextCaCertificate?.GetSha256ThumbprintLower();
-		string previousController = _certificateProvider.CaCertificate?.GetSha256ThumbprintLower();
+		string nextCaFingerprint = nextCaCertificate?.GetSha256ThumbprintLower();
+		string previousCaFingerprint = _certificateProvider.CaCertificate?.GetSha256ThumbprintLower();
 		// If either certificate is missing, the profile fingerprints are left as they are.
-		if (nextController == null || previousController == null)
+		if (nextCaFingerprint == null || previousCaFingerprint == null)
 		{
 			return;
 		}
-		await _setup.MigrateProfilesCaFingerprintsAsync(previousController, nextController).ConfigureAwait(continueOnCapturedContext: false);
+		await _setup.MigrateProfilesCaFingerprintsAsync(previousCaFingerprint, nextCaFingerprint).ConfigureAwait(false);
 	}
 
 	public Task<string> SignVpnCertificateAsync(string rsaPublicKey)

@@ -275,7 +275,7 @@ namespace Shared.Client.Logic.Components.Controller
             return authenticationData;
         }
 
-        public async Task<Client.Logic.Components.UserAction.Types.Otp.IOtpSeed> InitializeOtpSeedAsync(ClaimsToken claimsToken, Guid providerId, string password)
+        public async Task<IOtpSeed> InitializeOtpSeedAsync(ClaimsToken claimsToken, Guid providerId, string password)
         {
             // The old GET route takes no password, so it is dropped on this path.
             if (_oldController)
@@ -310,7 +310,7 @@ namespace Shared.Client.Logic.Components.Controller
             }
         }
 
-        private async Task<Client.Logic.Components.UserAction.Types.Otp.IOtpSeed> OldInitializeOtpSeedAsync(ClaimsToken claimsToken, Guid providerId)
+        private async Task<IOtpSeed> OldInitializeOtpSeedAsync(ClaimsToken claimsToken, Guid providerId)
         {
             Log.Trace("[InitializeOtpSeed]");
             var header = CreateAuthorizationHeader(claimsToken);

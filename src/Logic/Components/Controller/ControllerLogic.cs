@@ -116,7 +116,7 @@ namespace Shared.Client.Logic.Components.Controller
                 await InternalProcessAsync(currentTime);
                 _controllerRetryTimer.ResetToDefault();
             }
-            catch (CertificateInvalidException he) when (he.InvalidCa)
+            catch (CertificateInvalidException e) when (e.InvalidCa)
             {
                 // Repeated CA failures alternate between NextCaCert and NoUpdate. A failure while
                 // trying the next CA switches back to the current CA.
@@ -124,12 +124,12 @@ namespace Shared.Client.Logic.Components.Controller
                     CertificationForceUpdate.NextCaCert)
                 {
                     // If checking of next CA failing, this means that the current CA is valid
-                    Log.Error($"SSL certificate of controller '{_controllerUrl}' is not accepted with next CA. Will try with the old CA. Reason: {he.Message}");
+                    Log.Error($"SSL certificate of controller '{_controllerUrl}' is not accepted with next CA. Will try with the old CA. Reason: {e.Message}");
                     _certificateProvider.CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
                 }
                 else
                 {
-                    Log.Error($"SSL certificate of controller '{_controllerUrl}' is not accepted. Will check next CA certificate. Reason: {he.Message}");
+                    Log.Error($"SSL certificate of controller '{_controllerUrl}' is not accepted. Will check next CA certificate. Reason: {e.Message}");
                     _certificateProvider.CertificationForceUpdate =
                         CertificationForceUpdate.NextCaCert;
                 }

@@ -14,7 +14,7 @@ public static class ControllerOnBoarding
     /// (they know their user only once signed in); null when there is none.
     /// </summary>
     public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, IdentityProvider provider, DeviceInfo deviceInfo) =>
-        DistinguishedOnBoardingCookieKey(caCertificate, provider is CredentialProvider credentials ? credentials.Credentials?.Username : provider.Name, deviceInfo);
+        DistinguishedOnBoardingCookieKey(caCertificate, provider is CredentialProvider credentialProvider ? credentialProvider.Credentials?.Username : provider.Name, deviceInfo);
 
     public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, string? username, DeviceInfo deviceInfo) =>
         string.IsNullOrEmpty(caCertificate) || string.IsNullOrEmpty(username) ? null : $"{GetOnBoardingPrefix(caCertificate)}{username.ToLowerInvariant()}@{deviceInfo?.DeviceId}";
