@@ -267,11 +267,11 @@ namespace Shared.Proxy
             var site = (VpnProxySite?)hdl.Target;
             Log.Debug($"Vpn Control Packet Received on site: '{site?.Name}' ControlPacketLen: {len}");
 
-            var t = new byte[len];
-            Marshal.Copy(buf, t, 0, len);
+            var packet = new byte[len];
+            Marshal.Copy(buf, packet, 0, len);
 
             // Send data to the site control channel
-            site?.HandleControlPacket(t, len, true);
+            site?.HandleControlPacket(packet, len, true);
         }
 
         /// <summary>
@@ -731,10 +731,10 @@ namespace Shared.Proxy
 
                 Log.Info($"Site '{site.Name}' Dynamic routes: {site.EntitlementBasedRouting}");
 
-                var t = new VpnProxySite(site, this);
+                var vpnProxySite = new VpnProxySite(site, this);
 
                 // server connection loop thread
-                ReconnectSite(t);
+                ReconnectSite(vpnProxySite);
 
                 _ip4 = ip4;
                 _ip6 = ip6;
@@ -967,9 +967,9 @@ namespace Shared.Proxy
 
             // Credentials are read into locals once, so a Logout that clears the fields does not
             // change the values used by later attempts.
-            string? server_cert_encoded = _p12;
+            string? client_cert_encoded = _p12;
             string? cacert_encoded = _ca;
-            if (server_cert_encoded == null || cacert_encoded == null)
+            if (client_cert_encoded == null || cacert_encoded == null)
             {
                 Log.Info($"Credentials cleared. Aborting connection to site {site.Name}");
                 return;
@@ -982,7 +982,7 @@ namespace Shared.Proxy
             while (_keepConnecting)
             {
                 // Creates and connect an instance of VpnSite
-                var error = await site.ConnectAsync(server_cert_encoded, cacert_encoded).ConfigureAwait(false);
+                var error = await site.ConnectAsync(client_cert_encoded, cacert_encoded).ConfigureAwait(false);
                 if (error == VpnErrorCode.None)
                 {
                     Log.Info($"Site '{site.Name}' connected. Registering in SdpProxy");

@@ -54,8 +54,7 @@ public class ProxyVpnDriver : IVpnDriver, IAsyncDisposable, IVpnDriverControlCha
     public static async Task<ProxyVpnDriver> CreateAsync(IProxyAutoConfig proxyAutoConfig)
     {
         var proxyVpnDevice = await ProxyVpnDevice.CreateAsync(proxyAutoConfig, "localhost", 3128, 3198, 10).ConfigureAwait(false);
-        var proxyVpnDriver = new ProxyVpnDriver(proxyVpnDevice);
-        return proxyVpnDriver;
+        return new ProxyVpnDriver(proxyVpnDevice);
     }
     
     public Task ConnectAsync()
@@ -71,7 +70,6 @@ public class ProxyVpnDriver : IVpnDriver, IAsyncDisposable, IVpnDriverControlCha
     {
         Log.Info($"Disposing {nameof(ProxyVpnDriver)}");
         await CloseAsync().ConfigureAwait(false);
-        return;
     }
 
     public Task CloseAsync()

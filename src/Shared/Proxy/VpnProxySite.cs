@@ -172,7 +172,7 @@ namespace Shared.Proxy
             // "<= minUnhealthy" test is then false and the weighted pass chooses nothing.
             uint? minUnhealthy = Gateways.Min(gw => gw?.AppsUnhealthy);
             // Weighted Random
-            int weightedTotal = 0, maxWeight = 0;
+            int weightedTotal = 0;
             foreach (VpnGateway gw in Gateways)
             {
                 if (gw != null)
@@ -271,8 +271,7 @@ namespace Shared.Proxy
             _currentVpnGateway.DeadAt = DateTime.MinValue;
 
             VpnDriverError error;
-            string ip = await LookUpAsync(_currentVpnGateway.Hostname).ConfigureAwait(false);
-            _currentIP = ip;
+            _currentIP = await LookUpAsync(_currentVpnGateway.Hostname).ConfigureAwait(false);
             // The host name is passed only when it differs from the address used. An IP literal as
             // Hostname gives an empty host, and a failed lookup gives an empty IP.
             _currentHost = (_currentIP != _currentVpnGateway.Hostname) ? _currentVpnGateway.Hostname : "";
@@ -367,7 +366,7 @@ namespace Shared.Proxy
                 int datalen;
                 // Bytes 2 and 3 are the big-endian payload length. It must match len exactly, or
                 // the packet is ignored.
-                datalen = ((int)packet[2])*256 + packet[3];
+                datalen = packet[2]*256 + packet[3];
                 if ((CTRL_MSG_HDR_SIZE+datalen) != len)
                 {
                     Log.Info(_debugName.CreateCallerLog("Invalid control packet."));
@@ -461,7 +460,7 @@ namespace Shared.Proxy
                             }
 
                             byte af = payload[payloadPos];
-                            int cidr = (int)payload[payloadPos+1];
+                            int cidr = payload[payloadPos+1];
                             payloadPos += 2;
 
                             string newroute = null;
