@@ -9,7 +9,6 @@ using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
-using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -55,7 +54,7 @@ public class ConnectedLogicFactory
 
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) =>
         new(tokenProvider, siteStatusProvider, new GatewayLogicFactory(siteStatusProvider.Communication, tokenProvider, _deviceClaimsTokenConsumer, siteStatusProvider,
-            (userActionLifeCycleLogic as IRemedyConsumer)!, _logPackageHandler));
+            userActionLifeCycleLogic, _logPackageHandler));
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic) => new(tokenProvider, sitesLogic, _actionCenter);
 

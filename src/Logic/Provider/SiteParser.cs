@@ -21,14 +21,14 @@ public static class SiteParser
             {
                 // Entries missing a name or a host are dropped with a warning. The others keep
                 // their order.
-                Boolean hasWhiteSpace = gatewayInfo.Name != null && gatewayInfo.Host != null;
+                Boolean hasNameAndHost = gatewayInfo.Name != null && gatewayInfo.Host != null;
 
-                if (!hasWhiteSpace)
+                if (!hasNameAndHost)
                 {
                     Debug.Log.Warn($"Dropping gateway with missing name or host from site '{entitlementToken.SiteInfo.Name}'.");
                 }
 
-                return hasWhiteSpace;
+                return hasNameAndHost;
             })
             .Select(gatewayInfo => new Gateway(gatewayInfo.Name, gatewayInfo.Host, gatewayInfo.VpnProtocol.ToString().ToLower(), gatewayInfo.Weight))
             .ToList();
@@ -38,20 +38,18 @@ public static class SiteParser
         List<ConnectionBroker> connectionBrokers = entitlementToken.SiteInfo.ConnectionBrokers
             .Where(brokerInfo =>
             {
-                Boolean hasWhiteSpace = brokerInfo.Name != null && brokerInfo.Host != null;
-                if (!hasWhiteSpace)
+                Boolean hasNameAndHost = brokerInfo.Name != null && brokerInfo.Host != null;
+                if (!hasNameAndHost)
                 {
                     Debug.Log.Warn($"Dropping connection broker with missing name or host from site '{entitlementToken.SiteInfo.Name}'.");
                 }
 
-                return hasWhiteSpace;
+                return hasNameAndHost;
             })
             .Select(broker => new ConnectionBroker(broker.Name, broker.Host))
             .ToList();
 
         Boolean entitlementBasedRouting = entitlementToken.SiteInfo.EntitlementBasedRouting;
-        var site = new SiteDefinition(name, ipv4, ipv6, gateways, connectionBrokers, entitlementBasedRouting, routes, excludedRoutes, spaConfigWithMode);
-
-        return site;
+        return new SiteDefinition(name, ipv4, ipv6, gateways, connectionBrokers, entitlementBasedRouting, routes, excludedRoutes, spaConfigWithMode);
     }
 }

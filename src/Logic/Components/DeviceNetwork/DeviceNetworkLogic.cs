@@ -19,7 +19,7 @@ public class DeviceNetworkLogic(
 {
     private const int NetworkCheckFrequency = 30; // seconds
 
-    private readonly Logic.Provider.SiteStatusProvider _siteStatusProvider = siteStatusProvider;
+    private readonly SiteStatusProvider _siteStatusProvider = siteStatusProvider;
 
     private readonly ISystemInformationProvider _systemInformationProvider = systemInformationProvider;
     private readonly ITokenProvider _tokenProvider = tokenProvider;

@@ -113,7 +113,7 @@ namespace Shared.Client.Logic.Components.Gateway
             {
                 // Only the latest list is kept. Each new list that arrives while the delay runs
                 // extends it, so a burst of changes goes out as one report.
-                _unreachableSiteTimer.ExtendInterval((TimePassed)3d);
+                _unreachableSiteTimer.ExtendInterval(3.0);
             }
         }
 

@@ -43,7 +43,7 @@ namespace Shared.Client.Logic.Components.Setup {
 		private readonly ISettingsManager _settingsManager;
 		private readonly Func<IControllerLoginApi?> _controllerLoginApiFactory;
 		private readonly ConcurrentQueue<Func<Task>> _taskProcessingQueue = new();
-		private readonly RetryTimer _headlessRetryRetryTimer;
+		private readonly RetryTimer _headlessRetryTimer;
 
 		public SetupLogic(Setup setup, ISettingsManager settingsManager, Func<IControllerLoginApi?> controllerLoginApiFactory) {
 			_currentSetup = setup;
@@ -51,7 +51,7 @@ namespace Shared.Client.Logic.Components.Setup {
 			_controllerLoginApiFactory = controllerLoginApiFactory;
 			// The timer starts in the Due state. Headless instances re-run RetrieveSetupAsync
 			// whenever the queue is empty and the timer is due, until a profile is created.
-			_headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.TimerState.Due);
+			_headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.TimerState.Due);
 			// Only enqueued here. Nothing is loaded until the first ProcessAsync call.
 			RetrieveSetupAsync();
 		}
@@ -59,7 +59,7 @@ namespace Shared.Client.Logic.Components.Setup {
 		public void RetrieveSetupAsync() {
 			_taskProcessingQueue.Enqueue(async () => {
 				if (_settingsManager.IsService || _settingsManager.IsWeb) {
-					_headlessRetryRetryTimer.Start(Time.GetTimeInSecondsSinceStart());
+					_headlessRetryTimer.Start(Time.GetTimeInSecondsSinceStart());
 				}
 
 				// Pushed configurations are applied before preloading, so profiles they add are
@@ -99,7 +99,7 @@ namespace Shared.Client.Logic.Components.Setup {
 
 			// controllerUrl may be null after Append and is filtered out. CheckProfile records an
 			// error for each rejected URL.
-			IEnumerable<string> allUrls = storedProfiles.Append(controllerUrl).Where(x => !string.IsNullOrEmpty(x) && CheckProfile(x)!).ToList();
+			IEnumerable<string> allUrls = storedProfiles.Append(controllerUrl).Where(x => !string.IsNullOrEmpty(x) && CheckProfile(x)).ToList();
 
 			if (!allUrls.Any()) {
 				Log.Info("No setup is stored.");
@@ -222,7 +222,7 @@ namespace Shared.Client.Logic.Components.Setup {
 				Profile profile = new(profileName, controllerUrlWithSpa, caFingerprint ?? urlConfig.CaFingerprint, identityProvider);
 				await _currentSetup.StoreProfileAsync(profile, jwtToken).ConfigureAwait(false);
 				// Success resets the headless retry backoff.
-				_headlessRetryRetryTimer.ResetToDefault();
+				_headlessRetryTimer.ResetToDefault();
 				return profile;
 			} catch (UrlException ex) {
 				Log.Info(ex.Message);
@@ -387,7 +387,7 @@ namespace Shared.Client.Logic.Components.Setup {
 			await _currentSetup.GetAndDeleteProfileConfigurationsAsync().ConfigureAwait(false);
 		}
 
-		private async Task InitializeAndStoreProfileAsync(ProfileConfiguration profile, string? configuringCollectiveIdentifier) {
+		private async Task InitializeAndStoreProfileAsync(ProfileConfiguration profile, string? configuringCollective) {
 			if (profile.ControllerUrl == null) {
 				Log.Warn("Configuration profile controller URL is null. Cannot initialize and store profile.");
 				return;
@@ -405,7 +405,7 @@ namespace Shared.Client.Logic.Components.Setup {
 				(identityProvider, jwt, _) = await controllerLoginApi.InitializeControllerAsync(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, nextCaFingerprint).ConfigureAwait(false);
 			}
 
-			await _currentSetup.StoreProfileAsync(new Profile(profile, identityProvider, configuringCollectiveIdentifier), jwt).ConfigureAwait(false);
+			await _currentSetup.StoreProfileAsync(new Profile(profile, identityProvider, configuringCollective), jwt).ConfigureAwait(false);
 		}
 
 		public void SetProfileAsync(string profileId) {
@@ -461,7 +461,7 @@ namespace Shared.Client.Logic.Components.Setup {
 					OnSetupUpdated?.Invoke();
 				}
 			} else if ((_settingsManager.IsService || _settingsManager.IsWeb) && !_currentSetup.Created) {
-				if (!_headlessRetryRetryTimer.IsDue(currentTime)) {
+				if (!_headlessRetryTimer.IsDue(currentTime)) {
 					return false;
 				}
 

@@ -42,10 +42,10 @@ public class GatewayLogicFactory(
         var controlChannelFactory = new ControlChannelFactory(token?.SiteInfo.ApiVersion, siteId, gatewayName, debugName, _communicationFactory, _remedyConsumer, _siteStatusProvider, _tokenProvider, clientAppSource, _logPackageHandler);
         // Both timers start Due, so neither makes the first attempt wait.
         var sleepTimer = new RetryTimerIncreasing(1.0, 30.0, RetryTimer.TimerState.Due);
-        var remedyTimer = new RetryTimerIncreasing(3.0, 10.0, RetryTimer.TimerState.Due);
+        var unreachableSiteTimer = new RetryTimerIncreasing(3.0, 10.0, RetryTimer.TimerState.Due);
 
         Log.Info(debugName.CreateCallerLog("Connected to '" + gatewayName + "'"));
-        return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _tokenProvider, _deviceClaimsTokenConsumer, sleepTimer, remedyTimer);
+        return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _tokenProvider, _deviceClaimsTokenConsumer, sleepTimer, unreachableSiteTimer);
     }
 
     public int GetNumberOfGateways(string siteId)
