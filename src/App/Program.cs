@@ -132,7 +132,7 @@ public static class Program
         uiPort = 0;
         return args.Length % 2 == 0
             && dataFolder != ""
-            && int.TryParse(options.GetValueOrDefault("--ui-port"), out uiPort) && uiPort is > 0 and < 65536
+            && int.TryParse(options.GetValueOrDefault("--ui-port"), out uiPort) && uiPort is > 0 and <= IPEndPoint.MaxPort
             && (!options.TryGetValue("--client-type", out var type) || Enum.TryParse(type, true, out clientType));
     }
 

@@ -10,6 +10,7 @@ using Log = Shared.Debug.Log;
 using RemedyProperties = Shared.Client.Logic.Components.UserAction.Types.RemedyProperties;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 namespace Shared.Client.Logic.Components.ControlChannel;
 
@@ -209,7 +210,7 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         catch (Exception error)
         {
             Log.Error($"Failed to collect logs. {error}");
-            throw new RemoteInvocationException("Failed to collect logs. " + error.Message, -32000, null);
+            throw new RemoteInvocationException("Failed to collect logs. " + error.Message, (int)JsonRpcErrorCode.InvocationError, null);
         }
     }
 
@@ -236,6 +237,6 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         }
 
         Log.Warn("Failed to convert control channel contract.");
-        throw new RemoteInvocationException("Invalid request", -32600, null);
+        throw new RemoteInvocationException("Invalid request", (int)JsonRpcErrorCode.InvalidRequest, null);
     }
 }

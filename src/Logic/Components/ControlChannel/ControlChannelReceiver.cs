@@ -162,7 +162,7 @@ public class ControlChannelReceiver : IControlChannelRemedyEvents
         _tokenProvider.UpdateTokenId(tokenRenewal.TokenId, tokenRenewal.TimeLeft);
     }
 
-    public void HandleSessionRemoved(SessionRemoved reason)
+    public void HandleSessionRemoved(SessionRemoved sessionRemoved)
     {
         // The token id comes from the current claims token, not from the message. It is null when
         // there is no claims token.

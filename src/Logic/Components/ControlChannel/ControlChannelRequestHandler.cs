@@ -60,12 +60,12 @@ public class ControlChannelRequestHandler : IControlChannelRequestHandler
         {
             // Reading clears the stored result, so an immediate second call returns false. A
             // stored exception is rethrown instead of being returned.
-            var tmp = _result;
-            _result = null!;
+            var result = _result;
+            _result = null;
 
-            if (tmp?.Exception != null) throw tmp.Exception;
+            if (result?.Exception != null) throw result.Exception;
 
-            return tmp?.Result ?? false;
+            return result?.Result ?? false;
         }
     }
 

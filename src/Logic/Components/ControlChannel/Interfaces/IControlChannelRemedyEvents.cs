@@ -21,7 +21,7 @@ public interface IControlChannelRemedyEvents
 
     void HandleTokenRenewal(TokenRenewal tokenRenewal);
 
-    void HandleSessionRemoved(SessionRemoved reason);
+    void HandleSessionRemoved(SessionRemoved sessionRemoved);
 
     void HandleAppUpdate(AppsContract appsContract);
 

@@ -28,7 +28,7 @@ public class OtelCollectorEndpoint
     /// <summary>
     /// A port in range and at least one address that parses.
     /// </summary>
-    public bool IsValid => Port is > 0 and <= 65535 && (IPAddress.TryParse(Ipv4, out _) || IPAddress.TryParse(Ipv6, out _));
+    public bool IsValid => Port is > 0 and <= IPEndPoint.MaxPort && (IPAddress.TryParse(Ipv4, out _) || IPAddress.TryParse(Ipv6, out _));
 
     /// <summary>
     /// Takes over the given endpoint; false when it is the same as this one.

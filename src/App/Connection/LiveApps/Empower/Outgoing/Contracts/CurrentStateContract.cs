@@ -161,7 +161,7 @@ public class UiActionContract
     public string? Error { get; set; }
 
     /// <summary>
-    /// The one place that reads an action for the UI.
+    /// The action as the UI shows it.
     /// </summary>
     public static UiActionContract FromAction(IAction action) => new()
     {
@@ -205,7 +205,7 @@ public class UiSiteContract
     public string? Status { get; set; }
 
     /// <summary>
-    /// The one place that reads the session's sites for the UI.
+    /// The sites of the session as the UI shows them.
     /// </summary>
     public static List<UiSiteContract> FromSessionDetails(SessionDetails sessionDetails) =>
         sessionDetails.Sites.ToList().Select(site => new UiSiteContract { Name = site.Name, Description = site.Description, Status = site.Status }).ToList();
