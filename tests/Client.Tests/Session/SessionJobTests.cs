@@ -5,13 +5,12 @@ using System.Text.Json.Nodes;
 using Client.Tests.Controller;
 using Client.Tests.Support;
 using Shared.Client.Resources;
+using static Client.Tests.Support.ServiceHost;
 
 /// <summary>
 /// Sign-in, cancel, sign-out, suspend and resume through the UI link, against the collective
 /// stand-in (alice may reach a site).
 /// </summary>
-using static Client.Tests.Support.ServiceHost;
-
 public class SessionJobTests
 {
     private static readonly string AuthenticationFailed = new AuthenticationDisplayMessages().AuthenticationFailed;

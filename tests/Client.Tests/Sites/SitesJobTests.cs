@@ -4,13 +4,12 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Client.Tests.Controller;
 using Client.Tests.Support;
+using static Client.Tests.Support.ServiceHost;
 
 /// <summary>
 /// Sites connect through the stand-in gateways once alice signed in, and what a gateway sends
 /// reaches the client, through the UI link and the real tunnel.
 /// </summary>
-using static Client.Tests.Support.ServiceHost;
-
 public class SitesJobTests
 {
     [Fact]

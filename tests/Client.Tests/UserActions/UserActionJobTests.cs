@@ -9,13 +9,12 @@ using Client.Tests.Controller;
 using Client.Tests.Support;
 using Collective;
 using Collective.Controller;
+using static Client.Tests.Support.ServiceHost;
 
 /// <summary>
 /// Sign-in through the browser (SAML), with a certificate and with a second factor, and answering a
 /// prompt of the session, through the UI link against the collective stand-in.
 /// </summary>
-using static Client.Tests.Support.ServiceHost;
-
 public class UserActionJobTests
 {
     internal const string TotpSecret = "JBSWY3DPEHPK3PXP";
