@@ -129,7 +129,7 @@ public class SessionCollectionLogic
     /// <summary>
     /// The first failure of the current session starts the group's wait.
     /// </summary>
-    public DateTimeOffset? GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset? GetFirstUnavailableAtInGroup()
     {
         if (CurrentSession is { } session && session.UnavailableAt == default)
         {

@@ -869,7 +869,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // If no profile in the group has been marked unavailable, the elapsed time is 0 and the
         // method waits. For example, a first unavailable time 40 s ago gives 0.67 minutes, which
         // is under 1, so it waits.
-        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup() ?? DateTimeOffset.Now;
+        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup() ?? DateTimeOffset.Now;
         var timeAlreadyUnavailable = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
 
         const int waitingTimeToFailoverInMinutes = 1;

@@ -87,7 +87,7 @@ public class StatusProvider : IActionCenterConsumer
     /// Returns null when no session collection logic has been assigned.
     /// </summary>
     public bool? IsSessionFallback() => _sessionCollectionLogic?.IsFallbackSession();
-    public DateTimeOffset? GetFirstUnavailableAtAtInGroup() => _sessionCollectionLogic?.GetFirstUnavailableAtAtInGroup();
+    public DateTimeOffset? GetFirstUnavailableAtInGroup() => _sessionCollectionLogic?.GetFirstUnavailableAtInGroup();
 
     private ISessionLogic CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;
 
