@@ -51,7 +51,7 @@ public sealed class CollectiveServer : IAsyncDisposable
         builder.Services.Configure<Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions>(options => options.Limits.MaxRequestBodySize = 64 * 1024 * 1024);
         _controller = builder.Build();
         ControllerRoutes.Map(_controller, this);
-        UpkeepRoutes.Map(_controller, this);
+        ClientUpdateRoutes.Map(_controller, this);
         Gateways.MapAdminRoute(_controller);
         await _controller.StartAsync().ConfigureAwait(false);
 

@@ -6,7 +6,7 @@ namespace Collective.Controller;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
-public static class UpkeepRoutes
+public static class ClientUpdateRoutes
 {
     public static void Map(WebApplication app, CollectiveServer server) =>
         app.MapGet("/client-update/{name}", (string name) =>
