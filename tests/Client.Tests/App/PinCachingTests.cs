@@ -1,7 +1,7 @@
 namespace Client.Tests.App;
 
 using System.Text.Json.Nodes;
-using static Client.Tests.UserActions.UserActionJobTests;
+using static Client.Tests.UserActions.UserActionServiceTests;
 using static Client.Tests.Support.ServiceHost;
 
 public class PinCachingTests

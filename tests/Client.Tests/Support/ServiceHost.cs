@@ -113,6 +113,17 @@ public sealed class ServiceHost : IAsyncDisposable
         (await host.WaitForNotificationAsync("currentState", n => match(n.Argument), seconds)).Argument;
 
     /// <summary>
+    /// The connection status of a current state.
+    /// </summary>
+    public static string? Status(JsonElement state) => state.GetProperty("connectionStatus").GetString();
+
+    /// <summary>
+    /// The pending action of that type in a current state, if any.
+    /// </summary>
+    public static JsonElement? Action(JsonElement state, string type) =>
+        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == type).Cast<JsonElement?>().FirstOrDefault();
+
+    /// <summary>
     /// The claims of a JWT.
     /// </summary>
     public static JsonObject JwtPayload(JsonNode? jwt)

@@ -1,7 +1,7 @@
 namespace Client.Tests.UserActions;
 
 using Shared.Client.Resources;
-using static UserActionJobTests;
+using static UserActionServiceTests;
 using static Client.Tests.Support.ServiceHost;
 
 /// <summary>

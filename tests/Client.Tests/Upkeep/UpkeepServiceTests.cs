@@ -7,12 +7,13 @@ using Client.Tests.Controller;
 using Client.Tests.Support;
 using Collective;
 using StreamJsonRpc;
+using static Client.Tests.Support.ServiceHost;
 
 /// <summary>
 /// A signed-in session as time passes and as the UI uses it, through the UI link against the
 /// collective stand-in (alice may reach Site A with the entitlement Intranet).
 /// </summary>
-public class UpkeepJobTests
+public class UpkeepServiceTests
 {
     [Fact]
     public async Task TokensAreRenewedBeforeTheyExpire()
@@ -26,14 +27,14 @@ public class UpkeepJobTests
         collective.Server.Data.EntitlementTokenSeconds = 4;
         await host.RestartAsync();
         await host.InvokeAsync("readyAsync", true);
-        await StateAsync(host, s => Status(s) == "Connected");
+        await WaitForStateAsync(host, s => Status(s) == "Connected");
 
         // New entitlements only reach the client with new entitlement tokens; the second ones are
         // given after the first claims token expired, so only for a refreshed one.
         foreach (var name in new[] { "Wiki", "Mail" })
         {
             collective.Server.Data.Sites[0].Entitlements = [new EntitlementEntry { Name = name }];
-            var state = await StateAsync(host, s => Entitlement(s) == name);
+            var state = await WaitForStateAsync(host, s => Entitlement(s) == name);
             Assert.Equal("Connected", Status(state));
             Assert.Empty(state.GetProperty("pendingActions").EnumerateArray());
         }
@@ -46,9 +47,9 @@ public class UpkeepJobTests
         collective.Server.Data.ProfileSettings = JsonNode.Parse($$"""{"controlledByAdmin": true, "profiles": [{"name": "Managed", "url": "{{collective.ProfileUrl}}"}]}""")!.AsObject();
         await using var host = await SignInAsync(collective, untilState: s => Action(s, "ProfileConfigurationUpdate") != null);
 
-        var id = Action(await StateAsync(host, s => Action(s, "ProfileConfigurationUpdate") != null), "ProfileConfigurationUpdate")!.Value.GetProperty("id").GetString();
+        var id = Action(await WaitForStateAsync(host, s => Action(s, "ProfileConfigurationUpdate") != null), "ProfileConfigurationUpdate")!.Value.GetProperty("id").GetString();
         Assert.True(await host.InvokeAsync<bool>("respondProfileConfigurationUpdateAsync", id));
-        await StateAsync(host, s => s.GetProperty("profiles").EnumerateArray().Select(p => p.GetProperty("name").GetString()).SequenceEqual(["Managed"]));
+        await WaitForStateAsync(host, s => s.GetProperty("profiles").EnumerateArray().Select(p => p.GetProperty("name").GetString()).SequenceEqual(["Managed"]));
     }
 
     [Fact]
@@ -77,7 +78,7 @@ public class UpkeepJobTests
         Assert.True(await host.InvokeAsync<bool>("appTriggeredAsync", "Intranet/Wiki"));
         Assert.Equal("https://wiki.example/", (await host.WaitForNotificationAsync("webLink")).Argument.GetString());
         Assert.True(await host.InvokeAsync<bool>("appTriggeredAsync", "Intranet/Files"));
-        await StateAsync(host, s => Action(s, "UnsupportedShortcut") != null);
+        await WaitForStateAsync(host, s => Action(s, "UnsupportedShortcut") != null);
         var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() => host.InvokeAsync<bool>("appTriggeredAsync", "Intranet/None"));
         Assert.Equal(-1, refused.ErrorCode);
     }
@@ -122,7 +123,7 @@ public class UpkeepJobTests
         host.ClearNotifications();
         Assert.True(await host.InvokeAsync<bool>("respondClientUpdateAsync"));
         Assert.Equal("package", File.ReadAllText(Path.Combine(host.DataFolder, "updates", "client-2.0.pkg")));
-        var update = (await StateAsync(host, s => !s.GetProperty("update").GetProperty("isDownloading").GetBoolean())).GetProperty("update");
+        var update = (await WaitForStateAsync(host, s => !s.GetProperty("update").GetProperty("isDownloading").GetBoolean())).GetProperty("update");
         Assert.False(update.GetProperty("hasError").GetBoolean());
         Assert.EndsWith("/client-update/client-2.0.pkg", update.GetProperty("updateLink").GetString());
     }
@@ -156,9 +157,9 @@ public class UpkeepJobTests
         // client moves to it, and the user renews the claims the new CA did not sign.
         collective.Server.Data.Sites[0].Entitlements = [new EntitlementEntry { Name = "Wiki" }];
         await RestartAsync(collective, onNextCa: true);
-        var renewal = Action(await StateAsync(host, s => Action(s, "RenewCredentials") != null), "RenewCredentials")!.Value.GetProperty("id").GetString();
+        var renewal = Action(await WaitForStateAsync(host, s => Action(s, "RenewCredentials") != null), "RenewCredentials")!.Value.GetProperty("id").GetString();
         Assert.True(await host.InvokeAsync<bool>("respondRenewCredentialsAsync", renewal, "alice-password"));
-        await StateAsync(host, s => Entitlement(s) == "Wiki");
+        await WaitForStateAsync(host, s => Entitlement(s) == "Wiki");
     }
 
     /// <summary>Starts the collective again on its port with its data as it is now.</summary>
@@ -196,21 +197,13 @@ public class UpkeepJobTests
         var host = await ServiceHost.StartAsync();
         await host.InvokeAsync("readyAsync", false);
         await host.InvokeAsync<string>("setProvidedUrlAsync", collective.ProfileUrl);
-        await StateAsync(host, s => Action(s, "LoginCredentials") != null);
+        await WaitForStateAsync(host, s => Action(s, "LoginCredentials") != null);
         host.ClearNotifications();
         await host.InvokeAsync<string>("loginCredentialsAsync", "alice", "alice-password", rememberMe, false);
-        await StateAsync(host, s => Status(s) == "Connected" && (untilState == null || untilState(s)));
+        await WaitForStateAsync(host, s => Status(s) == "Connected" && (untilState == null || untilState(s)));
         return host;
     }
 
-    private static async Task<JsonElement> StateAsync(ServiceHost host, Func<JsonElement, bool> match) =>
-        (await host.WaitForNotificationAsync("currentState", n => match(n.Argument))).Argument;
-
-    private static string? Status(JsonElement state) => state.GetProperty("connectionStatus").GetString();
-
     private static string? Entitlement(JsonElement state) =>
         state.GetProperty("entitlements").TryGetProperty("Site A", out var site) && site.GetArrayLength() > 0 ? site[0].GetString() : null;
-
-    private static JsonElement? Action(JsonElement state, string type) =>
-        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == type).Cast<JsonElement?>().FirstOrDefault();
 }

@@ -10,7 +10,7 @@ using static Client.Tests.Support.ServiceHost;
 /// Sites connect through the stand-in gateways once alice signed in, and what a gateway sends
 /// reaches the client, through the UI link and the real tunnel.
 /// </summary>
-public class SitesJobTests
+public class SitesServiceTests
 {
     [Fact]
     public async Task ASignedInSiteConnectsThroughItsGatewayAndLogsIn()

@@ -17,14 +17,14 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
-using static UserActionJobTests;
+using static UserActionServiceTests;
 using static Client.Tests.Support.ServiceHost;
 
 /// <summary>
 /// The rules the prompts rest on: wrong answers keep the prompt with their error, cancel and back
 /// return to the prompt before, a remedy's answer reaches the controller and closes its alternatives.
 /// </summary>
-public class UserActionRuleTests
+public class UserActionLogicTests
 {
     [Fact]
     public async Task AWrongSecondFactorShowsItsErrorAndKeepsThePromptAndPushIsApproved()

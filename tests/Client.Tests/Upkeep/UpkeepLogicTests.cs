@@ -23,7 +23,7 @@ using Shared.Client.Tokens;
 /// <summary>
 /// The device network logic the session's factory makes, and the rules of apps and updates.
 /// </summary>
-public class UpkeepRuleTests
+public class UpkeepLogicTests
 {
     [Fact]
     public async Task OnATrustedNetworkTheSessionSuspendsAndOffItResumes()

@@ -31,7 +31,7 @@ using Shared.Telemetry;
 /// A session of the program's own <see cref="SessionLogic"/>, ticked by the test, over a
 /// controller link whose answers the test sets (a fake <see cref="IControllerApi"/>).
 /// </summary>
-public class SessionRuleTests
+public class SessionLogicTests
 {
     [Fact]
     public async Task NoEntitlementShowsItsMessageAndClearsTheTokens()

@@ -15,7 +15,7 @@ using static Client.Tests.Support.ServiceHost;
 /// Sign-in through the browser (SAML), with a certificate and with a second factor, and answering a
 /// prompt of the session, through the UI link against the collective stand-in.
 /// </summary>
-public class UserActionJobTests
+public class UserActionServiceTests
 {
     internal const string TotpSecret = "JBSWY3DPEHPK3PXP";
 
@@ -185,9 +185,4 @@ public class UserActionJobTests
         File.WriteAllBytes(Path.Combine(folder, $"{user}.p12"), certificate.Export(X509ContentType.Pkcs12, pin));
         return certificate.Thumbprint;
     }
-
-    internal static string? Status(JsonElement state) => state.GetProperty("connectionStatus").GetString();
-
-    internal static JsonElement? Action(JsonElement state, string type) =>
-        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == type).Cast<JsonElement?>().FirstOrDefault();
 }

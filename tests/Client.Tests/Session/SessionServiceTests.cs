@@ -11,7 +11,7 @@ using static Client.Tests.Support.ServiceHost;
 /// Sign-in, cancel, sign-out, suspend and resume through the UI link, against the collective
 /// stand-in (alice may reach a site).
 /// </summary>
-public class SessionJobTests
+public class SessionServiceTests
 {
     private static readonly string AuthenticationFailed = new AuthenticationDisplayMessages().AuthenticationFailed;
 
@@ -115,10 +115,7 @@ public class SessionJobTests
         return await WaitForStateAsync(host, until);
     }
 
-    private static string? Status(JsonElement state) => state.GetProperty("connectionStatus").GetString();
-
-    private static JsonElement? LoginAction(JsonElement state) =>
-        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == "LoginCredentials").Cast<JsonElement?>().FirstOrDefault();
+    private static JsonElement? LoginAction(JsonElement state) => Action(state, "LoginCredentials");
 
     private static string? LoginError(JsonElement state) => LoginAction(state)?.GetProperty("error").GetString();
 

@@ -13,7 +13,7 @@ using Shared.Client.Spa;
 using Shared.Client.Tokens;
 using Shared.Proxy;
 
-public class SitesRuleTests
+public class SitesLogicTests
 {
     [Fact]
     public void UnreachableSitesAfterTheFirstReportGoOutOnceTheDelayEndsAsOneReport()
